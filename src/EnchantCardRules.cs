@@ -1,0 +1,82 @@
+using System;
+
+namespace CyriBex.Crafting
+{
+    public static class EnchantCardRules
+    {
+        public enum Action
+        {
+            None,
+            Put,
+            Take,
+            Reroll,
+            Upgrade,
+            Cut,
+            Fuse
+        }
+
+        public readonly struct Selection : IEquatable<Selection>
+        {
+            public readonly Action Action;
+            public readonly int Slot;
+            public readonly string Gem;
+            public readonly int Steer;
+
+            public Selection(Action action, int slot = 0, string gem = null, int steer = 0)
+            {
+                Action = action;
+                Slot = slot;
+                Gem = gem;
+                Steer = steer;
+            }
+
+            public bool Equals(Selection other) => Action == other.Action && Slot == other.Slot && Gem == other.Gem && Steer == other.Steer;
+        }
+
+        /// <summary>
+        /// A filled socket offers Take and an empty one Put.
+        /// </summary>
+        public static Action SocketAction(bool filled) => filled ? Action.Take : Action.Put;
+
+        /// <summary>
+        /// Revalidates a stored selection against the current card; default, whose Action is None,
+        /// means it no longer applies.
+        /// </summary>
+        public static Selection Keep(Selection selection, (string Icon, bool Filled, bool Enabled)[] sockets, (string Text, bool Enabled)[] bonuses,
+            bool canCut, bool canUpgrade, bool gemAvailable, bool canInsert = true)
+        {
+            var rule = selection.Slot;
+            switch (selection.Action)
+            {
+                case Action.Put:
+                case Action.Take:
+                    // Put or Take must still match the socket's fill state and index in range.
+                    if (rule < 0 || rule >= sockets.Length || selection.Action != SocketAction(sockets[rule].Filled)) return default;
+                    if (selection.Action == Action.Put && !canInsert) return default;
+                    // Without an available gem, Put stays on its slot but loses the gem and steer.
+                    if (selection.Action == Action.Put && !gemAvailable)
+                        return new Selection(Action.Put, rule);
+                    break;
+                case Action.Reroll:
+                    // For Reroll the slot indexes the bonuses, not the sockets.
+                    if (rule < 0 || rule >= bonuses.Length || !bonuses[rule].Enabled) return default;
+                    break;
+                case Action.Cut:
+                    if (!canCut) return default;
+                    break;
+                case Action.Upgrade:
+                    if (!canUpgrade) return default;
+                    break;
+            }
+            // Fuse and None pass through unchanged.
+            return selection;
+        }
+
+        public static Selection Visible(bool gear, bool gem, Selection selection)
+        {
+            // A gem item always shows Fuse; anything that is neither gem nor gear shows nothing.
+            if (gem) return new Selection(Action.Fuse);
+            return gear ? selection : default;
+        }
+    }
+}
