@@ -351,7 +351,7 @@ namespace CyriBex.Crafting
             // Entries whose prefab is unknown yield null and are dropped by Stations.
             if(prefab==null)return null;
             var smelter=prefab as Smelter;
-            return new StationState{Id=entry.Id,Position=entry.Position,Name=StationName(prefab),Contents=smelter!=null&&smelter.m_maxFuel>0?Lang.T("crafting.fuel_amount","Fuel {0}",entry.Fuel.ToString("0.#")):"",Time="",HasFeed=prefab is Smelter||prefab is CookingStation||prefab is Fermenter};
+            return new StationState{Id=entry.Id,Position=entry.Position,Name=StationName(prefab),Contents=smelter!=null&&smelter.m_maxFuel>0?Lang.T("crafting.fuel_amount","Fuel {0}",entry.Fuel.ToString("0.#")):"",Time="",Hive=prefab is Beehive,HasFeed=prefab is Smelter||prefab is CookingStation||prefab is Fermenter};
         }
         static List<StationState> Stations(Vector3 origin)
         {

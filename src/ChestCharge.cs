@@ -1278,7 +1278,7 @@ namespace CyriBex.Crafting
                 var outcome = ChestChargeRules.Waited.Cancel;
                 try { outcome = HandOverStep(fetch); }
                 catch (Exception e) { MwLog.Warn("Crafting: a wait for a chest ended: " + e.GetType().Name); }
-                if (outcome == ChestChargeRules.Waited.Yet) return;
+                if (outcome == ChestChargeRules.Waited.Wait) return;
                 // The fetch is cleared before Fail or Resume run, so the resumed action can start
                 // a new one.
                 _fetch = null;

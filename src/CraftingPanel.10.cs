@@ -59,7 +59,7 @@ public static partial class CraftingPanel
         return preview == null ? "" : preview.Invoke(null, new object[] { item, action, slot }) as string ?? "";
     }
 
-    private static OpState EnchantState(ItemDrop.ItemData item, string action, int slot)
+    private static OpState EnchantState(ItemDrop.ItemData item, string action, int slot = 0)
     {
         var ready = EquipmentMethod("Enchant", "Readiness", null, false);
         // Without the bridge or an item the action shows as disabled.
@@ -399,7 +399,7 @@ public static partial class CraftingPanel
     private static readonly List<CanvasGroup> HiddenTabs = new List<CanvasGroup>();
     private static readonly List<ItemDrop.ItemData> RecyclePicks = new List<ItemDrop.ItemData>();
     private static string _search = "";
-    private static (string, string, int, ItemDrop.ItemData)[] _gemChoices = Array.Empty<(string, string, int, ItemDrop.ItemData)>();
+    private static (string Name, string Label, int Bag, ItemDrop.ItemData Item)[] _gemChoices = Array.Empty<(string, string, int, ItemDrop.ItemData)>();
     private static readonly List<ItemDrop.ItemData> Picks = new List<ItemDrop.ItemData>();
     private static readonly List<Piece> Nearby = new List<Piece>();
     private static readonly List<GameObject> Owned = new List<GameObject>();

@@ -102,9 +102,9 @@ namespace CyriBex.Crafting
                 // Tier is 0 when no station is open.
                 int tier = open == null ? 0 : open.GetLevel(true);
                 // Crafting counts as free under the no-cost cheat or when the world has the
-                // NoWorkbench global key.
+                // NoCraftCost global key.
                 bool free = lp != null && (lp.NoCostCheat() || ZoneSystem.instance != null &&
-                    ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench));
+                    ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
                 if (_station != open || _stationLevel != tier || _free != free)
                 {
                     _station = open;
@@ -282,7 +282,7 @@ namespace CyriBex.Crafting
         /// Looks up the equipment methods by name and yields nothing when either is absent. Only
         /// staged outputs that come back as item lists are yielded.
         /// </summary>
-        private static IEnumerable<ItemDrop.ItemData> ReadReturnedGems(ItemDrop.ItemData item)
+        internal static IEnumerable<ItemDrop.ItemData> ReadReturnedGems(ItemDrop.ItemData item)
         {
             var output = EquipmentMethod("Sockets", "GemOutputs")?.Invoke(null, new object[] {item, null}) as IEnumerable;
             var staged = EquipmentMethod("Enchant", "StageOutput");

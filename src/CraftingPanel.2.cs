@@ -299,7 +299,7 @@ namespace CyriBex.Crafting
             return CraftingPanelRules.CanBatchAll(amount, BatchHave, BatchCosts)
                 || player.NoCostCheat()
                 || (ZoneSystem.instance != null &&
-                    ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench));
+                    ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
         }
 
         // Inventory plus any linked chests, per item.
@@ -354,7 +354,7 @@ namespace CyriBex.Crafting
             var attack = shared.m_attack;
             if (attack != null && GearEligibilityRules.ClassifyHarvestTool(
                     null, attack.m_harvest, attack.m_snowShovel, attack.m_attackAnimation)
-                != HarvestToolKind.NotHarvestTool) return "Tools";
+                != HarvestToolKind.None) return "Tools";
             return RecipeCategory(shared.m_itemType);
         }
 

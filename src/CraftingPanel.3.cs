@@ -212,10 +212,10 @@ namespace CyriBex.Crafting
                 });
         }
 
-        /// <summary>God mode or the world's NoMap global key.</summary>
+        /// <summary>God mode or the world's NoCraftCost global key.</summary>
         private static bool CostsNothing(Player player)
             => player.NoCostCheat()
-               || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap));
+               || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
 
         /// <summary>
         /// Whether the player holds enough of any one alternative for <paramref name="times"/> crafts.

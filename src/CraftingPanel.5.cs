@@ -296,14 +296,14 @@ namespace CyriBex.Crafting
             _fuseKey = key; _pickItem = null; _pickedByPlayer = false; ShowPick();
         }
 
-        private static (string Key, string Name, int Copies, ItemData) SelectedFuse() =>
+        private static (string Name, string Label, int Bag, ItemData Item) SelectedFuse() =>
             Array.Find(_gemChoices, gem => gem.Item1 == _fuseKey);
 
         /// <summary>
         /// These readers call the equipment add-on by reflection. A missing method or a result of
         /// another shape gives an empty array.
         /// </summary>
-        private static (string Key, string Name, int Copies, ItemData Gem)[]
+        private static (string Name, string Label, int Bag, ItemData Item)[]
             ReadGemChoices(Player player) =>
             EquipmentMethod("Sockets", "CardGems")?.Invoke(null, new object[] { player })
                 as (string, string, int, ItemData)[] ?? Array.Empty<(string, string, int, ItemData)>();
@@ -566,7 +566,7 @@ namespace CyriBex.Crafting
                 Recipe = recipe, Name = PickLabel(item),
                 Icon = new Lazy<Sprite>(() => IconOf(item)),
                 Category = CraftingPanelRules.Category(item.m_shared.m_itemType.ToString(),
-                    HarvestToolOf(item, null) != Skills.SkillType.None),
+                    HarvestToolOf(item, null) != HarvestToolKind.None),
                 Favourite = recipe == null ? item.m_dropPrefab?.name ?? item.m_shared.m_name
                     : recipe.name
             };

@@ -15,7 +15,7 @@ namespace CyriBex.Crafting
         {
             var player = Player.m_localPlayer;
             if (player == null || string.IsNullOrEmpty(key)) return;
-            var favourites = Favourites();
+            var favourites = new HashSet<string>(Favourites(), StringComparer.Ordinal);
             if (!favourites.Remove(key)) favourites.Add(key);
             // Stored as a newline-joined list sorted by ordinal comparison, so the same set of
             // favourites always produces the same string. That string is part of the refresh key

@@ -35,7 +35,7 @@ namespace CyriBex.Crafting
             _operationViewport = null; ForgetDetailParts();
             SurfaceChips.Clear();
 
-            RectTransform station = SurfaceRow(body, "Station", flexible: false);
+            RectTransform station = SurfaceRow(body, "Station", vertical: false);
             _stationLabel = CraftingLabel(station, "Station", "", TextRole.Heading, Theme.Text);
             _stationLevelLabel = CraftingLabel(station, "Station level", "", TextRole.Caption, Theme.TextDim);
             _stationLevelLabel.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;  // push Repair all right
@@ -66,7 +66,7 @@ namespace CyriBex.Crafting
             foreach (KitTab kitTab in new[] { _craftTab, _upgradeTab, _recycleTab, _runeTab })
                 kitTab.LabelRole = TextRole.Body;
 
-            RectTransform top = SurfaceRow(body, "Recipe search", flexible: false);
+            RectTransform top = SurfaceRow(body, "Recipe search", vertical: false);
             _filterSearchRow = top;
             _surfaceSearch = Kit.Search(top, Lang.T("crafting.search", "Search"), query => {
                 _search = query;
@@ -109,7 +109,7 @@ namespace CyriBex.Crafting
                 SurfaceChips[chip] = value;
             }
 
-            RectTransform columns = SurfaceRow(body, "Recipe columns", flexible: false);
+            RectTransform columns = SurfaceRow(body, "Recipe columns", vertical: false);
             _surfaceColumns = columns;
             _surfaceColumnsSize = columns.gameObject.AddComponent<LayoutElement>();
             _surfaceColumnsSize.flexibleHeight = 1;
@@ -149,7 +149,7 @@ namespace CyriBex.Crafting
                     new[] { "Craft detail root", "Recycle detail root", "Enchant detail root" }[i], false);
 
             // The craft detail is built under root 0, shared by Craft and Upgrade.
-            _surfaceDetail = SurfaceRow(DetailRoots[0], "Recipe detail", flexible: true);
+            _surfaceDetail = SurfaceRow(DetailRoots[0], "Recipe detail", vertical: true);
             FillPage(_surfaceDetail);
             _surfaceDetailLayout = _surfaceDetail.GetComponent<VerticalLayoutGroup>();
 
@@ -275,7 +275,7 @@ namespace CyriBex.Crafting
             GameObject focus = events == null ? null : events.currentSelectedGameObject;
             // Group 3 is the crafting group, the same index CraftingGroupActive checks.
             if (_owner.m_uiGroups != null && _owner.m_uiGroups.Length > 3)
-                _owner.SetActiveGroup(_owner.m_uiGroups[3], sound);
+                _owner.SetActiveGroup(3, sound);
             if (focus != null && focus.activeInHierarchy && events.currentSelectedGameObject != focus)
                 events.SetSelectedGameObject(focus);
             ClearPinned();

@@ -35,11 +35,10 @@ namespace CyriBex.Crafting
     private static LayoutElement _surfaceColumnsSize, _surfaceListSize;
     private static bool _hostPlaced;
     private static float _hostChrome;
-    private static (Vector2 ListMin, Vector3 ListPosition, Vector2 ListSize,
-      Vector3 DetailMin, Vector3 DetailPosition, Vector3 DetailSize,
-      Vector2 Scale, (Vector3 Guard, int Columns, float Spacing,
-        float? MaximumWidth, float PreferredWidth, float PreferredHeight)
-        List) _hostPlacement;
+    private static (Vector2 canvasSize, Vector3 canvasScale, Vector2 cellSize,
+      Vector3 cellPosition, Vector3 cellScale, Vector3 playerPosition,
+      Vector2 playerSize, Vector3 playerScale, int language, float topInset,
+      float? leftEdge, float zoom, float rightMargin) _hostPlacement;
     private static KitSearch _surfaceSearch;
     private static RectTransform _filterSearchRow;
     private static KitWrap _categoryFilters;

@@ -51,7 +51,7 @@ namespace CyriBex.Crafting
             var shared = item.m_shared;
             return GearEligibilityRules.IsExpendable(shared.m_itemType.ToString(),
                        shared.m_useDurability, shared.m_durabilityDrain) ||
-                   GearEligibilityRules.HarvestToolOf(item) != HarvestTool.None;
+                   GearEligibilityRules.HarvestToolOf(item, null) != HarvestToolKind.None;
         }
 
         internal static bool CanRecycleWithoutRecipe(ItemDrop.ItemData item)
@@ -97,6 +97,7 @@ namespace CyriBex.Crafting
             // Need is set only when a batched recipe has fewer items than one batch.
             if (quote.Need > 0) return RecycleIneligibleReason.Needs;
             taken = quote.Taken;
+            if (taken == 0 && !downgrade && gemReturn && ItemGems.In(item) > 0) taken = RecycleRules.ItemsTaken(item.m_stack, recipe?.m_amount ?? 1, false);
             var total = 0;
             for (int i = 0; i < materials.Count; i++)
             {

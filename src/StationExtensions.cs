@@ -49,7 +49,7 @@ namespace CyriBex.Crafting
             [HarmonyPatch(typeof(StationExtension),"OnDestroy"),HarmonyPostfix]
             static void Destroyed(StationExtension __instance)=>Originals.Remove(__instance);
             [HarmonyPatch(typeof(StationExtension),nameof(StationExtension.FindStationsInRange)),HarmonyPrefix]
-            [HarmonyPatch(typeof(StationExtension),nameof(StationExtension.FindClosestStationInRange)),HarmonyPrefix]
+            [HarmonyPatch(typeof(StationExtension),nameof(StationExtension.FindClosestStationInRange))]
             static void Searching(StationExtension __instance)=>Apply(__instance);
         }
     }

@@ -1,0 +1,7 @@
+namespace CyriBex.Content
+{
+    // The namespace of shared content; nothing in it is used yet.
+    internal static class ContentInfo
+    {
+    }
+}

@@ -1,0 +1,76 @@
+// Stand-in for the Unity engine: Canvas, CanvasGroup and CanvasRenderer (values only; nothing is drawn).
+using System;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
+
+    // A UI root; willRenderCanvases is raised once per Host.RunFrame.
+    [RequireComponent(typeof(RectTransform))]
+    public sealed partial class Canvas : Behaviour
+    {
+        public delegate void WillRenderCanvases();
+        public static event WillRenderCanvases willRenderCanvases;
+        public static event WillRenderCanvases preWillRenderCanvases;
+
+        internal static void SendWillRenderCanvases()
+        {
+            Raise(preWillRenderCanvases);
+            Raise(willRenderCanvases);
+        }
+        static void Raise(WillRenderCanvases e)
+        {
+            if (e == null) return;
+            foreach (WillRenderCanvases d in e.GetInvocationList())
+            {
+                try { d(); }
+                catch (Exception ex) { Host.Report(ex); }
+            }
+        }
+        public static void ForceUpdateCanvases() => SendWillRenderCanvases();
+
+        public RenderMode renderMode { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public bool pixelPerfect { get; set; }
+        public bool overrideSorting { get; set; }
+        public int sortingOrder { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public Camera worldCamera { get; set; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+        public Canvas rootCanvas
+        {
+            get
+            {
+                var all = GetComponentsInParent<Canvas>(false);
+                return all.Length > 0 ? all[all.Length - 1] : this;
+            }
+        }
+        public static Material GetDefaultCanvasMaterial() => new Material((Shader)null) { name = "Default UI Material" };
+    }
+
+    // Alpha, interactable and raycast blocking for a subtree.
+    public sealed partial class CanvasGroup : Behaviour, ICanvasRaycastFilter
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
+    }
+
+    // Per-graphic render colour, stored only.
+    public sealed partial class CanvasRenderer : Component
+    {
+        Color m_Color = Color.white;
+        public bool cullTransparentMesh { get; set; }
+        public void SetColor(Color color) => m_Color = color;
+        public Color GetColor() => m_Color;
+        public void SetAlpha(float alpha) => m_Color.a = alpha;
+        public float GetAlpha() => m_Color.a;
+    }
+}
