@@ -976,6 +976,7 @@ namespace CyriBex.Crafting
             TameFeeding.Init(page);
             CraftingPanel.Init(page);
             RecipePins.Init();
+            CraftingCommand.Init();
             // Only runs when the soft-dependent inventory module is installed. The retired value
             // is offered to it instead of being kept here.
             if (SharedChestRange.InventoryInstalled &&

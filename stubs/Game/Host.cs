@@ -22,7 +22,7 @@ public static partial class GameHost
         s_main.AddComponent<MessageHud>();
         s_main.AddComponent<Console>();
         new GameObject("Hud", typeof(RectTransform)).AddComponent<Hud>();
-        new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
+        new GameObject("InventoryGui", typeof(RectTransform), typeof(Canvas)).AddComponent<InventoryGui>();
         GameObject camera = new GameObject("Main Camera");
         camera.tag = "MainCamera";
         camera.AddComponent<Camera>();
@@ -33,8 +33,7 @@ public static partial class GameHost
     // Destroys every object and clears the game's static state.
     public static void StopWorld()
     {
-        foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>(true))
-            if (t != null && t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
+        Host.UnloadScene();
         ZDOMan.instance = null;
         Player.m_localPlayer = null;
         ItemDrop.s_instances.Clear();

@@ -19,6 +19,13 @@ namespace UnityEngine
 
         internal sealed class PendingInvoke { public MonoBehaviour Owner; public string Method; public float Due, Repeat; }
 
+        // Destroys every root object that was not kept with DontDestroyOnLoad, as loading another scene does.
+        public static void UnloadScene()
+        {
+            foreach (var go in GameObject.s_All.ToArray())
+                if (!go.m_Destroyed && go.transform.parent == null && !Object.s_Kept.Contains(go)) Object.Destroy(go);
+        }
+
         // One frame: advance Time, Start, Update, Invoke/coroutines, LateUpdate, Canvas.willRenderCanvases, end-of-frame coroutines.
         public static void RunFrame(float deltaTime)
         {

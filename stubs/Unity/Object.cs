@@ -49,7 +49,13 @@ namespace UnityEngine
             else if (obj is Component c) c.DestroyComponent();
             else obj.m_Destroyed = true;
         }
-        public static void DontDestroyOnLoad(Object target) { }
+        // Objects kept when the host unloads the scene (Host.UnloadScene).
+        internal static readonly HashSet<GameObject> s_Kept = new HashSet<GameObject>();
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) s_Kept.Add(go.transform.root.gameObject);
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);

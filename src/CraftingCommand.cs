@@ -1,0 +1,27 @@
+using CyriBex.Core;
+
+namespace CyriBex.Crafting
+{
+    /// <summary>The module's console command, "mw.crafting", with the verbs its usage lines name.</summary>
+    internal static class CraftingCommand
+    {
+        private const string Name = "mw.crafting";
+
+        internal static void Init()
+        {
+            new Terminal.ConsoleCommand(Name, "usedin <itemPrefab> | automation status [itemPrefab] | automation feed", Run);
+            Ledger.Add("crafting console command", () => Terminal.commands.Remove(Name));
+        }
+
+        private static void Run(Terminal.ConsoleEventArgs args)
+        {
+            string verb = args.Length > 1 ? args[1] : "";
+            if (verb == "usedin")
+                args.Context.AddString(CraftingPanel.OpenUsedIn(args.Length > 2 ? args[2] : null));
+            else if (verb == "automation")
+                SmelterFeed.Command(args.Context, Player.m_localPlayer, args.Length > 2 ? args[2] : null, args.Length > 3 ? args[3] : null);
+            else
+                args.Context.AddString("usage: " + Name + " usedin <itemPrefab> | automation status [itemPrefab] | automation feed");
+        }
+    }
+}
