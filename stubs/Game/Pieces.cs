@@ -16,7 +16,7 @@ public partial class Piece : MonoBehaviour
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
     public bool m_repairPiece;
-    public EffectList m_placeEffect;
+    public EffectList m_placeEffect = new EffectList();
     public bool m_notOnWood;
     public bool m_groundOnly;
     public bool m_groundPiece;
@@ -137,13 +137,13 @@ public partial class Cover : MonoBehaviour
 {
     static readonly RaycastHit[] s_hits = new RaycastHit[16];
 
-    // Under a roof when anything solid lies straight above within 30 units.
+    // Under a roof when anything solid and not leaky lies straight above within 30 units.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsUnderRoof(Vector3 startPos)
     {
         int n = Physics.SphereCastNonAlloc(startPos + Vector3.up * 0.1f, 0.01f, Vector3.up, s_hits, 30f, -1, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < n; i++)
-            if (s_hits[i].collider != null) return true;
+            if (s_hits[i].collider != null && !s_hits[i].collider.gameObject.CompareTag("leaky")) return true;
         return false;
     }
 }

@@ -364,12 +364,13 @@ public partial class Player : Humanoid
 
     static readonly RaycastHit[] s_hits = new RaycastHit[64];
 
-    bool FindPlacementPoint(out Vector3 point)
+    bool FindPlacementPoint(out Vector3 point, out Collider under)
     {
         Vector3 from = m_eye.position, dir = m_eye.forward;
         float best = m_maxPlaceDistance;
         bool found = false;
         point = Vector3.zero;
+        under = null;
         int n = Physics.SphereCastNonAlloc(from, 0.01f, dir, s_hits, m_maxPlaceDistance, -1);
         for (int i = 0; i < n; i++)
         {
@@ -378,6 +379,7 @@ public partial class Player : Humanoid
             if (m_placementGhost != null && hit.collider.transform.IsChildOf(m_placementGhost.transform)) continue;
             best = hit.distance;
             point = hit.point;
+            under = hit.collider;
             found = true;
         }
         if (found || dir.y >= -0.0001f) return found;
@@ -398,8 +400,8 @@ public partial class Player : Humanoid
             m_placementStatus = PlacementStatus.Invalid;
             return;
         }
-        if (m_placementGhost == null) m_placementGhost = new GameObject(Utils.GetPrefabName(piece.gameObject) + "(Ghost)");
-        if (!FindPlacementPoint(out Vector3 point))
+        if (m_placementGhost == null) m_placementGhost = MakeGhost(piece);
+        if (!FindPlacementPoint(out Vector3 point, out Collider under))
         {
             m_placementGhost.SetActive(false);
             m_placementStatus = PlacementStatus.Invalid;
@@ -407,8 +409,32 @@ public partial class Player : Humanoid
         }
         m_placementGhost.SetActive(true);
         m_placementGhost.transform.position = point;
-        m_placementStatus = PrivateArea.CheckAccess(point, 0f, flashGuardStone) ? PlacementStatus.Valid : PlacementStatus.PrivateZone;
+        m_placementStatus = !PrivateArea.CheckAccess(point, 0f, flashGuardStone) ? PlacementStatus.PrivateZone
+            : Refuses(m_placementGhost.GetComponent<Piece>(), under == null ? null : under.GetComponentInParent<Piece>()) ? PlacementStatus.Invalid
+            : PlacementStatus.Valid;
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    // The ghost: a collider-free piece carrying the selected piece's placement rules.
+    static GameObject MakeGhost(Piece piece)
+    {
+        var go = new GameObject(Utils.GetPrefabName(piece.gameObject) + "(Ghost)");
+        Piece ghost = go.AddComponent<Piece>();
+        ghost.m_name = piece.m_name;
+        ghost.m_notOnWood = piece.m_notOnWood;
+        ghost.m_groundOnly = piece.m_groundOnly;
+        ghost.m_groundPiece = piece.m_groundPiece;
+        ghost.m_comfortGroup = piece.m_comfortGroup;
+        return go;
+    }
+
+    // A ground-only ghost refuses any piece below it; one kept off wood refuses a wooden piece.
+    static bool Refuses(Piece ghost, Piece below)
+    {
+        if (ghost == null || below == null) return false;
+        if (ghost.m_groundOnly || ghost.m_groundPiece) return true;
+        WearNTear wear = below.GetComponent<WearNTear>();
+        return ghost.m_notOnWood && wear != null && (wear.m_materialType == WearNTear.MaterialType.Wood || wear.m_materialType == WearNTear.MaterialType.HardWood);
     }
 
     // A place press (button "Attack") places the selected piece when its requirements are met, then pays for it.
