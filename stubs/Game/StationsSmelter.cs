@@ -189,11 +189,17 @@ public partial class Smelter : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddOre()
-        => Stations.L(m_name + " (" + GetQueueSize() + "/" + m_maxOre + ")\n[$KEY_Use] $station_add");
+    {
+        int max = m_maxOre;
+        return Stations.L(m_name + " (" + GetQueueSize() + "/" + max + ")\n[$KEY_Use] $station_add");
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddFuel()
-        => Stations.L(m_name + " ($station_fuel " + Mathf.Ceil(GetFuel()) + "/" + m_maxFuel + ")\n[$KEY_Use] $station_add");
+    {
+        int max = m_maxFuel;
+        return Stations.L(m_name + " ($station_fuel " + Mathf.Ceil(GetFuel()) + "/" + max + ")\n[$KEY_Use] $station_add");
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanUseItems(Player player, bool sendMessage = true)
