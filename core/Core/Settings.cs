@@ -117,7 +117,7 @@ namespace CyriBex.Core
         public Setting<float> Slider(string key, string label, float def, float min, float max, float step,
             SettingPolicy policy = default, bool saved = true)
         {
-            var setting = Add("slider", key, label, def, policy, v => SliderMath.Snap(v, min, max, step));
+            var setting = Add("slider", key, label, def, policy, v => SliderMath.Snap(float.IsNaN(v) ? def : v, min, max, step));
             setting.Min = min;
             setting.Max = max;
             setting.Step = step;
