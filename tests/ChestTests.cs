@@ -57,7 +57,7 @@ public class ChestTests : ChestWorld
         Assert.True(Logged("9 m: not player-placed"));
 
         marked.m_nview.GetZDO().Set("mw.inventory.crafting", true);
-        Frames(12);
+        Frames(12); // the chest list is read again after 0.5 s
         Assert.True(Player.HaveRequirements(club, false, 1));
         Set("crafting.automation_chests", false);
         Assert.False(Player.HaveRequirements(club, false, 1));
@@ -294,7 +294,7 @@ public class ChestTests : ChestWorld
         try
         {
             Gui.DoCrafting(Player);
-            Frames(190);
+            Frames(190); // a fetch waits 10 s
             Assert.True(ChestCharge.Fetching);
             Frames(20);
             Assert.False(ChestCharge.Fetching);
@@ -355,9 +355,9 @@ public class ChestTests : ChestWorld
 
     // J24
     [AddOnFact]
-    public void ChestSupplyCountsAndSecuresACostForACaller()
+    public void ChestSupplyCountsAndSecuresACostForACallerThatPlacesAgain()
     {
-        Piece wall = GameHost.MakePiece("piece_wall", "$piece_wall", null, GameHost.Req(Stone, 2));
+        Piece wall = Hammer(GameHost.Req(Stone, 2));
         Container chest = Chest(5f, ("Stone", 4));
 
         Assert.Equal(4, ChestSupply.Count(Player, StoneName));
@@ -369,12 +369,12 @@ public class ChestTests : ChestWorld
         Assert.Equal(ChestSupply.Ready, ChestSupply.Secure(Player, null, 1, null));
 
         HeldElsewhere(chest);
-        int resumed = 0;
         Assert.Equal(0, ChestSupply.CountDirect(Player, StoneName));
-        Assert.Equal(ChestSupply.Waiting, ChestSupply.Secure(Player, wall, 1, () => resumed++));
+        Assert.Equal(ChestSupply.Waiting, ChestSupply.Secure(Player, wall, 1, () => ChestSupply.PlaceAgain(Player, wall)));
+        Assert.Equal(0, Walls);
         Frames(3);
-        Assert.Equal(1, resumed);
-        Assert.Equal(2, Bag(StoneName));
+        Assert.Equal(1, Walls);
+        Assert.Equal(0, Bag(StoneName));
         Assert.Equal(2, Has(chest, StoneName));
     }
 }
