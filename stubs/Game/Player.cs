@@ -420,6 +420,7 @@ public partial class Player : Humanoid
     {
         var go = new GameObject(Utils.GetPrefabName(piece.gameObject) + "(Ghost)");
         Piece ghost = go.AddComponent<Piece>();
+        Piece.m_allPieces.Remove(ghost);
         ghost.m_name = piece.m_name;
         ghost.m_notOnWood = piece.m_notOnWood;
         ghost.m_groundOnly = piece.m_groundOnly;
