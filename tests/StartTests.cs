@@ -32,6 +32,7 @@ public class StartTests : World
             Chainloader.Start(PluginsFolder);
         }
         Assert.True(CraftingPatched());
+        Assert.DoesNotContain(BepInEx.Logging.Logger.Lines, line => line.Contains("integration"));
     }
 
     [Fact]
