@@ -172,26 +172,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        if (m_fuelItem == null) return false;
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$station_wrong_item");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (item == null) item = user.GetInventory().GetItem(fuel);
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$station_added " + fuel);
-        user.GetInventory().RemoveItem(item, 1);
+        if (m_fuelItem == null || !Stations.TakeFuel(user, m_fuelItem, item, GetFuel() > m_maxFuel - 1)) return false;
         RPC_AddFuel(0L);
         return true;
     }

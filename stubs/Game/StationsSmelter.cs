@@ -151,26 +151,7 @@ public partial class Smelter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        if (m_fuelItem == null) return false;
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$station_wrong_item");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (item == null) item = user.GetInventory().GetItem(fuel);
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$station_added " + fuel);
-        user.GetInventory().RemoveItem(item, 1);
+        if (m_fuelItem == null || !Stations.TakeFuel(user, m_fuelItem, item, GetFuel() > m_maxFuel - 1)) return false;
         SetFuel(GetFuel() + 1f);
         return true;
     }
@@ -293,5 +274,30 @@ public static partial class Stations
         if (item.m_dropPrefab == null) item.m_dropPrefab = kind.gameObject;
         item.m_cheated = cheated;
         return ItemDrop.DropItem(item, amount, at.position, at.rotation);
+    }
+
+    // Takes one unit of the fuel (the given item, else one from the bag) for a station that is not full.
+    public static bool TakeFuel(Humanoid user, ItemDrop fuelItem, ItemDrop.ItemData item, bool full)
+    {
+        string fuel = fuelItem.m_itemData.m_shared.m_name;
+        if (item != null && item.m_shared.m_name != fuel)
+        {
+            user.Message(MessageHud.MessageType.Center, "$station_wrong_item");
+            return false;
+        }
+        if (full)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        if (item == null) item = user.GetInventory().GetItem(fuel);
+        if (item == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
+            return false;
+        }
+        user.Message(MessageHud.MessageType.Center, "$station_added " + fuel);
+        user.GetInventory().RemoveItem(item, 1);
+        return true;
     }
 }
