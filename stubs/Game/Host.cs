@@ -9,9 +9,10 @@ public static partial class GameHost
     public static long s_sessionID = 7001L;
 
     // One call: object manager, network, scene, zones, item database, game, HUD, camera, console and the inventory window.
+    // Each start is a new session, so object ids of an earlier world never name objects of this one.
     public static GameObject StartWorld()
     {
-        new ZDOMan(s_sessionID);
+        new ZDOMan(++s_sessionID);
         s_main = new GameObject("_GameMain");
         s_main.AddComponent<ZNet>();
         s_main.AddComponent<ZNetScene>();

@@ -33,7 +33,7 @@ public partial class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_serverPeer;
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public DateTime GetTime() => m_startTime.AddSeconds(Time.time);
+    public DateTime GetTime() => m_startTime.AddMilliseconds(Math.Round(Time.timeAsDouble * 1000d));
     public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
 
     // The host's helper: connects a peer made of two ZRpc ends joined in process and returns it.

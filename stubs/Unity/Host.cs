@@ -17,7 +17,7 @@ namespace UnityEngine
         public static readonly List<Exception> Errors = new List<Exception>();
         public static bool InFrame { get; private set; }
 
-        internal sealed class PendingInvoke { public MonoBehaviour Owner; public string Method; public float Due, Repeat; }
+        internal sealed class PendingInvoke { public MonoBehaviour Owner; public string Method; public double Due; public float Repeat; }
 
         // Destroys every root object that was not kept with DontDestroyOnLoad, as loading another scene does.
         public static void UnloadScene()
@@ -53,7 +53,7 @@ namespace UnityEngine
                 }
                 foreach (var i in s_Invokes.ToArray())
                 {
-                    if (i.Due > Time.time || !s_Invokes.Contains(i)) continue;
+                    if (i.Due > Time.timeAsDouble || !s_Invokes.Contains(i)) continue;
                     if (i.Owner == null || i.Repeat <= 0f) s_Invokes.Remove(i); else i.Due += i.Repeat;
                     if (i.Owner != null) i.Owner.CallByName(i.Method, null);
                 }
@@ -90,7 +90,7 @@ namespace UnityEngine
         public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
 
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-            => s_Invokes.Add(new PendingInvoke { Owner = owner, Method = method, Due = Time.time + time, Repeat = repeat });
+            => s_Invokes.Add(new PendingInvoke { Owner = owner, Method = method, Due = Time.timeAsDouble + time, Repeat = repeat });
         internal static void Schedule(float time, Action action) => s_Scheduled.Add(new KeyValuePair<float, Action>(time, action));
         internal static void Report(Exception e)
         {
@@ -102,8 +102,10 @@ namespace UnityEngine
     // Frame time, advanced only by Host.RunFrame.
     public static partial class Time
     {
-        public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
+        static double s_Time, s_UnscaledTime;
+        public static float time => (float)s_Time;
+        public static double timeAsDouble => s_Time;
+        public static float unscaledTime => (float)s_UnscaledTime;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
@@ -114,9 +116,9 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            s_UnscaledTime += dt;
             deltaTime = dt * timeScale;
-            time += deltaTime;
+            s_Time += deltaTime;
         }
     }
 
