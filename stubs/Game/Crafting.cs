@@ -168,6 +168,7 @@ public partial class InventoryGui : MonoBehaviour
         m_repairPanel = Rect("RepairPanel", m_crafting);
         m_repairPanelSelection = Rect("Selected", m_repairPanel);
         m_pvp = Rect("PVP", m_player).gameObject.AddComponent<Toggle>();
+        m_pvp.onValueChanged.AddListener(on => { if (Player.m_localPlayer != null) Player.m_localPlayer.SetPVP(on); });
         m_uiGroups = new[]
         {
             m_container.gameObject.AddComponent<UIGroupHandler>(),
@@ -339,7 +340,7 @@ public partial class InventoryGui : MonoBehaviour
         return index;
     }
 
-    int CraftTimes() => m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
+    int CraftTimes() => m_multiCrafting || m_touchMultiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
 
     // Shows the selected recipe's costs and runs the craft timer; at the craft duration the item is made.
     [MethodImpl(MethodImplOptions.NoInlining)]
