@@ -266,6 +266,16 @@ public class PanelTests : PanelWorld
         Assert.Equal(new[] { "Craft" }, Shown<KitTab>().Select(t => t.Label).Skip(2).ToArray());
     }
 
+    [BareFact, Trait("Plugins", "bare")]
+    public void WithoutTheEquipmentAddOnEnchantStaysLockedAtAGearStation()
+    {
+        CraftingStation forge = StationHost.Station("piece_forge", new Vector3(2f, 0f, 0f), "$piece_forge", upgrader: true);
+        Make("Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, forge, GameHost.Req(Wood, 1));
+        OpenAt(forge);
+        Assert.True(Tab("Enchant").Locked);
+        Assert.False(Tab("Recycle").Locked);
+    }
+
     [Fact]
     public void TheGameCraftPressMakesTheSteppedQuantityAtOnce()
     {
