@@ -218,14 +218,6 @@ namespace CyriBex.Core
         }
     }
 
-    // What the settings window offers.
-    public static class SettingsWindow
-    {
-        public static bool IsOpen { get; internal set; }
-
-        public static void Write(Setting s, string text) => s?.WriteText(text);
-    }
-
     public static class SliderMath
     {
         // Clamps, then snaps to the nearest step from min.

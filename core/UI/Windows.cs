@@ -55,19 +55,9 @@ namespace CyriBex.UI
                 open.transform.SetAsLastSibling();
                 return;
             }
-            var panel = Kit.Panel(Kit.ScreenRoot(), surface.Title, width > 0f ? width : surface.Width);
-            var rect = (RectTransform)panel.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
-            rect.anchoredPosition = Vector2.zero;
-            rect.sizeDelta = new Vector2(rect.sizeDelta.x, 560f);
-            var window = panel.gameObject.AddComponent<KitWindow>();
-            window.Closed = () => { Windows.Remove(id); Call(surface.Hide, id); };
-            var close = Kit.Button(panel.Head, "", window.Close);
-            close.Glyph = "close";
-            close.Square = close.Compact = true;
-            close.HoverName = Lang.T("ui.close", "Close");
+            var window = KitWindow.Make(surface.Title, width > 0f ? width : surface.Width, () => { Windows.Remove(id); Call(surface.Hide, id); });
             Windows[id] = window;
-            surface.Build?.Invoke(panel.Content);
+            surface.Build?.Invoke(window.GetComponent<KitPanel>().Content);
             Call(surface.Opened, id);
         }
 
@@ -216,6 +206,23 @@ namespace CyriBex.UI
     {
         internal static readonly List<KitWindow> Open = new List<KitWindow>();
         internal Action Closed;
+
+        // A centred panel on the screen canvas with a close button; closed runs once when it closes.
+        internal static KitWindow Make(string title, float width, Action closed)
+        {
+            var panel = Kit.Panel(Kit.ScreenRoot(), title, width);
+            var rect = (RectTransform)panel.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
+            rect.anchoredPosition = Vector2.zero;
+            rect.sizeDelta = new Vector2(rect.sizeDelta.x, 560f);
+            var window = panel.gameObject.AddComponent<KitWindow>();
+            window.Closed = closed;
+            var close = Kit.Button(panel.Head, "", window.Close);
+            close.Glyph = "close";
+            close.Square = close.Compact = true;
+            close.HoverName = Lang.T("ui.close", "Close");
+            return window;
+        }
 
         void OnEnable() => Open.Add(this);
         void OnDisable() => Open.Remove(this);
