@@ -13,10 +13,6 @@ namespace UnityEngine
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
-        public static Texture2D whiteTexture => new Texture2D(4, 4) { name = "white" };
-        public void SetPixel(int x, int y, Color color) { }
-        public void SetPixels(Color[] colors) { }
-        public Color GetPixel(int x, int y) => Color.clear;
         public void Apply() { }
     }
 

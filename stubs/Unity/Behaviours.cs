@@ -100,7 +100,6 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal List<Coroutine> m_Coroutines;
-        public bool useGUILayout { get; set; } = true;
 
         internal override void OnAttached() => Host.s_Behaviours.Add(this);
 
@@ -159,8 +158,6 @@ namespace UnityEngine
                 }
             return null;
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Base of the objects a coroutine may yield.
@@ -243,9 +240,7 @@ namespace UnityEngine
     public sealed partial class WaitForFixedUpdate : YieldInstruction { }
     public partial class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
         public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
     }
 

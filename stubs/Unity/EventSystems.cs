@@ -81,7 +81,6 @@ namespace UnityEngine.EventSystems
     public abstract partial class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public virtual void Process() { }
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
     public partial class StandaloneInputModule : BaseInputModule { }
@@ -114,7 +113,6 @@ namespace UnityEngine.EventSystems
     public partial class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveDir = MoveDirection.None; }
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
     }
 
@@ -122,20 +120,12 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { eligibleForClick = false; pointerId = -1; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerPress { get; set; }
         public bool eligibleForClick { get; set; }
         public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
     }
 
     public interface IEventSystemHandler { }
@@ -164,21 +154,9 @@ namespace UnityEngine.EventSystems
             if (!(data is T t)) throw new ArgumentException("Invalid type: " + data?.GetType() + " passed to event expecting " + typeof(T));
             return t;
         }
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
         public static EventFunction<IMoveHandler> moveHandler { get; } = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
         static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
         {

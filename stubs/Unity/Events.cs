@@ -17,8 +17,6 @@ namespace UnityEngine.Events
         protected void AddCall(Delegate call) { if (call != null) m_Calls.Add(call); }
         protected void RemoveCall(Delegate call) => m_Calls.Remove(call);
         protected Delegate[] Calls() => m_Calls.ToArray();
-        public void RemoveAllListeners() => m_Calls.Clear();
-        public int GetPersistentEventCount() => 0;
     }
 
     [Serializable]

@@ -202,12 +202,6 @@ namespace UnityEngine
                 if (go.activeInHierarchy && go.name == name) return go;
             return null;
         }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in s_All)
-                if (go.activeInHierarchy && go.m_Tag == tag) return go;
-            return null;
-        }
     }
 
     // A part attached to a GameObject.

@@ -87,7 +87,6 @@ namespace UnityEngine
         {
             if (down ? s_Keys.Add(key) : s_Keys.Remove(key)) (down ? s_Down : s_Up).Add(key);
         }
-        public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
 
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
             => s_Invokes.Add(new PendingInvoke { Owner = owner, Method = method, Due = Time.timeAsDouble + time, Repeat = repeat });
@@ -122,10 +121,9 @@ namespace UnityEngine
         }
     }
 
-    // Keyboard and mouse as set by the host (nothing pressed otherwise).
+    // Keys as set by the host (nothing pressed otherwise).
     public static partial class Input
     {
-        internal static Vector3 s_MousePosition;
         public static bool GetKey(KeyCode key) => Host.s_Keys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Host.s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Host.s_Up.Contains(key);
@@ -133,14 +131,6 @@ namespace UnityEngine
         public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
         public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
         static bool TryKey(string name, out KeyCode key) => Enum.TryParse(name?.Replace(" ", ""), true, out key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => 0f;
-        public static bool anyKey => Host.s_Keys.Count > 0;
-        public static bool anyKeyDown => Host.s_Down.Count > 0;
-        public static Vector3 mousePosition => s_MousePosition;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
     }
 
     public enum KeyCode

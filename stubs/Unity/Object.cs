@@ -258,8 +258,6 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
     // Logging goes to the process console.
     public static partial class Debug
     {
@@ -278,8 +276,6 @@ namespace UnityEngine
     // The running player.
     public static partial class Application
     {
-        public static bool isPlaying => true;
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game_persistent");
         public static event Action quitting;
         public static void Quit() { quitting?.Invoke(); }
     }

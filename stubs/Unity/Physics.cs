@@ -33,7 +33,6 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => null;
         internal override void OnAttached() => s_All.Add(this);
         internal override void OnDetached() => s_All.Remove(this);
         internal bool Live => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
@@ -81,16 +80,12 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     // Queries over the active colliders the host placed.
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
 
         static bool Accept(Collider c, int layerMask, QueryTriggerInteraction q)
@@ -170,12 +165,6 @@ namespace UnityEngine
             => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
             => SphereCastNonAlloc(origin, radius, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -186,38 +175,14 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
         }
-
-        static List<Collider> Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q)
-        {
-            var r = new List<Collider>();
-            foreach (var c in s_Colliders())
-            {
-                if (!Accept(c, layerMask, q)) continue;
-                bool hit = c.IsSphere(out var center, out var cr) ? (center - position).magnitude <= cr + radius : c.bounds.SqrDistance(position) <= radius * radius;
-                if (hit) r.Add(c);
-            }
-            return r;
-        }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = Overlap(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(l.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = l[i];
-            return n;
-        }
     }
 
     // A camera; screen projection is a plain perspective (or orthographic) mapping onto the fixed screen.
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
@@ -249,20 +214,6 @@ namespace UnityEngine
             }
             var z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
             return new Vector3(pixelWidth * 0.5f + l.x * Focal / z, pixelHeight * 0.5f + l.y * Focal / z, l.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            float x = position.x - pixelWidth * 0.5f, y = position.y - pixelHeight * 0.5f;
-            var l = orthographic
-                ? new Vector3(x * orthographicSize / (pixelHeight * 0.5f), y * orthographicSize / (pixelHeight * 0.5f), position.z)
-                : new Vector3(x * position.z / Focal, y * position.z / Focal, position.z);
-            return transform.position + transform.rotation * l;
-        }
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            var far = ScreenToWorldPoint(new Vector3(pos.x, pos.y, 1f));
-            var origin = orthographic ? ScreenToWorldPoint(new Vector3(pos.x, pos.y, 0f)) : transform.position;
-            return new Ray(origin, orthographic ? transform.forward : far - origin);
         }
     }
 }

@@ -8,7 +8,6 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TextAlignmentOptions
     {
         TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
@@ -20,7 +19,6 @@ namespace TMPro
         Converted = 65535,
     }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
     public abstract partial class TMP_Asset : ScriptableObject
     {
@@ -30,14 +28,6 @@ namespace TMPro
     // A font asset with no glyphs.
     public partial class TMP_FontAsset : TMP_Asset
     {
-        public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable = new System.Collections.Generic.List<TMP_FontAsset>();
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            var f = CreateInstance<TMP_FontAsset>();
-            f.name = font != null ? font.name : "Font";
-            f.material = new Material((Shader)null) { name = f.name + " Material" };
-            return f;
-        }
     }
 
     // Text component: text and style values as set; preferred sizes are length x fontSize x 0.5 by lines x fontSize x 1.2.
@@ -53,16 +43,11 @@ namespace TMPro
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
         public void SetText(string sourceText) => text = sourceText;
-        public string GetParsedText() => richText ? s_Tags.Replace(m_text ?? "", "") : m_text;
 
         public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
-        public virtual Material fontSharedMaterial { get; set; }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float fontSize { get => m_fontSize; set => m_fontSize = value; }
-        public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
         public bool richText { get; set; } = true;
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => m_TextWrappingMode = value; }
@@ -71,12 +56,9 @@ namespace TMPro
             get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
             set => m_TextWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
-        public TextOverflowModes overflowMode { get; set; }
-        public bool isTextOverflowing => false;
         public Vector4 margin { get => m_margin; set => m_margin = value; }
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         float rectWidth => rectTransform != null ? rectTransform.rect.width : 0f;
@@ -104,11 +86,8 @@ namespace TMPro
         public Vector2 GetPreferredValues(float width, float height) => new Vector2(Measure(m_text, 0f).x, Measure(m_text, width).y);
         public Vector2 GetPreferredValues(string text) => new Vector2(Measure(text, 0f).x, Measure(text, rectWidth).y);
         public Vector2 GetPreferredValues(string text, float width, float height) => new Vector2(Measure(text, 0f).x, Measure(text, width).y);
-        public Vector2 GetRenderedValues() => Measure(m_text, rectWidth);
         public float preferredWidth => Measure(m_text, 0f).x;
         public float preferredHeight => Measure(m_text, rectWidth).y;
-        public float renderedWidth => Math.Min(GetRenderedValues().x, rectWidth > 0f ? rectWidth : float.MaxValue);
-        public float renderedHeight => GetRenderedValues().y;
         public virtual float minWidth => 0f;
         public virtual float flexibleWidth => -1f;
         public virtual float minHeight => 0f;
@@ -116,8 +95,6 @@ namespace TMPro
         public virtual int layoutPriority => 0;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-
-        public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -154,21 +131,11 @@ namespace TMPro
         public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, true); } }
-        public ContentType contentType { get => m_ContentType; set { m_ContentType = value; if (value == ContentType.IntegerNumber || value == ContentType.DecimalNumber) m_LineType = LineType.SingleLine; } }
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public bool readOnly { get; set; }
         public bool richText { get; set; } = true;
-        public bool isFocused => m_Focused;
         public bool shouldActivateOnSelect { get; set; } = true;
         public int caretPosition { get; set; }
-        public float pointSize { get => m_TextComponent != null ? m_TextComponent.fontSize : 14f; set { if (m_TextComponent != null) m_TextComponent.fontSize = value; } }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
 
         protected virtual void SetText(string value, bool sendCallback)
         {
@@ -229,7 +196,6 @@ namespace TMPro
             if (eventData.button != PointerEventData.InputButton.Left) return;
             ActivateInputField();
         }
-        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
         protected override void OnDisable() { m_Focused = false; base.OnDisable(); }
 
         public virtual void Rebuild(CanvasUpdate update) { }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.UI graphics and masks (nothing is drawn).
 using System;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -17,40 +16,23 @@ namespace UnityEngine.UI
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] Vector4 m_RaycastPadding;
 
         protected Graphic() { }
         public static Material defaultGraphicMaterial => s_DefaultUI ??= Canvas.GetDefaultCanvasMaterial();
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
-        public virtual Material materialForRendering
-        {
-            get
-            {
-                var m = material;
-                foreach (var mod in GetComponents<IMaterialModifier>())
-                    if (!(mod is Behaviour b) || b.isActiveAndEnabled) m = mod.GetModifiedMaterial(m);
-                return m;
-            }
-        }
         public virtual Texture mainTexture => null;
 
-        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
         public virtual void Rebuild(CanvasUpdate update) { }
         public virtual void LayoutComplete() { }
         public virtual void GraphicUpdateComplete() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
         public virtual void SetNativeSize() { }
-        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
         {
@@ -66,43 +48,25 @@ namespace UnityEngine.UI
 
     public abstract partial class MaskableGraphic : Graphic, IMaterialModifier
     {
-        [Serializable] public partial class CullStateChangedEvent : UnityEvent<bool> { }
-        [SerializeField] bool m_Maskable = true;
         protected MaskableGraphic() { }
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
-        public CullStateChangedEvent onCullStateChanged { get; set; } = new CullStateChangedEvent();
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-        public virtual void RecalculateMasking() { }
-        public virtual void RecalculateClipping() { }
     }
 
-    // A blank image: sprite and fill settings are stored only.
+    // A blank image: sprite settings are stored only.
     public partial class Image : MaskableGraphic, ILayoutElement, ICanvasRaycastFilter
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
         [SerializeField] Sprite m_Sprite;
         [NonSerialized] Sprite m_OverrideSprite;
         [SerializeField] Type m_Type;
-        [SerializeField] bool m_PreserveAspect, m_FillCenter = true, m_FillClockwise = true;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
-        [SerializeField] float m_FillAmount = 1f, m_PixelsPerUnitMultiplier = 1f;
-        [SerializeField] int m_FillOrigin;
+        [SerializeField] bool m_PreserveAspect;
+        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
         protected Image() { }
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-        public bool fillCenter { get => m_FillCenter; set => m_FillCenter = value; }
-        public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-        public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
-        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Math.Max(0.01f, value); }
         public float pixelsPerUnit => (overrideSprite != null ? overrideSprite.pixelsPerUnit : 100f) / 100f * m_PixelsPerUnitMultiplier;
-        public float alphaHitTestMinimumThreshold { get; set; }
         public override Texture mainTexture => overrideSprite?.texture;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
@@ -125,10 +89,8 @@ namespace UnityEngine.UI
     public partial class RawImage : MaskableGraphic
     {
         [SerializeField] Texture m_Texture;
-        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
         protected RawImage() { }
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
         public override Texture mainTexture => m_Texture;
     }
 
@@ -136,12 +98,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public partial class Mask : UIBehaviour, ICanvasRaycastFilter, IMaterialModifier
     {
-        [SerializeField] bool m_ShowMaskGraphic = true;
         protected Mask() { }
         public RectTransform rectTransform => transform as RectTransform;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
         public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
@@ -154,18 +113,12 @@ namespace UnityEngine.UI
         protected RectMask2D() { }
         public Vector4 padding { get => m_Padding; set => m_Padding = value; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Rect canvasRect => rectTransform.rect;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
-        public virtual void PerformClipping() { }
     }
 
     [RequireComponent(typeof(Canvas))]
     public partial class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
         protected GraphicRaycaster() { }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
-        public LayerMask blockingMask { get; set; } = -1;
     }
 }
