@@ -37,7 +37,6 @@ public partial class Inventory
     }
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     // Room left in the existing stacks of this item (any quality) at this world level.
     public int FindFreeStackSpace(string name, float worldLevel)
@@ -179,14 +178,6 @@ public partial class Inventory
     }
 
     public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
-
-    // Moves the whole stack from another inventory into this one.
-    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
-    {
-        if (!CanAddItem(item)) return false;
-        fromInventory.RemoveItem(item);
-        return AddItem(item);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed(bool triggerUpdate = true, bool save = true)

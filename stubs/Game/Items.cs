@@ -27,17 +27,6 @@ public partial class ObjectDB : MonoBehaviour
         return null;
     }
 
-    // The prefab whose item has this name token (e.g. "$item_wood").
-    public GameObject FindItemByToken(string token)
-    {
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item == null ? null : item.GetComponent<ItemDrop>();
-            if (drop != null && drop.m_itemData.m_shared.m_name == token) return item;
-        }
-        return null;
-    }
-
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
         foreach (Recipe recipe in m_recipes)
@@ -51,7 +40,6 @@ public partial class Attack
     public bool m_harvest;
     public bool m_snowShovel;
     public string m_attackAnimation = "";
-    public float m_attackStamina = 10f;
     public float m_attackEitr;
 }
 
@@ -153,8 +141,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
-
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public override string ToString() => m_shared.m_name + " x" + m_stack + " q" + m_quality;
@@ -185,22 +171,18 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_durabilityDrain = 1f;
             public float m_useDurabilityDrain = 1f;
             public bool m_canBeReparied = true;
-            public bool m_teleportable = true;
             public int m_variants;
             public Sprite[] m_icons = new Sprite[0];
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
             public List<Piece> m_buildPieces;
         }
     }

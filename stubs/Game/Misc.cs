@@ -85,12 +85,9 @@ public partial class EnvMan : MonoBehaviour
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public float m_ttl;
     public float m_time;
-    public Character m_character;
 
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
-    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
 // Warm and sheltered: after m_delay seconds the character counts as rested.

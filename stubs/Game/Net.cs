@@ -28,13 +28,11 @@ public partial class ZNet : MonoBehaviour
     public void SetWorldUID(long uid) => m_worldUID = uid;
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_serverPeer;
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public DateTime GetTime() => m_startTime.AddMilliseconds(Math.Round(Time.timeAsDouble * 1000d));
-    public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
 
     // The host's helper: connects a peer made of two ZRpc ends joined in process and returns it.
     public ZNetPeer AddPeer(long uid, ZDOID characterID)
@@ -137,7 +135,6 @@ public partial class ZPackage
 
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
@@ -145,18 +142,10 @@ public partial class ZPackage
     public ZDOID ReadZDOID() { long user = m_reader.ReadInt64(); return new ZDOID(user, m_reader.ReadUInt32()); }
     public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(); return new Vector3(x, y, ReadSingle()); }
     public Vector2i ReadVector2i() { int x = ReadInt(); return new Vector2i(x, ReadInt()); }
-    public byte[] ReadByteArray()
-    {
-        int n = ReadInt();
-        if (n < 0 || n > m_stream.Length - m_stream.Position) throw new EndOfStreamException();
-        return m_reader.ReadBytes(n);
-    }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
 }
 
@@ -189,7 +178,6 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);

@@ -21,7 +21,6 @@ public partial class Piece : MonoBehaviour
     public bool m_groundOnly;
     public bool m_groundPiece;
     public ComfortGroup m_comfortGroup;
-    public int m_comfort;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public long m_creator;
 
@@ -42,7 +41,6 @@ public partial class Piece : MonoBehaviour
     }
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
@@ -103,16 +101,6 @@ public partial class PrivateArea : MonoBehaviour
         for (int i = 0; i < n; i++)
             if (zdo.GetLong("pu_id" + i) == playerID) return true;
         return false;
-    }
-
-    public void AddPermitted(long playerID, string playerName)
-    {
-        if (IsPermitted(playerID) || m_nview == null || !m_nview.IsValid()) return;
-        ZDO zdo = m_nview.GetZDO();
-        int n = zdo.GetInt(ZDOVars.s_permitted);
-        zdo.Set("pu_id" + n, playerID);
-        zdo.Set("pu_name" + n, playerName);
-        zdo.Set(ZDOVars.s_permitted, n + 1);
     }
 
     public bool HaveAccess(long playerID) => (m_piece != null && m_piece.GetCreator() == playerID) || IsPermitted(playerID);

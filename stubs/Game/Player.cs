@@ -12,8 +12,6 @@ public partial class Skills
 public partial class HitData
 {
     public float m_damage;
-    public Vector3 m_point;
-    public ZDOID m_attacker;
 }
 
 // A living thing: health, stamina, eitr, messages shown to it and skills it raised (both kept for reading).
@@ -24,12 +22,10 @@ public partial class Character : MonoBehaviour
     public static List<Character> s_characters = new List<Character>();
     [NonSerialized] public ZNetView m_nview;
     public string m_name = "";
-    public Faction m_faction = Faction.Players;
     public float m_health = 100f;
     public float m_stamina = 100f;
     public float m_maxStamina = 100f;
     public float m_eitr = 100f;
-    public float m_maxEitr = 100f;
     public bool m_dead;
     public bool m_teleporting;
     public bool m_inAttack;

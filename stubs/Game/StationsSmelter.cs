@@ -25,11 +25,7 @@ public partial class Switch : MonoBehaviour, Hoverable
         return m_onUse != null && m_onUse(this, character, null);
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
-
     public string GetHoverText() => m_onHover != null ? m_onHover() : Stations.L(m_hoverText);
-
-    public string GetHoverName() => m_name;
 
     public float GetHoverOffset() => 0f;
 }

@@ -50,8 +50,6 @@ public partial class BuildUi : MonoBehaviour
         UpdatePieceButtons();
     }
 
-    public void CloseBuildMenu() { m_open = false; }
-
     public void UpdatePieceButtons()
     {
         Player player = Player.m_localPlayer;

@@ -87,12 +87,10 @@ public partial class ZDO
     public void SetPrefab(int prefab) { m_prefab = prefab; DataRevision++; }
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) { m_position = position; }
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) { m_rotation = rotation; }
     public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) { if (m_owner != owner) { m_owner = owner; OwnerRevision++; } }
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
@@ -112,7 +110,6 @@ public partial class ZDO
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 
     public void Set(int hash, int value) => Put(hash, value);
     public void Set(int hash, float value) => Put(hash, value);
@@ -129,7 +126,6 @@ public partial class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-    public bool RemoveValue(int hash) { bool removed = m_values.Remove(hash); if (removed) DataRevision++; return removed; }
 
     public override string ToString() => "ZDO " + m_uid;
 }
@@ -149,7 +145,6 @@ public partial class ZDOMan
     }
 
     public static long GetSessionID() => s_sessionID;
-    public long GetMyID() => s_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -193,7 +188,6 @@ public static partial class ZDOVars
     public static int s_enabled = "enabled".GetStableHashCode();
     public static int s_permitted = "permitted".GetStableHashCode();
     public static int s_playerID = "playerID".GetStableHashCode();
-    public static int s_playerName = "playerName".GetStableHashCode();
     public static int s_content = "content".GetStableHashCode();
     public static int s_startTime = "startTime".GetStableHashCode();
     public static int s_lastTime = "lastTime".GetStableHashCode();
@@ -208,7 +202,6 @@ public static partial class ZDOVars
     public static int s_tamed = "tamed".GetStableHashCode();
     public static int s_tameLastFeeding = "tameLastFeeding".GetStableHashCode();
     public static int s_health = "health".GetStableHashCode();
-    public static int s_pvp = "pvp".GetStableHashCode();
 }
 
 // World keys that change the rules.
