@@ -119,19 +119,6 @@ namespace UnityEngine
         }
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
         public Coroutine StartCoroutine(string methodName, object value) => StartCoroutine((IEnumerator)CallByName(methodName, value));
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (m_Coroutines == null) return;
-            foreach (var c in m_Coroutines.ToArray())
-                if (c.m_Root == routine) c.Stop();
-        }
-        public void StopCoroutine(string methodName)
-        {
-            if (m_Coroutines == null) return;
-            foreach (var c in m_Coroutines.ToArray())
-                if (c.m_Root.GetType().Name.Contains("<" + methodName + ">")) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             if (m_Coroutines == null) return;
@@ -221,8 +208,6 @@ namespace UnityEngine
                     case IEnumerator nested:
                         m_Stack.Push(nested);
                         continue;
-                    case AsyncOperation _:
-                        continue;
                     default:
                         m_ResumeFrame = Time.frameCount + 1;
                         return;
@@ -238,11 +223,6 @@ namespace UnityEngine
     }
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
     public sealed partial class WaitForFixedUpdate : YieldInstruction { }
-    public partial class AsyncOperation : YieldInstruction
-    {
-        public float progress => 1f;
-        public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
-    }
 
     // A yield instruction that waits while keepWaiting is true.
     public abstract partial class CustomYieldInstruction : IEnumerator

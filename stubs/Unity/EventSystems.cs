@@ -73,15 +73,11 @@ namespace UnityEngine.EventSystems
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, m_DummyData ??= new BaseEventData(this));
-
-        public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
     }
 
     public abstract partial class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
     public partial class StandaloneInputModule : BaseInputModule { }
 

@@ -272,11 +272,4 @@ namespace UnityEngine
         public static void Assert(bool condition) { if (!condition) Write("Assert: ", "failed"); }
         static void Write(string prefix, object message) => System.Console.WriteLine(prefix + message);
     }
-
-    // The running player.
-    public static partial class Application
-    {
-        public static event Action quitting;
-        public static void Quit() { quitting?.Invoke(); }
-    }
 }
