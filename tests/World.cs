@@ -21,6 +21,7 @@ public abstract class World : IDisposable
         {
             _loaded = true;
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "cyribex-tests-" + Environment.ProcessId);
+            if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             Chainloader.Start(PluginsFolder);
         }
