@@ -1,6 +1,7 @@
 // Stand-in for the game: cooking stations, fermenters, beehives and sap collectors.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -105,16 +106,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable
 
     public bool IsItemAllowed(string itemName) => GetItemConversion(itemName) != null;
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c == null || c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => Stations.FirstHeld(inventory, m_conversion.Select(c => c?.m_from));
 
     // A station over a fire needs a burning fireplace at it; one without fuel use and fire is always lit.
     public bool IsFireLit()
@@ -331,16 +323,7 @@ public partial class Fermenter : MonoBehaviour, Hoverable
         return !m_hasRoof || m_exposed ? Status.Exposed : Status.Fermenting;
     }
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c == null || c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => Stations.FirstHeld(inventory, m_conversion.Select(c => c?.m_from));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)

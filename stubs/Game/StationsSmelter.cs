@@ -1,6 +1,7 @@
 // Stand-in for the game: the smelter (ore queue, fuel, timed conversion) and its switches.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -107,16 +108,7 @@ public partial class Smelter : MonoBehaviour
 
     public bool IsItemAllowed(string itemName) => GetItemConversion(itemName) != null;
 
-    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c == null || c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => Stations.FirstHeld(inventory, m_conversion.Select(c => c?.m_from));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
@@ -270,6 +262,18 @@ public static partial class Stations
         if (item.m_dropPrefab == null) item.m_dropPrefab = kind.gameObject;
         item.m_cheated = cheated;
         return ItemDrop.DropItem(item, amount, at.position, at.rotation);
+    }
+
+    // The first held item that is one of the station's inputs.
+    public static ItemDrop.ItemData FirstHeld(Inventory inventory, IEnumerable<ItemDrop> inputs)
+    {
+        foreach (ItemDrop input in inputs)
+        {
+            if (input == null) continue;
+            var item = inventory.GetItem(input.m_itemData.m_shared.m_name);
+            if (item != null) return item;
+        }
+        return null;
     }
 
     // Takes one unit of the fuel (the given item, else one from the bag) for a station that is not full.
