@@ -6,10 +6,11 @@ namespace CyriBex.Crafting
     internal static class CraftingCommand
     {
         private const string Name = "mw.crafting";
+        private const string Verbs = "usedin <itemPrefab> | automation status [itemPrefab] | automation feed";
 
         internal static void Init()
         {
-            new Terminal.ConsoleCommand(Name, "usedin <itemPrefab> | automation status [itemPrefab] | automation feed", Run);
+            new Terminal.ConsoleCommand(Name, Verbs, Run);
             Ledger.Add("crafting console command", () => Terminal.commands.Remove(Name));
         }
 
@@ -21,7 +22,7 @@ namespace CyriBex.Crafting
             else if (verb == "automation")
                 SmelterFeed.Command(args.Context, Player.m_localPlayer, args.Length > 2 ? args[2] : null, args.Length > 3 ? args[3] : null);
             else
-                args.Context.AddString("usage: " + Name + " usedin <itemPrefab> | automation status [itemPrefab] | automation feed");
+                args.Context.AddString("usage: " + Name + " " + Verbs);
         }
     }
 }
