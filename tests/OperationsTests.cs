@@ -407,6 +407,12 @@ public class OperationsTests : OperationsWorld
 
     private void Pick(string recipeItem) => Press(Row("Craft list root", recipeItem), 3);
 
+    private static string HudLines()
+    {
+        Transform text = Hud.instance.transform.Find("CyriBex.HudDock");
+        return text != null && text.gameObject.activeSelf ? text.GetComponent<TMPro.TextMeshProUGUI>().text : "";
+    }
+
     private static string Pins() => Player.m_localPlayer.m_customData.TryGetValue("crafting.pins", out string pins) ? pins : "";
 
     [Fact]
@@ -421,7 +427,7 @@ public class OperationsTests : OperationsWorld
         Press(Button(Detail, "+"));
         Press(Button(Detail, "Track"));
         Assert.Equal("Recipe_Axe:2", Pins());
-        Assert.Contains("$item_axe x2: ready", HudDock.Lines());
+        Assert.Equal("$item_axe x2: ready", HudLines());
 
         Press(Button(Detail, "Min"));
         Press(Button(Detail, "Craft"));
@@ -432,7 +438,10 @@ public class OperationsTests : OperationsWorld
         Player.GetInventory().RemoveItem("$item_wood", 3);
         GameHost.SpawnContainer(new Vector3(3f, 0f, 1f), 3, 2, ("Wood", 1));
         Frames(12);
-        Assert.Contains("$item_axe: $item_wood 3/5", HudDock.Lines());
+        Assert.Equal("$item_axe: $item_wood 3/5", HudLines());
+        Press(Button(Detail, "Track"));
+        Frames(1);
+        Assert.Equal("", HudLines());
     }
 
     [Fact]
@@ -446,12 +455,14 @@ public class OperationsTests : OperationsWorld
         Pick("Pind");
         Press(Button(Detail, "Track"));
         Assert.Equal("Recipe_PinB:1;Recipe_PinC:1", Pins());
+        Frames(1);
+        Assert.Equal("$item_pinb: $item_wood 0/1\n$item_pinc: $item_wood 0/1", HudLines());
 
         Player.m_customData["crafting.pins"] = "Recipe_PinA:2;Recipe_PinB:-1;Recipe_Gone:1";
         Player.SetLocalPlayer();
         Frames(2);
         Assert.Equal("Recipe_PinA:2", Pins());
-        Assert.Equal(new[] { "$item_pina x2: $item_wood 0/2" }, HudDock.Lines());
+        Assert.Equal("$item_pina x2: $item_wood 0/2", HudLines());
     }
 
     private static KitButton RepairAll() => Active<KitButton>().First(b => b.Glyph == "wrench");

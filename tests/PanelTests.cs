@@ -23,7 +23,8 @@ public class PanelTests : PanelWorld
             .Select(t => t.GetComponent<CanvasGroup>()).ToArray();
         Assert.All(native, g => Assert.True(g.alpha == 0f && !g.blocksRaycasts));
         Assert.False(Gui.m_recipeListRoot.gameObject.activeSelf);
-        Assert.True(MapHide.Covered(HudRegion.Right));
+        GameObject map = Minimap.instance.m_smallRoot;
+        Assert.False(map.activeSelf);
         Assert.True(Surface.GetComponentsInChildren<KitTab>().First(t => t.Label.EndsWith(" Crafting")).Open);
         Assert.Equal(new[] { "Club" }, Rows());
 
@@ -33,7 +34,7 @@ public class PanelTests : PanelWorld
         Assert.Equal(new[] { own }, native.Where(g => g != null));
         Assert.True(own.alpha == 0.8f && own.blocksRaycasts);
         Assert.True(Gui.m_recipeListRoot.gameObject.activeSelf);
-        Assert.False(MapHide.Covered(HudRegion.Right));
+        Assert.True(map.activeSelf);
 
         Set("crafting_panel", "true");
         Frames(2);
@@ -42,6 +43,10 @@ public class PanelTests : PanelWorld
         KitToast toast = Surface.GetComponentInChildren<KitToast>();
         Assert.Equal(new Vector2(-12f, 12f), toast.Rect.anchoredPosition);
         Assert.Contains("Hi", toast.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
+        Assert.False(map.activeSelf);
+        Gui.Hide();
+        Frames(2);
+        Assert.True(map.activeSelf);
         Assert.Empty(UnityEngine.Host.Errors);
     }
 

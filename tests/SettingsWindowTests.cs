@@ -16,7 +16,10 @@ public class SettingsWindowTests : World
         var doors = (Setting<bool>)Settings.Find("crafting.auto_doors");
         var cap = (Setting<bool>)Settings.Find("crafting.forge_cap");
         bool doorsBefore = doors.Value, capBefore = cap.Value;
-        SettingsWindow.Open("crafting");
+        Console.instance.TryRunCommand("mw.settings nope");
+        Assert.StartsWith("usage: mw.settings <", Console.instance.m_output.Last());
+        Assert.Contains("crafting", Console.instance.m_output.Last());
+        Console.instance.TryRunCommand("mw.settings crafting");
         try
         {
             Assert.True(SettingsWindow.IsOpen);

@@ -24,7 +24,7 @@ public class StartTests : World
         try
         {
             Assert.False(CraftingPatched());
-            Assert.False(Terminal.commands.ContainsKey("mw.crafting"));
+            Assert.False(Terminal.commands.ContainsKey("mw.crafting") || Terminal.commands.ContainsKey("mw.settings"));
             Assert.Null(Settings.Find("crafting.crafting_panel"));
         }
         finally

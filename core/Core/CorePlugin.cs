@@ -13,6 +13,7 @@ namespace CyriBex.Core
         private void Awake()
         {
             Localization.OnLanguageChange += Lang.RaiseChanged;
+            new Terminal.ConsoleCommand(SettingsWindow.CommandName, "<pageId>", SettingsWindow.Command);
             ModuleLife.Ready();
         }
 
@@ -20,11 +21,15 @@ namespace CyriBex.Core
         {
             Keys.Poll();
             HudDock.Poll();
+            MapHide.Poll();
         }
 
         private void OnDestroy()
         {
             Localization.OnLanguageChange -= Lang.RaiseChanged;
+            Terminal.commands.Remove(SettingsWindow.CommandName);
+            HudDock.Destroy();
+            MapHide.Release();
         }
     }
 

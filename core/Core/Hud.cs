@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CyriBex.UI;
+using TMPro;
 using UnityEngine;
 
 namespace CyriBex.Core
@@ -61,11 +63,11 @@ namespace CyriBex.Core
         }
     }
 
-    // HUD lines polled every frame; the current non-blank lines are readable through Lines().
+    // HUD lines polled every frame and shown one per line on a text under the game's HUD.
     public static class HudDock
     {
         private static readonly List<KeyValuePair<string, Func<string>>> Tracked = new List<KeyValuePair<string, Func<string>>>();
-        private static readonly List<string> Shown = new List<string>();
+        private static TextMeshProUGUI _text;
 
         public static void Track(string id, Func<string> line)
         {
@@ -75,20 +77,32 @@ namespace CyriBex.Core
 
         public static void Untrack(string id) => Tracked.RemoveAll(p => p.Key == id);
 
-        public static string[] Lines() => Shown.ToArray();
-
         internal static void Poll()
         {
-            Shown.Clear();
+            var shown = new List<string>();
             foreach (var pair in Tracked.ToArray())
             {
                 try
                 {
                     string text = pair.Value();
-                    if (!string.IsNullOrEmpty(text)) Shown.Add(text);
+                    if (!string.IsNullOrEmpty(text)) shown.Add(text);
                 }
                 catch (Exception e) { MwLog.WarnOnce("hud." + pair.Key, "HUD line " + pair.Key + " failed: " + e.Message); }
             }
+            if (_text == null && shown.Count > 0 && Hud.instance != null)
+            {
+                _text = Kit.Label(Hud.instance.transform, "CyriBex.HudDock");
+                HudText.Style(_text, false, false);
+            }
+            if (_text == null) return;
+            _text.text = string.Join("\n", shown);
+            _text.gameObject.SetActive(shown.Count > 0);
+        }
+
+        internal static void Destroy()
+        {
+            if (_text != null) UnityEngine.Object.Destroy(_text.gameObject);
+            _text = null;
         }
     }
 
@@ -107,8 +121,22 @@ namespace CyriBex.Core
             else Covers[owner] = new KeyValuePair<GameObject, HudRegion>(window, region);
         }
 
-        public static bool Covered(HudRegion region)
-            => Covers.Values.Any(c => c.Value == region && c.Key != null && c.Key.activeInHierarchy);
+        // The small minimap sits in the right region: hidden while the inventory is open and a covering window is active.
+        private static GameObject _hidden;
+
+        internal static void Poll()
+        {
+            bool covered = InventoryGui.IsVisible() && Covers.Values.Any(c => c.Value == HudRegion.Right && c.Key != null && c.Key.activeInHierarchy);
+            GameObject map = Minimap.instance == null ? null : Minimap.instance.m_smallRoot;
+            if (covered && _hidden == null && map != null && map.activeSelf) { map.SetActive(false); _hidden = map; }
+            if (!covered) Release();
+        }
+
+        internal static void Release()
+        {
+            if (_hidden != null) _hidden.SetActive(true);
+            _hidden = null;
+        }
     }
 
     // Short notices shown by whichever window is open.

@@ -44,6 +44,16 @@ namespace CyriBex.Core
             Sync();
         }
 
+        internal const string CommandName = "mw.settings";
+
+        // The console command opens a page by its id; any other word answers the ids there are.
+        internal static void Command(Terminal.ConsoleEventArgs args)
+        {
+            string id = args.Length > 1 ? args[1] : "";
+            if (Settings.Pages.Any(p => p.Id == id)) Open(id);
+            else args.Context.AddString("usage: " + CommandName + " <" + string.Join(" | ", Settings.Pages.Select(p => p.Id)) + ">");
+        }
+
         public static void Close()
         {
             if (_window != null) _window.Close();

@@ -8,7 +8,7 @@ public static partial class GameHost
     public static GameObject s_main;
     public static long s_sessionID = 7001L;
 
-    // One call: object manager, network, scene, zones, item database, game, HUD, camera, console and the inventory window.
+    // One call: object manager, network, scene, zones, item database, game, HUD, minimap, camera, console and the inventory window.
     // Each start is a new session, so object ids of an earlier world never name objects of this one.
     public static GameObject StartWorld()
     {
@@ -23,6 +23,7 @@ public static partial class GameHost
         s_main.AddComponent<MessageHud>();
         s_main.AddComponent<Console>();
         new GameObject("Hud", typeof(RectTransform)).AddComponent<Hud>();
+        new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         new GameObject("InventoryGui", typeof(RectTransform), typeof(Canvas)).AddComponent<InventoryGui>();
         GameObject camera = new GameObject("Main Camera");
         camera.tag = "MainCamera";

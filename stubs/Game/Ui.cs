@@ -152,7 +152,14 @@ public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public bool m_open;
-    public void Awake() { instance = this; }
+    public GameObject m_smallRoot;
+
+    public void Awake()
+    {
+        instance = this;
+        m_smallRoot = new GameObject("small", typeof(RectTransform));
+        m_smallRoot.transform.SetParent(transform, false);
+    }
     public static bool IsOpen() => instance != null && instance.m_open;
 }
 
