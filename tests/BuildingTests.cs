@@ -290,33 +290,56 @@ public class BuildingTests : BuildingWorld
         return fire;
     }
 
+    private static Piece SmelterPiece()
+    {
+        Piece smelter = GameHost.MakePiece("smelter", "$piece_smelter", null);
+        smelter.m_notOnWood = true;
+        smelter.gameObject.AddComponent<Smelter>();
+        return smelter;
+    }
+
     private static readonly Vector3 Aim = new Vector3(0f, 0f, 2.8f);
 
     [Fact]
-    public void AFireGhostOverAFloorIsValid()
+    public void AFireOrSmelterGhostOverAFloorIsValidAndTheAttackPressPlacesTheSmelter()
     {
-        Hammer(FirePit());
+        Piece smelter = SmelterPiece();
+        Hammer(FirePit(), smelter);
         Solid("wood_floor", Aim, true);
 
         Frames(2);
 
         Assert.Equal(Player.PlacementStatus.Valid, Player.m_placementStatus);
         Assert.True(Player.m_placementGhost.GetComponent<Piece>().m_notOnWood);
+
+        Player.SetSelectedPiece(smelter);
+        Frames(2);
+        Assert.Equal(Player.PlacementStatus.Valid, Player.m_placementStatus);
+        Press("Attack");
+        Frames(1);
+        Assert.Single(Piece.m_allPieces, p => p.GetComponent<Smelter>() != null);
     }
 
     [Fact]
-    public void AFireGhostOverOtherWoodOrWithTheSettingOffAndAnOtherWoodShyGhostOverAFloorAreInvalid()
+    public void AFireOrSmelterGhostOverOtherWoodOrWithTheSettingOffAndAnOtherWoodShyGhostOverAFloorAreInvalid()
     {
+        Piece fire = FirePit(), smelter = SmelterPiece();
         Piece torch = GameHost.MakePiece("piece_groundtorch", "$piece_groundtorch", null);
         torch.m_notOnWood = true;
-        Hammer(FirePit(), torch);
+        Hammer(fire, torch, smelter);
         WearNTear wall = Solid("wood_wall", Aim, false);
+        Frames(2);
+        Assert.Equal(Player.PlacementStatus.Invalid, Player.m_placementStatus);
+        Player.SetSelectedPiece(smelter);
         Frames(2);
         Assert.Equal(Player.PlacementStatus.Invalid, Player.m_placementStatus);
 
         wall.gameObject.SetActive(false);
         Solid("wood_floor", Aim, true);
         Set("floor_roof", "false");
+        Frames(2);
+        Assert.Equal(Player.PlacementStatus.Invalid, Player.m_placementStatus);
+        Player.SetSelectedPiece(fire);
         Frames(2);
         Assert.Equal(Player.PlacementStatus.Invalid, Player.m_placementStatus);
 

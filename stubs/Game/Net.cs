@@ -156,9 +156,12 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     [NonSerialized] public ZDO m_zdo;
     [NonSerialized] public Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
+    // Set while the placement ghost is made: its view gets no ZDO nor a place in the scene, and its parts join no list of placed ones.
+    public static bool s_ghost;
 
     public void Awake()
     {
+        if (s_ghost) return;
         if (m_zdo == null && ZDOMan.instance != null)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());

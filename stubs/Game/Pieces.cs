@@ -27,7 +27,7 @@ public partial class Piece : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_allPieces.Add(this);
+        if (!ZNetView.s_ghost) m_allPieces.Add(this);
     }
 
     public void OnDestroy() { m_allPieces.Remove(this); }
@@ -79,7 +79,7 @@ public partial class PrivateArea : MonoBehaviour
     {
         m_piece = GetComponent<Piece>();
         m_nview = GetComponent<ZNetView>();
-        m_allAreas.Add(this);
+        if (!ZNetView.s_ghost) m_allAreas.Add(this);
     }
 
     public void OnDestroy() { m_allAreas.Remove(this); }

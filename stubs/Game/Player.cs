@@ -411,17 +411,13 @@ public partial class Player : Humanoid
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
-    // The ghost: a collider-free piece carrying the selected piece's placement rules.
+    // The ghost: an instance of the selected piece's prefab, all its parts, none of them registered as placed.
     static GameObject MakeGhost(Piece piece)
     {
-        var go = new GameObject(Utils.GetPrefabName(piece.gameObject) + "(Ghost)");
-        Piece ghost = go.AddComponent<Piece>();
-        Piece.m_allPieces.Remove(ghost);
-        ghost.m_name = piece.m_name;
-        ghost.m_notOnWood = piece.m_notOnWood;
-        ghost.m_groundOnly = piece.m_groundOnly;
-        ghost.m_groundPiece = piece.m_groundPiece;
-        ghost.m_comfortGroup = piece.m_comfortGroup;
+        ZNetView.s_ghost = true;
+        GameObject go = UnityEngine.Object.Instantiate(piece.gameObject);
+        go.SetActive(true);
+        ZNetView.s_ghost = false;
         return go;
     }
 

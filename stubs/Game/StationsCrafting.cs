@@ -27,7 +27,7 @@ public partial class CraftingStation : MonoBehaviour, Hoverable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_allStations.Add(this);
+        if (!ZNetView.s_ghost) m_allStations.Add(this);
     }
 
     public void OnDestroy() => m_allStations.Remove(this);
@@ -104,7 +104,7 @@ public partial class StationExtension : MonoBehaviour, Hoverable
     public float m_maxStationDistance = 5f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() => m_allExtensions.Add(this);
+    public void Awake() { if (!ZNetView.s_ghost) m_allExtensions.Add(this); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy() => m_allExtensions.Remove(this);
