@@ -229,7 +229,6 @@ public static partial class ZInput
 
     public static bool GetButton(string name) => s_held.Contains(name);
     public static bool GetButtonDown(string name) => s_downFrame.TryGetValue(name, out int f) && f == Time.frameCount;
-    public static bool GetButtonUp(string name) => s_upFrame.TryGetValue(name, out int f) && f == Time.frameCount;
     public static bool IsGamepadActive() => s_gamepadActive;
     public static bool IsMouseActive() => !s_gamepadActive;
     public static bool IsGamepadMouseActive() => s_gamepadMouseActive;

@@ -32,7 +32,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public Canvas rootCanvas

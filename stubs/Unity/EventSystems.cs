@@ -11,18 +11,9 @@ namespace UnityEngine.EventSystems
         protected UIBehaviour() { }
         protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
         public bool IsDestroyed() => this == null;
-        protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnBeforeTransformParentChanged() { }
-        protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnDidApplyAnimationProperties() { }
-        protected virtual void OnCanvasGroupChanged() { }
-        protected virtual void OnCanvasHierarchyChanged() { }
-        internal void ParentChanged() { if (m_Awoken) { OnTransformParentChanged(); OnCanvasHierarchyChanged(); } }
     }
 
     public enum MoveDirection { Left, Up, Right, Down, None }
@@ -171,19 +162,6 @@ namespace UnityEngine.EventSystems
                 catch (Exception e) { Host.Report(e); }
             }
             return handlers.Count > 0;
-        }
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root != null ? root.transform : null; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
-        }
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root != null ? root.transform : null; t != null; t = t.parent)
-                if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            return null;
         }
     }
 }

@@ -6,20 +6,6 @@ using UnityEngine.EventSystems;
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-
-    [Flags]
-    public enum DrivenTransformProperties
-    {
-        None = 0, All = -1, AnchoredPositionX = 2, AnchoredPositionY = 4, AnchorMinX = 256, AnchorMinY = 512, AnchorMaxX = 1024, AnchorMaxY = 2048,
-        SizeDeltaX = 4096, SizeDeltaY = 8192, PivotX = 16384, PivotY = 32768, AnchoredPosition = 6, Anchors = 3840, SizeDelta = 12288, Pivot = 49152,
-    }
-
-    public partial struct DrivenRectTransformTracker
-    {
-        public void Add(Object driver, RectTransform rectTransform, DrivenTransformProperties drivenProperties) { }
-        public void Clear() { }
-    }
-
 }
 
 namespace UnityEngine.UI
@@ -157,7 +143,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] protected RectOffset m_Padding = new RectOffset();
         [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-        protected DrivenRectTransformTracker m_Tracker;
         Vector2 m_TotalMinSize, m_TotalPreferredSize, m_TotalFlexibleSize;
         [NonSerialized] List<RectTransform> m_RectChildren = new List<RectTransform>();
 
@@ -193,41 +178,12 @@ namespace UnityEngine.UI
         protected float GetTotalMinSize(int axis) => m_TotalMinSize[axis];
         protected float GetTotalPreferredSize(int axis) => m_TotalPreferredSize[axis];
         protected float GetTotalFlexibleSize(int axis) => m_TotalFlexibleSize[axis];
-        protected float GetStartOffset(int axis, float requiredSpaceWithoutPadding)
-        {
-            float required = requiredSpaceWithoutPadding + (axis == 0 ? padding.horizontal : padding.vertical);
-            float surplus = rectTransform.rect.size[axis] - required;
-            return (axis == 0 ? padding.left : padding.top) + surplus * GetAlignmentOnAxis(axis);
-        }
-        protected float GetAlignmentOnAxis(int axis) => axis == 0 ? ((int)childAlignment % 3) * 0.5f : ((int)childAlignment / 3) * 0.5f;
         protected void SetLayoutInputForAxis(float totalMin, float totalPreferred, float totalFlexible, int axis)
         {
             m_TotalMinSize[axis] = totalMin;
             m_TotalPreferredSize[axis] = totalPreferred;
             m_TotalFlexibleSize[axis] = totalFlexible;
         }
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxisWithScale(rect, axis, pos, 1f);
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float scaleFactor)
-        {
-            if (rect == null) return;
-            rect.anchorMin = Vector2.up;
-            rect.anchorMax = Vector2.up;
-            var ap = rect.anchoredPosition;
-            ap[axis] = axis == 0 ? pos + rect.sizeDelta[axis] * rect.pivot[axis] * scaleFactor : -pos - rect.sizeDelta[axis] * (1f - rect.pivot[axis]) * scaleFactor;
-            rect.anchoredPosition = ap;
-        }
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size) => SetChildAlongAxisWithScale(rect, axis, pos, size, 1f);
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float size, float scaleFactor)
-        {
-            if (rect == null) return;
-            rect.anchorMin = Vector2.up;
-            rect.anchorMax = Vector2.up;
-            var sd = rect.sizeDelta; sd[axis] = size; rect.sizeDelta = sd;
-            var ap = rect.anchoredPosition;
-            ap[axis] = axis == 0 ? pos + size * rect.pivot[axis] * scaleFactor : -pos - size * (1f - rect.pivot[axis]) * scaleFactor;
-            rect.anchoredPosition = ap;
-        }
-        protected bool isRootLayoutGroup => transform.parent == null || transform.parent.GetComponent(typeof(ILayoutGroup)) == null;
         protected void SetProperty<T>(ref T currentValue, T newValue)
         {
             if ((currentValue == null && newValue == null) || (currentValue != null && currentValue.Equals(newValue))) return;
@@ -235,7 +191,6 @@ namespace UnityEngine.UI
             SetDirty();
         }
         protected void SetDirty() { }
-        protected virtual void OnTransformChildrenChanged() { }
     }
 
     // Shared settings of the horizontal and vertical groups; measures children along and across its axis.
@@ -365,7 +320,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public partial class CanvasScaler : UIBehaviour
     {
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
     }
 }

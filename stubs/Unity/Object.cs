@@ -197,7 +197,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-        public static T FindFirstObjectByType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
         public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
@@ -212,7 +211,6 @@ namespace UnityEngine
             Array.Copy(found, r, found.Length);
             return r;
         }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
@@ -227,8 +225,6 @@ namespace UnityEngine
             return r.ToArray();
         }
     }
-
-    public enum FindObjectsSortMode { None, InstanceID }
 
     // Asset-like object with no GameObject.
     public partial class ScriptableObject : Object

@@ -57,7 +57,6 @@ namespace UnityEngine.UI
         public static Selectable[] allSelectablesArray { get { s_List.RemoveAll(s => s == null); return s_List.ToArray(); } }
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
         public Transition transition { get => m_Transition; set => m_Transition = value; }
-        public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
         public bool interactable
@@ -107,7 +106,6 @@ namespace UnityEngine.UI
             InstantClearState();
             base.OnDisable();
         }
-        protected override void OnCanvasGroupChanged() => OnSetProperty();
         void OnSetProperty() => DoStateTransition(currentSelectionState, true);
 
         public virtual bool IsInteractable()
@@ -151,8 +149,6 @@ namespace UnityEngine.UI
             }
         }
         protected void EvaluateAndTransitionToSelectionState() { if (IsActive() && IsInteractable()) DoStateTransition(currentSelectionState, false); }
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-        protected bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
 
         public Selectable FindSelectable(Vector3 dir)
         {

@@ -100,7 +100,6 @@ namespace UnityEngine
             hasChanged = true;
             bool nowActive = gameObject.activeInHierarchy;
             if (wasActive != nowActive) gameObject.SetActiveChanged(nowActive);
-            foreach (var c in gameObject.GetComponentsInChildren<EventSystems.UIBehaviour>(true)) c.ParentChanged();
         }
 
         public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;

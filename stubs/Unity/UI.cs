@@ -4,8 +4,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }
-
     // Base of the visible UI elements: colour, material and raycast flags as stored values.
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
@@ -26,13 +24,11 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
-        public virtual Texture mainTexture => null;
 
         public virtual void Rebuild(CanvasUpdate update) { }
         public virtual void LayoutComplete() { }
         public virtual void GraphicUpdateComplete() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
-        public virtual void SetNativeSize() { }
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
         {
@@ -46,10 +42,9 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer?.SetAlpha(alpha);
     }
 
-    public abstract partial class MaskableGraphic : Graphic, IMaterialModifier
+    public abstract partial class MaskableGraphic : Graphic
     {
         protected MaskableGraphic() { }
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
     // A blank image: sprite settings are stored only.
@@ -67,7 +62,6 @@ namespace UnityEngine.UI
         public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
         public float pixelsPerUnit => (overrideSprite != null ? overrideSprite.pixelsPerUnit : 100f) / 100f * m_PixelsPerUnitMultiplier;
-        public override Texture mainTexture => overrideSprite?.texture;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0f;
@@ -78,12 +72,6 @@ namespace UnityEngine.UI
         public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
         public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) => true;
-        public override void SetNativeSize()
-        {
-            if (overrideSprite == null || rectTransform == null) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(preferredWidth, preferredHeight);
-        }
     }
 
     public partial class RawImage : MaskableGraphic
@@ -91,18 +79,16 @@ namespace UnityEngine.UI
         [SerializeField] Texture m_Texture;
         protected RawImage() { }
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public override Texture mainTexture => m_Texture;
     }
 
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
-    public partial class Mask : UIBehaviour, ICanvasRaycastFilter, IMaterialModifier
+    public partial class Mask : UIBehaviour, ICanvasRaycastFilter
     {
         protected Mask() { }
         public RectTransform rectTransform => transform as RectTransform;
         public Graphic graphic => GetComponent<Graphic>();
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
     [DisallowMultipleComponent]
