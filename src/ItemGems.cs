@@ -13,7 +13,7 @@ namespace CyriBex.Crafting
         {
             if (gems <= 0) return true;
             var inventory = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
-            return inventory != null && In(item) >= gems
+            return inventory != null
                 && inventory.GetEmptySlots() + (inventory.ContainsItem(item) ? 1 : 0) >= gems;
         }
 

@@ -97,7 +97,8 @@ namespace CyriBex.Crafting
             // Need is set only when a batched recipe has fewer items than one batch.
             if (quote.Need > 0) return RecycleIneligibleReason.Needs;
             taken = quote.Taken;
-            if (taken == 0 && !downgrade && gemReturn && ItemGems.In(item) > 0) taken = RecycleRules.ItemsTaken(item.m_stack, recipe?.m_amount ?? 1, false);
+            if (taken == 0 && !downgrade && gemReturn && ItemGems.In(item) > 0)
+                taken = RecycleRules.ItemsTaken(item.m_stack, recipe?.m_amount ?? 1, false);
             var total = 0;
             for (int i = 0; i < materials.Count; i++)
             {
