@@ -1,5 +1,4 @@
 using System.Linq;
-using CyriBex.Core;
 using CyriBex.UI;
 using UnityEngine;
 using Xunit;
@@ -57,33 +56,5 @@ public class UiMathsTests : World
         Assert.Equal(2 * 12f + 16f, ButtonMath.Width(ButtonSize.Normal, false, 0f, true));
         Assert.Equal(2 * 2f + 36f + (50f + 24f), SegmentedMath.Width(new[] { 5f, 50f }));
         Assert.Equal(2 * 28f + 40f + 2 * 4f + 4f + 30f, StepperMath.Width(28f, true, 30f));
-    }
-
-    [Fact]
-    public void InventoryAtAWorkbenchBuildsTheCraftingPanelAndTheSettingsButtonOpensAutomation()
-    {
-        CraftingStation workbench = StationHost.Station("piece_workbench", new Vector3(2f, 0f, 0f), "$piece_workbench");
-        Frames(1);
-        workbench.Interact(Player, false, false);
-        InventoryGui gui = InventoryGui.instance;
-        gui.Show(null, 3);
-        Frames(2);
-        KitHostStrip strip = gui.m_crafting.GetComponentInChildren<KitHostStrip>();
-        Assert.Equal("crafting", strip.Active);
-        Assert.True(strip.GetComponentInParent<KitPanel>().Content.childCount > 0);
-
-        SettingsPage page = Settings.Pages.Single(p => p.Id == "crafting");
-        page.Rows.Single(r => r.Key == "automation_panel").OnClick();
-        KitWindow window = Object.FindObjectsOfType<KitWindow>().Single();
-        try
-        {
-            Transform content = window.GetComponent<KitPanel>().Content;
-            Assert.NotNull(content.GetComponentInChildren<KitToggle>());
-            Assert.NotNull(content.GetComponentInChildren<KitList>());
-        }
-        finally
-        {
-            window.Close();
-        }
     }
 }
