@@ -225,13 +225,12 @@ public static partial class ZInput
     public static Vector2 s_rightStick;
     public static HashSet<string> s_held = new HashSet<string>();
     public static Dictionary<string, int> s_downFrame = new Dictionary<string, int>();
-    public static Dictionary<string, int> s_upFrame = new Dictionary<string, int>();
 
-    // Held state changes; GetButtonDown/GetButtonUp report them during the frame that sees them.
+    // Held state changes; GetButtonDown reports a press during the frame that sees it.
     public static void SetButton(string name, bool down)
     {
-        if (!(down ? s_held.Add(name) : s_held.Remove(name))) return;
-        (down ? s_downFrame : s_upFrame)[name] = Time.frameCount + (Host.InFrame ? 0 : 1);
+        if (!down) s_held.Remove(name);
+        else if (s_held.Add(name)) s_downFrame[name] = Time.frameCount + (Host.InFrame ? 0 : 1);
     }
 
     public static bool GetButton(string name) => s_held.Contains(name);
