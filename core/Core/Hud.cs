@@ -67,6 +67,7 @@ namespace CyriBex.Core
     public static class HudDock
     {
         private static readonly List<KeyValuePair<string, Func<string>>> Tracked = new List<KeyValuePair<string, Func<string>>>();
+        private static readonly List<string> Shown = new List<string>();
         private static TextMeshProUGUI _text;
 
         public static void Track(string id, Func<string> line)
@@ -79,24 +80,24 @@ namespace CyriBex.Core
 
         internal static void Poll()
         {
-            var shown = new List<string>();
+            Shown.Clear();
             foreach (var pair in Tracked.ToArray())
             {
                 try
                 {
                     string text = pair.Value();
-                    if (!string.IsNullOrEmpty(text)) shown.Add(text);
+                    if (!string.IsNullOrEmpty(text)) Shown.Add(text);
                 }
                 catch (Exception e) { MwLog.WarnOnce("hud." + pair.Key, "HUD line " + pair.Key + " failed: " + e.Message); }
             }
-            if (_text == null && shown.Count > 0 && Hud.instance != null)
+            if (_text == null && Shown.Count > 0 && Hud.instance != null)
             {
                 _text = Kit.Label(Hud.instance.transform, "CyriBex.HudDock");
                 HudText.Style(_text, false, false);
             }
             if (_text == null) return;
-            _text.text = string.Join("\n", shown);
-            _text.gameObject.SetActive(shown.Count > 0);
+            _text.text = string.Join("\n", Shown);
+            _text.gameObject.SetActive(Shown.Count > 0);
         }
 
         internal static void Destroy()
