@@ -1003,7 +1003,7 @@ namespace CyriBex.Crafting
             if (reservation == null || !reservation.Armed || reservation.Requirements != requirements
                 || reservation.Player != player || reservation.Frame != Time.frameCount)
             {
-                Stale();
+                if (reservation != null) Release();
                 foreach (var need in missing) Cover(player, need.Name, need.Quality, need.Amount);
                 return;
             }

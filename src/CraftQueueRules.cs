@@ -112,7 +112,7 @@ namespace CyriBex.Crafting
             return true;
         }
 
-        /// <summary>Charge removed by one batch's fuel consumption.</summary>
+        /// <summary>How far a value moved from before to after: positive when it grew.</summary>
         public static float Delta(float before, float after) => after - before;
 
         /// <summary>Keeps one craft's quantity override from compounding through repeated prefixes.</summary>

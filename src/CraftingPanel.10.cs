@@ -154,12 +154,18 @@ public static partial class CraftingPanel
         // While an earlier charge is held, a new payment is ignored.
         if (player == null || run == null || ChestCharge.Holding) return;
         // Declared before it is assigned so the closure can pass itself as the resume callback.
-        // Each resume repeats the pull, and the action runs only once a pull returns Proceed.
+        // Each resume repeats the pull, and the action runs only once a pull returns Proceed. A
+        // resumed pull that refuses is undone and reported like the first one.
         Action again = null;
         again = () =>
         {
-            if (Pull(player, item, action, again, identity) != ChestChargeRules.Step.Proceed) return;
-            RunPaid(run);
+            var next = Pull(player, item, action, again, identity);
+            if (next == ChestChargeRules.Step.Proceed) RunPaid(run);
+            else if (next == ChestChargeRules.Step.Refuse)
+            {
+                ChestCharge.UndoBring();
+                SurfaceToast(Lang.T("crafting.missing_materials", "missing materials"));
+            }
         };
         var step = Pull(player, item, action, again, identity);
         if (step == ChestChargeRules.Step.Proceed) RunPaid(run);

@@ -88,7 +88,7 @@ namespace CyriBex.Crafting
             ObserveOperationContent();
             if (OperationState.NeedsContent(tab, OperationContentKey()))
             {
-                if (tab == "Recycle") RefreshRecyclePicker();
+                if (tab == "Recycle") RefreshRecyclePicker(true);
                 else RefreshRuneUi(true);
             }
             else if (tab == "Recycle") RefreshRecycleOps();

@@ -621,7 +621,7 @@ namespace CyriBex.Crafting
         // Tab refresh is skipped here because the caller activates its own panel first and then
         // refreshes the tabs once, against the final state.
         HideOverlayPanels(false);
-        RefreshRecyclePicker();
+        RefreshRecyclePicker(true);
       }
       // The recycle panel is activated on both paths, whether the operation opened on the surface
       // or the old overlays were hidden.

@@ -48,7 +48,7 @@ namespace CyriBex.Crafting
         public static void ApplyDetail(DetailWork work, Func<bool> counts, Func<bool, bool> rewrite, Action build, Action countsReady)
         {
             // Build answers false here, so it goes straight to build() without calling counts or
-            // rewrite. Counts and the remaining outcomes fall back to build() only when their
+            // rewrite, and then to countsReady(). Counts and the remaining outcomes fall back to build() only when their
             // callback returns false. The rewrite flag is true only for Rewrite; Empty and State
             // pass false.
             if (!(work switch
@@ -62,7 +62,7 @@ namespace CyriBex.Crafting
                 // fallback for a declined step, never both.
                 build();
             }
-            else if (work == DetailWork.Build)
+            if (work == DetailWork.Build)
             {
                 countsReady();
             }

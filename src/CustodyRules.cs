@@ -176,9 +176,9 @@ namespace CyriBex.Crafting
                 unfiled = remaining;
             }
 
-            // The undelivered remainder is returned either way. unfiled reports the part refile
-            // did not take back.
-            return remaining;
+            // The undelivered remainder is returned only when refile took it back into stock.
+            // unfiled reports the part refile did not take back.
+            return remaining - unfiled;
         }
 
         private static bool Done(Func<int, bool> step, int units)

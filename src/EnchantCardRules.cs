@@ -50,8 +50,10 @@ namespace CyriBex.Crafting
             {
                 case Action.Put:
                 case Action.Take:
-                    // Put or Take must still match the socket's fill state and index in range.
-                    if (rule < 0 || rule >= sockets.Length || selection.Action != SocketAction(sockets[rule].Filled)) return default;
+                    // Put or Take must still match the socket's fill state and index in range, and a
+                    // Take needs its filled socket enabled.
+                    if (rule < 0 || rule >= sockets.Length || selection.Action != SocketAction(sockets[rule].Filled)
+                        || sockets[rule].Filled && !sockets[rule].Enabled) return default;
                     if (selection.Action == Action.Put && !canInsert) return default;
                     // Without an available gem, Put stays on its slot but loses the gem and steer.
                     if (selection.Action == Action.Put && !gemAvailable)

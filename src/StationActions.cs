@@ -152,7 +152,8 @@ namespace CyriBex.Crafting
         internal static void Fill(Component station)
         {
             // This is rechecked here because the dialog's button states were set when it opened.
-            if (!Ready(station) || !Automation.StationEnabled(station)) return;
+            if (!Ready(station) || !Automation.StationEnabled(station)
+                || !(station is Smelter ? Automation.FeedSmelters : Automation.Cook)) return;
             if (station is Smelter smelter) SmelterFeed.Fill(smelter);
             else CookingFeed.Fill(station);
         }

@@ -184,9 +184,11 @@ namespace CyriBex.Crafting
             {
                 if(!__runOriginal)return false;
                 // On a fire that can be switched off, a plain tap still toggles it. Fetching
-                // happens on hold, alt, or when the fuel is at zero.
+                // happens on hold, alt, or when the fuel is at zero, and only with room for one more
+                // unit.
                 if(__instance.m_canRefill&&!__instance.m_infiniteFuel&&!Everlit.Keeps(__instance)&&(!__instance.m_canTurnOff||hold||alt||
                    __instance.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel,0)<=0)&&
+                   __instance.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel,0)<=__instance.m_maxFuel-1&&
                    !Prepare(__instance,user,i=>Fuel(i,__instance.m_fuelItem),()=>__instance.Interact(user,hold,alt)))
                 {__result=false;return false;}
                 return true;

@@ -207,6 +207,18 @@ public class ChestTests : ChestWorld
     }
 
     [AddOnFact]
+    public void ACostTakenBeforeThePressIsArmedIsPaidFromTheChestsInFull()
+    {
+        Container chest = Chest(5f, ("Wood", 2));
+        Piece wall = Hammer(GameHost.Req(Wood, 2));
+        Assert.True(ChestCharge.Begin(Player, wall, wall.m_resources, 0, -1, 1, null, false));
+        Assert.Equal(0, Has(chest, WoodName));
+        Player.ConsumeResources(wall.m_resources, 0, -1, 1);
+        Frames(2);
+        Assert.Equal(0, Has(chest, WoodName) + Bag(WoodName));
+    }
+
+    [AddOnFact]
     public void PlacingTakesNothingWhenRefusedOrFreeAndNothingIsPlacedWhenChestsFallShort()
     {
         Container chest = Chest(5f, ("Wood", 1));
@@ -351,6 +363,15 @@ public class ChestTests : ChestWorld
         Assert.Equal(0, Bag("$item_club"));
         Assert.Equal(10, Has(chest, WoodName));
         Assert.True(Logged("cannot keep a refund on file"));
+    }
+
+    [Fact]
+    public void UnitsARefundCouldNotFileAgainAreNotCountedAsKept()
+    {
+        Assert.Equal(0, CustodyRules.HandOver(5, n => true, n => 2, n => false, out int unfiled));
+        Assert.Equal(3, unfiled);
+        Assert.Equal(3, CustodyRules.HandOver(5, n => true, n => 2, n => true, out unfiled));
+        Assert.Equal(0, unfiled);
     }
 
     // J24

@@ -94,6 +94,15 @@ public class PanelTests : PanelWorld
         Assert.Equal(0, Rebuilds(30));
     }
 
+    [Fact]
+    public void AFullDetailBuildAlsoMarksItsCountsCurrent()
+    {
+        string calls = "";
+        CyriBex.Crafting.CraftingRefreshRules.ApplyDetail(CyriBex.Crafting.DetailWork.Build, () => { calls += "c"; return true; },
+            all => { calls += "r"; return true; }, () => calls += "b", () => calls += "k");
+        Assert.Equal("bk", calls);
+    }
+
     private static int Rebuilds(int frames)
     {
         int count = 0;
