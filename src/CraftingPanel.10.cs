@@ -154,28 +154,22 @@ public static partial class CraftingPanel
         // While an earlier charge is held, a new payment is ignored.
         if (player == null || run == null || ChestCharge.Holding) return;
         // Declared before it is assigned so the closure can pass itself as the resume callback.
-        // Each resume repeats the pull, and the action runs only once a pull returns Proceed. A
-        // resumed pull that refuses is undone and reported like the first one.
+        // The first pull and each resume run the same steps, and the action runs only once a pull
+        // returns Proceed.
         Action again = null;
         again = () =>
         {
-            var next = Pull(player, item, action, again, identity);
-            if (next == ChestChargeRules.Step.Proceed) RunPaid(run);
-            else if (next == ChestChargeRules.Step.Refuse)
+            var step = Pull(player, item, action, again, identity);
+            if (step == ChestChargeRules.Step.Proceed) RunPaid(run);
+            else if (step == ChestChargeRules.Step.Refuse)
             {
+                // Returns whatever a partial pull already brought before reporting the missing
+                // materials.
                 ChestCharge.UndoBring();
                 SurfaceToast(Lang.T("crafting.missing_materials", "missing materials"));
             }
         };
-        var step = Pull(player, item, action, again, identity);
-        if (step == ChestChargeRules.Step.Proceed) RunPaid(run);
-        else if (step == ChestChargeRules.Step.Refuse)
-        {
-            // Returns whatever a partial pull already brought before reporting the missing
-            // materials.
-            ChestCharge.UndoBring();
-            SurfaceToast(Lang.T("crafting.missing_materials", "missing materials"));
-        }
+        again();
     }
 
     /// <summary>Fetches the materials or gems an action still lacks from the player's chests.</summary>

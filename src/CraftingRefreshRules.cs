@@ -48,9 +48,9 @@ namespace CyriBex.Crafting
         public static void ApplyDetail(DetailWork work, Func<bool> counts, Func<bool, bool> rewrite, Action build, Action countsReady)
         {
             // Build answers false here, so it goes straight to build() without calling counts or
-            // rewrite, and then to countsReady(). Counts and the remaining outcomes fall back to build() only when their
-            // callback returns false. The rewrite flag is true only for Rewrite; Empty and State
-            // pass false.
+            // rewrite, and then to countsReady(). Counts and the remaining outcomes fall back to
+            // build() only when their callback returns false. The rewrite flag is true only for
+            // Rewrite; Empty and State pass false.
             if (!(work switch
             {
                 DetailWork.Build => false,
