@@ -10,7 +10,6 @@ public class ChestTests : ChestWorld
 {
     private const string WoodName = "$item_wood", StoneName = "$item_stone";
 
-    // J18
     [AddOnFact]
     public void RequirementChecksCountAUsableChestUntilItsViewIsDestroyed()
     {
@@ -80,7 +79,6 @@ public class ChestTests : ChestWorld
         Assert.True(Player.HaveRequirements(club, false, 1));
     }
 
-    // J19
     [AddOnFact]
     public void RequirementLinesCountChestStock()
     {
@@ -110,7 +108,6 @@ public class ChestTests : ChestWorld
         Assert.Equal(Theme.Health, own.color);
     }
 
-    // J20
     [AddOnFact]
     public void CraftingTakesTheShortfallFromAChest() => CraftFromChest();
 
@@ -189,7 +186,6 @@ public class ChestTests : ChestWorld
         Assert.Equal(1, Bag(WoodName));
     }
 
-    // J21
     [AddOnFact]
     public void PlacingAPieceTakesWhatTheBagLacksFromAChest() => PlaceFromChest();
 
@@ -240,7 +236,6 @@ public class ChestTests : ChestWorld
         Assert.Equal(5, Has(chest, WoodName));
     }
 
-    // J22
     [AddOnFact]
     public void AChestHeldElsewhereIsPaidByTicketAndTheCraftResumes()
         => Assert.Equal(PeerId, WaitForChestHeldElsewhere().m_nview.GetZDO().GetOwner());
@@ -343,7 +338,6 @@ public class ChestTests : ChestWorld
         Assert.Equal(0, Bag("$item_club"));
     }
 
-    // J23
     [AddOnFact]
     public void KeptRefundsGoBackInTheirOwnWorldAndNothingIsDrawnWhenNoRefundCouldBeKept()
     {
@@ -374,7 +368,6 @@ public class ChestTests : ChestWorld
         Assert.Equal(0, unfiled);
     }
 
-    // J24
     [AddOnFact]
     public void ChestSupplyCountsAndSecuresACostForACallerThatPlacesAgain()
     {
