@@ -211,8 +211,8 @@ namespace CyriBex.Crafting
                 {
                     // Carried units are counted at itemQuality only.
                     var carried = player.GetInventory().CountItems(names[i], itemQuality);
-                    int short_ = ChestChargeRules.Short(amounts[i], carried);
-                    if (short_ > 0) missing.Add(new Need { Name = names[i], Quality = itemQuality, Amount = short_ });
+                    int shortfall = ChestChargeRules.Short(amounts[i], carried);
+                    if (shortfall > 0) missing.Add(new Need { Name = names[i], Quality = itemQuality, Amount = shortfall });
                 }
             return missing;
         }
@@ -222,19 +222,19 @@ namespace CyriBex.Crafting
         private static IEnumerable<ChestChargeRules.Source> Describe(Container[] sources, Player player,
             Need need)
         {
-            foreach (var c in sources)
+            foreach (var chest in sources)
             {
                 // A chest already being waited for is left out. Access 0 is unavailable, and
                 // access 2 must be asked for.
-                if (c == null || !ChestSource.Usable(c, player) || ChestLink.Awaiting(c)) continue;
-                var access = ChestLink.Ready(c, true);
-                if (access == 0) continue;
+                if (chest == null || !ChestSource.Usable(chest, player) || ChestLink.Awaiting(chest)) continue;
+                var access = ChestLink.Ready(chest, true);
+                if (access == ChestLink.None) continue;
                 yield return new ChestChargeRules.Source
                 {
-                    Id = c.GetInstanceID(),
-                    Distance = Vector3.Distance(player.transform.position, c.transform.position),
-                    Count = c.GetInventory().CountItems(need.Name, need.Quality, true),
-                    Requests = access == 2,
+                    Id = chest.GetInstanceID(),
+                    Distance = Vector3.Distance(player.transform.position, chest.transform.position),
+                    Count = chest.GetInventory().CountItems(need.Name, need.Quality, true),
+                    Requests = access == ChestLink.Requests,
                 };
             }
         }
@@ -242,14 +242,14 @@ namespace CyriBex.Crafting
         // This client holds the chest's lease right now: nobody has to be asked for it.
         private static bool Direct(Container chest, Player player)
         {
-            return chest != null && ChestSource.Usable(chest, player) && ChestLink.Ready(chest, true) == 1;
+            return chest != null && ChestSource.Usable(chest, player) && ChestLink.Ready(chest, true) == ChestLink.Direct;
         }
 
         // The chest a plan entry names, found by the id it had when the plan was made.
         private static Container Find(Container[] sources, int id)
         {
-            foreach (var c in sources)
-                if (c != null && c.GetInstanceID() == id) return c;
+            foreach (var chest in sources)
+                if (chest != null && chest.GetInstanceID() == id) return chest;
             return null;
         }
 
@@ -271,7 +271,7 @@ namespace CyriBex.Crafting
             bool automation = false)
         {
             if (player == null || chest == null || stack == null || ask <= 0
-                || ChestLink.Ready(chest, !automation) != 1) return 0;
+                || ChestLink.Ready(chest, !automation) != ChestLink.Direct) return 0;
             ask = automation ? AutomationReserve.Limit(chest, stack, ask) : Math.Min(ask, stack.m_stack);
             if (ask <= 0) return 0;
             var requested = stack.Clone();
@@ -314,7 +314,7 @@ namespace CyriBex.Crafting
             // nothing.
             if (_fetch != null || tickets == null) return false;
             var fetch = new Fetch { Subject = subject, Resume = resume, Until = Time.unscaledTime + FetchWait };
-            foreach (var t in tickets) if (t != 0) fetch.Tickets.Add(t);
+            foreach (var ticket in tickets) if (ticket != 0) fetch.Tickets.Add(ticket);
             if (fetch.Tickets.Count == 0) return false;
             _fetch = fetch;
             return true;
@@ -352,11 +352,11 @@ namespace CyriBex.Crafting
             if (held == null) return;
             // A held payment goes back only to the local character it was taken for. When that
             // character has changed, it is dropped without being returned.
-            var upkeep = held.Player == Player.m_localPlayer && held.Player != null;
+            var sameCharacter = held.Player == Player.m_localPlayer && held.Player != null;
             var step = ChestChargeRules.HeldPayment(answered, answer, Time.unscaledTime, held.Until);
-            if (step == ChestChargeRules.Paid.Held && upkeep) return;
+            if (step == ChestChargeRules.Paid.Held && sameCharacter) return;
             _held = null;
-            if (step != ChestChargeRules.Paid.Returned || !upkeep) return;
+            if (step != ChestChargeRules.Paid.Returned || !sameCharacter) return;
             if (!answered)
                 MwLog.Info("Crafting: the station gave no answer; the payment brought from chests goes back.");
             ReturnBrought(held.Player, held.Rows);
@@ -373,20 +373,20 @@ namespace CyriBex.Crafting
                 // Rows whose chest is gone, or is not held by this client, are skipped, and their
                 // units stay with the crafter.
                 if (inventory == null || row.Sample == null || row.Amount <= 0 || row.Chest == null
-                    || ChestLink.Ready(row.Chest, true) != 1) continue;
+                    || ChestLink.Ready(row.Chest, true) != ChestLink.Direct) continue;
                 // What actually left the inventory is measured through Units. RemoveItem may
                 // remove less than the row asks.
                 var before = Units(inventory, row.Sample);
                 inventory.RemoveItem(row.Name, row.Amount, row.Quality);
-                var left = Math.Max(0, before - Units(inventory, row.Sample));
-                if (left <= 0) continue;
+                var removed = Math.Max(0, before - Units(inventory, row.Sample));
+                if (removed <= 0) continue;
                 var item = row.Sample.Clone();
-                item.m_stack = left;
-                var was = left - Insert(row.Chest.GetInventory(), item, left, row.Chest);
+                item.m_stack = removed;
+                var refused = removed - Insert(row.Chest.GetInventory(), item, removed, row.Chest);
                 // What the chest would not take stays with the crafter.
-                if (was > 0)
+                if (refused > 0)
                 {
-                    item.m_stack = was;
+                    item.m_stack = refused;
                     inventory.AddItem(item);
                 }
             }
@@ -398,12 +398,12 @@ namespace CyriBex.Crafting
         {
             var take = 0;
             ItemDrop.ItemData sample = null;
-            foreach (var p in parts)
+            foreach (var part in parts)
             {
-                take += p.Amount;
+                take += part.Amount;
                 if (sample != null) continue;
-                var c = Find(sources, p.ChestId);
-                if (c != null) sample = c.GetInventory().GetAllItems().FirstOrDefault(
+                var chest = Find(sources, part.ChestId);
+                if (chest != null) sample = chest.GetInventory().GetAllItems().FirstOrDefault(
                     s => ChestSource.Matches(s, need.Name, need.Quality));
             }
             if (take <= 0) return 0;
@@ -555,24 +555,24 @@ namespace CyriBex.Crafting
             {
                 long have = 0;
                 var asking = new List<ChestChargeRules.Source>();
-                foreach (var c in sources)
+                foreach (var chest in sources)
                 {
-                    if (c == null) continue;
+                    if (chest == null) continue;
                     // With canWait set, a chest that could be asked counts as one to wait for even
                     // if it is not usable now.
-                    var pending = canWait && CanAskForCharge(c, player);
-                    bool usable = pending || ChestSource.Usable(c, player);
+                    var pending = canWait && CanAskForCharge(chest, player);
+                    bool usable = pending || ChestSource.Usable(chest, player);
                     if (!usable) continue;
-                    var stacked = c.GetInventory().CountItems(need.Name, need.Quality);
+                    var stacked = chest.GetInventory().CountItems(need.Name, need.Quality);
                     if (stacked <= 0) continue;
-                    if (ChestLink.Awaiting(c) || pending)
+                    if (ChestLink.Awaiting(chest) || pending)
                         asking.Add(new ChestChargeRules.Source
                         {
-                            Id = c.GetInstanceID(),
+                            Id = chest.GetInstanceID(),
                             Count = stacked,
-                            Distance = Vector3.Distance(player.transform.position, c.transform.position),
+                            Distance = Vector3.Distance(player.transform.position, chest.transform.position),
                         });
-                    else if ((checkOnly ? ChestLink.ModeForCrafting(c) : ChestLink.Ready(c, true)) == 1)
+                    else if ((checkOnly ? ChestLink.ModeForCrafting(chest) : ChestLink.Ready(chest, true)) == ChestLink.Direct)
                         have += stacked;
                 }
                 var ids = ChestChargeRules.Awaited(need.Amount, have, asking);
@@ -640,8 +640,8 @@ namespace CyriBex.Crafting
                     if (!part.Requests) continue;
                     take += part.Amount;
                     if (sample != null) continue;
-                    var c = Find(sources, part.ChestId);
-                    sample = c?.GetInventory().GetAllItems().FirstOrDefault(
+                    var chest = Find(sources, part.ChestId);
+                    sample = chest?.GetInventory().GetAllItems().FirstOrDefault(
                         s => ChestSource.Matches(s, missing[i].Name, missing[i].Quality));
                 }
                 if (take <= 0) continue;
@@ -811,7 +811,7 @@ namespace CyriBex.Crafting
                 if (!ChestLink.Owned(chest) && !ChestLink.Awaiting(chest) && !CanAskForCharge(chest, fetch.Player))
                     continue;
                 var access = ChestLink.Ready(chest, true);
-                if (access == 0)
+                if (access == ChestLink.None)
                 {
                     waiting = true;
                     // A chest that is neither held nor asked since this wait began no longer
@@ -952,7 +952,7 @@ namespace CyriBex.Crafting
                 && (left == amount || zdo.DataRevision != revision);
             if (!ChestChargeRules.TakeStands(owned, kept, left == 0, written && failure == null))
             {
-                var planned = amount - left;
+                var taken = amount - left;
                 if (!kept)
                 {
                     // The lease has gone: these units may not be filed under it.
@@ -961,7 +961,7 @@ namespace CyriBex.Crafting
                     // its contents are not trusted as they stand.
                     chest.m_lastRevision = uint.MaxValue;
                 }
-                Lost(chest, need.Name, amount, planned, owned, kept, written);
+                Lost(chest, need.Name, amount, taken, owned, kept, written);
             }
             // Checked in this order: a failed removal or save, then a short count, then a lost
             // lease. Each one throws into Draw's catch, which returns the whole reservation.
@@ -1010,27 +1010,27 @@ namespace CyriBex.Crafting
             _reserved = null;
             foreach (var need in missing)
             {
-                long released = 0;
+                long reserved = 0;
                 foreach (var held in reservation.Items)
-                    if (held.Name == need.Name && held.Quality == need.Quality) released += held.Item.m_stack;
-                // Out of the reserved units for this item, remaining go back and removed are still
-                // to be taken from the chests. Any reserved units beyond remaining are spent.
-                ChestChargeRules.Settle((int)released, need.Amount, out var removed, out var remaining);
+                    if (held.Name == need.Name && held.Quality == need.Quality) reserved += held.Item.m_stack;
+                // Out of the reserved units for this item, refund units go back and extra units are
+                // still to be taken from the chests. Any reserved units beyond refund are spent.
+                ChestChargeRules.Settle((int)reserved, need.Amount, out var extra, out var refund);
                 // Walks backwards because entries are removed while iterating.
                 for (var i = reservation.Items.Count - 1; i >= 0; i--)
                 {
                     var held = reservation.Items[i];
                     if (held.Name != need.Name || held.Quality != need.Quality) continue;
                     reservation.Items.RemoveAt(i);
-                    var keep = Math.Min(remaining, held.Item.m_stack);
+                    var keep = Math.Min(refund, held.Item.m_stack);
                     if (keep > 0)
                     {
                         held.Item.m_stack = keep;
-                        remaining -= keep;
+                        refund -= keep;
                         Refund(reservation, held);
                     }
                 }
-                if (removed > 0) Cover(player, need.Name, need.Quality, removed);
+                if (extra > 0) Cover(player, need.Name, need.Quality, extra);
             }
             // What is left here is reserved units of items this payment did not need, and they all
             // go back.
@@ -1076,7 +1076,7 @@ namespace CyriBex.Crafting
             foreach (var chest in sources)
             {
                 if (left <= 0) break;
-                if (chest == null || !ChestSource.Usable(chest, player) || ChestLink.ModeForCrafting(chest) != 2)
+                if (chest == null || !ChestSource.Usable(chest, player) || ChestLink.ModeForCrafting(chest) != ChestLink.Requests)
                     continue;
                 foreach (var stack in chest.GetInventory().GetAllItems())
                 {
@@ -1206,7 +1206,7 @@ namespace CyriBex.Crafting
             // stack was taken for.
             var owner = player != null && held.PlayerId != 0 && player.GetPlayerID() == held.PlayerId ? player : null;
             return CustodyRules.Refund(held.Item.m_stack,
-                units => chest != null && ChestLink.Ready(chest, true) == 1 ? Insert(chest.GetInventory(), held.Item, units, chest) : 0,
+                units => chest != null && ChestLink.Ready(chest, true) == ChestLink.Direct ? Insert(chest.GetInventory(), held.Item, units, chest) : 0,
                 units => owner != null ? Insert(player.GetInventory(), held.Item, units, null) : 0,
                 units => owner == null && chest == null ? 0
                     : Drop(held.Item, units, (owner != null ? owner.transform.position : chest.transform.position) + Vector3.up));
@@ -1216,31 +1216,31 @@ namespace CyriBex.Crafting
         {
             // When the inventory cannot take all the units, none are added.
             if (inventory == null || !inventory.CanAddItem(item, units)) return 0;
-            var piece = item.Clone();
-            piece.m_stack = units;
+            var copy = item.Clone();
+            copy.m_stack = units;
             Exception failure;
             // The amount added is measured as the change in Units, so only what actually went in
             // is reported.
-            var done = CustodyRules.Measure(units, () => Units(inventory, item), () => inventory.AddItem(piece),
+            var added = CustodyRules.Measure(units, () => Units(inventory, item), () => inventory.AddItem(copy),
                 false, out failure);
             // The chest is saved only when something went in. Pass null for the crafter's own
             // inventory.
-            if (done > 0 && save != null)
+            if (added > 0 && save != null)
             {
                 try { save.Save(); }
                 catch (Exception e) { if (failure == null) failure = e; }
             }
             if (failure != null) MwLog.Warn("Crafting: an inventory changed while it was added to: " + failure.GetType().Name);
-            return done;
+            return added;
         }
 
         internal static int Drop(ItemDrop.ItemData item, int units, Vector3 at)
         {
-            var piece = item.Clone();
-            piece.m_stack = units;
+            var copy = item.Clone();
+            copy.m_stack = units;
             var before = ItemDrop.s_instances.Count;
             var created = false;
-            try { ItemDrop.DropItem(piece, 0, at, Quaternion.identity); created = true; }
+            try { ItemDrop.DropItem(copy, 0, at, Quaternion.identity); created = true; }
             catch (Exception e) { MwLog.Warn("Crafting: an item drop failed: " + e.GetType().Name); }
             // A drop that threw but still raised the instance count is treated as having been
             // made.
