@@ -207,7 +207,7 @@ public static partial class CraftingPanel
         // Only chests that are usable, not syncing and report ready are counted.
         foreach (var chest in sources)
             if (chest != null && chest.GetInventory() != null && ChestSource.Usable(chest, player)
-                && !ChestLink.Awaiting(chest) && ChestLink.Ready(chest, true, false) != 0)
+                && !ChestLink.Awaiting(chest) && ChestLink.Ready(chest, true, false) != ChestLink.None)
                 count += GemsIn(chest, key);
         return count;
     }
@@ -227,7 +227,7 @@ public static partial class CraftingPanel
             if (ChestLink.Awaiting(chest))
                 pending.Add(new ChestChargeRules.Source { Id = chest.GetInstanceID(), Count = count,
                     Distance = Vector3.Distance(player.transform.position, chest.transform.position) });
-            else if (ChestLink.Ready(chest, true, false) != 0)
+            else if (ChestLink.Ready(chest, true, false) != ChestLink.None)
                 ready += count;
         }
         // Awaited picks which syncing chests to wait on, given the shortfall and what ready chests
@@ -278,7 +278,7 @@ public static partial class CraftingPanel
                 if (shortfall <= 0 || chest == null || chest.GetInventory() == null) continue;
                 var mode = ChestLink.ModeForCrafting(chest);
                 // Chests in any other mode are skipped in both passes.
-                if (pass == 0 && mode != 1 || pass == 1 && mode != 2) continue;
+                if (pass == 0 && mode != ChestLink.Direct || pass == 1 && mode != ChestLink.Requests) continue;
                 // Copied to an array because moving a stack to the bag changes the chest inventory
                 // during the loop.
                 foreach (var gem in chest.GetInventory().GetAllItems().ToArray())
@@ -289,7 +289,7 @@ public static partial class CraftingPanel
                     // Mode 1 moves at once and subtracts what actually moved. Mode 2 only books a
                     // ticket, and the requested amount counts as covered when the ticket is
                     // non-zero.
-                    if (mode == 1)
+                    if (mode == ChestLink.Direct)
                         shortfall -= ChestCharge.MoveToBag(player, chest, gem, take, false);
                     else
                     {
