@@ -30,7 +30,7 @@ namespace CyriBex.Crafting
 				: -1f;
 			// SetProgress runs only when the (card, progress) pair changes, not on every refresh.
 			if (CraftProgress.Changed((_detailCraft, progress)))
-				_detailCraft.SetProgress(known ? progress : (float?)null);
+				_detailCraft.SetProgress(known ? progress : null);
 			ShowCraftHint();
 		}
 
@@ -225,7 +225,7 @@ namespace CyriBex.Crafting
 		private static void EnqueueSelected()
 		{
 			// The queue is capped at 20 entries.
-			if (Queue.Count >= 20
+			if (Queue.Count >= CraftQueueRules.Limit
 				|| _owner.m_selectedRecipe.Recipe == null) return;
 			if (CraftQueueRules.Add(Queue, SelectedCraft()))
 				SurfaceToast(Lang.T("crafting.added_to_queue", "Added to queue"));
@@ -453,9 +453,9 @@ namespace CyriBex.Crafting
 			{
 				case EnchantCardRules.Action.Put:
 				{
-					var slot = Array.Find(_gemChoices, c => c.Name == selection.Gem);
-					if (slot.Item == null) return "";
-					parts.Add(CostPart(slot.Label, 1, slot.Bag, 0));
+					var choice = Array.Find(_gemChoices, c => c.Name == selection.Gem);
+					if (choice.Item == null) return "";
+					parts.Add(CostPart(choice.Label, 1, choice.Bag, 0));
 					break;
 				}
 				case EnchantCardRules.Action.Fuse:
@@ -506,7 +506,7 @@ namespace CyriBex.Crafting
 			if (item == null) { card.Clear(); return; }
 			string tier = CardTier(item);
 			// This holds true when the item is NOT a harvest tool.
-			bool tool = GearEligibilityRules.HarvestToolOf(item, null) == HarvestToolKind.None;
+			bool canInsert = GearEligibilityRules.HarvestToolOf(item, null) == HarvestToolKind.None;
 			var rows = fuse ? Array.Empty<(string Name, bool Filled, bool Removable)>()
 				: ReadSocketRows(item);
 			var bonus = fuse ? Array.Empty<(string Label, bool Active)>()
@@ -521,7 +521,7 @@ namespace CyriBex.Crafting
 			// Keep drops a selection that no longer fits the item. Resetting also clears any armed
 			// confirmation.
 			var selection = EnchantCardRules.Keep(_enchantSelection, rows, bonus, canCut,
-				upgrade.Length > 1, haveGems, tool);
+				upgrade.Length > 1, haveGems, canInsert);
 			if (!_enchantSelection.Equals(selection))
 			{
 				ResetEnchantAction();
@@ -530,12 +530,12 @@ namespace CyriBex.Crafting
 			selection = CurrentEnchantAction();
 			string request = EnchantRequest(selection);
 			card.BindItem(item, tier, selection, ItemDataStamp(item));
-			card.PaintSockets(!fuse && (tool || rows.Any(row => row.Filled)),
-				rows, canCut, tool, selection);
+			card.PaintSockets(!fuse && (canInsert || rows.Any(row => row.Filled)),
+				rows, canCut, canInsert, selection);
 			string perks = fuse ? null
 				: EquipmentMethod("SecondaryAttacks", "CardEffect", null, false)
 					?.Invoke(null, new object[] { item }) as string;
-			card.PaintBonuses(!fuse && (tool || !string.IsNullOrEmpty(perks)),
+			card.PaintBonuses(!fuse && (canInsert || !string.IsNullOrEmpty(perks)),
 				bonus, perks, selection);
 			card.PaintRarity(!fuse, tier, upgrade, selection);
 			SetCardActive(card.Fuse, fuse);
