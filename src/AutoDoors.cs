@@ -70,9 +70,9 @@ namespace CyriBex.Crafting {
         //Leaves the feature is tracking, both members of a pair counted - for the report.
         internal static int Tracked {
             get {
-                var n = 0;
-                foreach (var group in Opened) n += group.Second == null ? 1 : 2;
-                return n;
+                var count = 0;
+                foreach (var group in Opened) count += group.Second == null ? 1 : 2;
+                return count;
             }
         }
 
@@ -305,15 +305,15 @@ namespace CyriBex.Crafting {
 
         private static Door FindUniquePartner(Door door) {
             if (!Pairable(door)) return null;
-            var first = Center(door);
+            var center = Center(door);
             AutoDoorsRules.TryPairGeometry(Utils.GetPrefabName(door.gameObject), out _, out var span);
             float yaw = door.transform.eulerAngles.y;
             Door best = null;
             // Only managed doors within the lookup radius are candidates.
             foreach (var other in Doors) {
                 if (other == door || Utils.GetPrefabName(other.gameObject) != Utils.GetPrefabName(door.gameObject)) continue;
-                var second = Center(other);
-                if (!AutoDoorsRules.FormsPair(first.x, first.y, first.z, yaw, second.x, second.y, second.z,
+                var otherCenter = Center(other);
+                if (!AutoDoorsRules.FormsPair(center.x, center.y, center.z, yaw, otherCenter.x, otherCenter.y, otherCenter.z,
                         other.transform.eulerAngles.y, span)) continue;
                 //Two plausible partners: step back rather than guess.
                 if (best != null) return null;
@@ -328,7 +328,7 @@ namespace CyriBex.Crafting {
             private void Update() {
                 // While paused the next scan is pushed 0.2 ahead, so the first scan after a pause
                 // waits one interval. Unscaled time keeps the pace independent of the time scale.
-                if (Paused) { _next = Time.unscaledTime + 0.2f; return; }
+                if (Paused) { _next = Time.unscaledTime + AutoDoorsRules.ScanInterval; return; }
                 if (Time.unscaledTime < _next) return;
                 _next = Time.unscaledTime + AutoDoorsRules.ScanInterval;
                 Scan();
