@@ -246,7 +246,7 @@ namespace CyriBex.Crafting
         {
             if (returns == null) return 0;
             var total = 0;
-            foreach (var r in returns) total += SlotsNeeded(r.Amount, r.MaxStackSize, r.ExistingStackSpace);
+            foreach (var material in returns) total += SlotsNeeded(material.Amount, material.MaxStackSize, material.ExistingStackSpace);
             return total;
         }
 
@@ -262,9 +262,9 @@ namespace CyriBex.Crafting
         {
             if (returns == null) return "-";
             var parts = new List<string>();
-            foreach (var r in returns)
-                if (r.Amount > 0)
-                    parts.Add(r.Name + " x" + r.Amount);
+            foreach (var material in returns)
+                if (material.Amount > 0)
+                    parts.Add(material.Name + " x" + material.Amount);
             return parts.Count > 0 ? string.Join(", ", parts.ToArray()) : "-";
         }
 
