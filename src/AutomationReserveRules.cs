@@ -8,7 +8,7 @@ namespace CyriBex.Crafting
         public static int Take(int requested,int stack,long total,int reserve)
         {
             // Negative inputs count as 0. Requested 10, stack 20, total 25, reserve 20 gives 5.
-            return (int)Math.Max(0,Math.Min((long)Math.Min(Math.Max(0,requested),Math.Max(0,stack)),Math.Max(0,total-Math.Max(0,reserve))));
+            return (int)Math.Max(0,Math.Min(Math.Min(Math.Max(0,requested),Math.Max(0,stack)),Math.Max(0,total-Math.Max(0,reserve))));
         }
     }
 }

@@ -97,7 +97,7 @@ namespace CyriBex.Crafting
         public const int Maximum = 100;
 
         public static int? Limit(bool enabled, float configured)
-            => enabled ? (int?)(int)SliderMath.Snap(float.IsNaN(configured) ? DefaultMaximum : configured, Minimum, Maximum, 1f) : null;
+            => enabled ? (int)SliderMath.Snap(float.IsNaN(configured) ? DefaultMaximum : configured, Minimum, Maximum, 1f) : null;
 
         public static bool BlocksUpgrade(int currentQuality, bool upgrader, int? forgeLimit)
             => upgrader && forgeLimit.HasValue && currentQuality >= forgeLimit.Value;
