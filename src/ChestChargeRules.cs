@@ -80,12 +80,12 @@ namespace CyriBex.Crafting
                     || pressed._parts.Length != now._parts.Length) return false;
                 for (int i = 0; i < pressed._parts.Length; i++)
                 {
-                    object a = pressed._parts[i], b = now._parts[i];
+                    object pressedPart = pressed._parts[i], nowPart = now._parts[i];
                     // Boxed values and strings compare by value, so two separately boxed amounts
                     // of 3 match. Other parts must be the same instance, and a null part matches
                     // only null.
-                    if (a is ValueType || a is string
-                        ? !Equals(a, b) : !ReferenceEquals(a, b)) return false;
+                    if (pressedPart is ValueType || pressedPart is string
+                        ? !Equals(pressedPart, nowPart) : !ReferenceEquals(pressedPart, nowPart)) return false;
                 }
                 return true;
             }
@@ -378,16 +378,16 @@ namespace CyriBex.Crafting
             var invoke = typeof(TDelegate).GetMethod("Invoke");
             var parameters = invoke.GetParameters();
             var types = parameters.Select(p => p.ParameterType).ToArray();
-            var method_ = provider.GetMethod(method,
+            var found = provider.GetMethod(method,
                 BindingFlags.Public | BindingFlags.Static,
                 null, types, null);
-            if (method_ == null
-                || method_.ReturnType != invoke.ReturnType)
+            if (found == null
+                || found.ReturnType != invoke.ReturnType)
             {
                 throw new MissingMethodException(provider.FullName, method);
             }
             return (TDelegate)(object)Delegate.CreateDelegate(
-                typeof(TDelegate), method_);
+                typeof(TDelegate), found);
         }
     }
 }

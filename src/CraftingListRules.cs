@@ -148,9 +148,9 @@ namespace CyriBex.Crafting
         public static bool Shows(object shown, object picked)
         {
             if (shown == null || picked == null) return false;
-            string a = shown as string, b = picked as string;
+            string shownText = shown as string, pickedText = picked as string;
             // Strings compare ordinally, anything else by reference.
-            return a != null ? a.Equals(b, StringComparison.Ordinal) : ReferenceEquals(shown, picked);
+            return shownText != null ? shownText.Equals(pickedText, StringComparison.Ordinal) : ReferenceEquals(shown, picked);
         }
 
         public static T Target<T>(object shown, T picked, IList<T> bag) where T : class
