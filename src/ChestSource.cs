@@ -257,7 +257,7 @@ namespace CyriBex.Crafting
             hit.Range = Automation.FeedRange;
             // The cached answer lives one second of unscaled time, so pausing or slowing the game
             // does not stretch it.
-            hit.Until = Time.unscaledTime + 1f;
+            hit.Until = Time.unscaledTime + ChestSourceRules.FeedRefreshSeconds;
             hit.Linked = linked;
             hit.Chests = result;
             return result;
@@ -286,7 +286,7 @@ namespace CyriBex.Crafting
             int mode = crafting ? ChestLink.ModeForCrafting(container)
                 : ChestLink.Mode(container, stationInput);
             // Only Mode 0 is refused.
-            return mode != 0;
+            return mode != ChestLink.None;
         }
 
         // Which one chest is holding this craft back, if any: what to put in the
@@ -328,8 +328,8 @@ namespace CyriBex.Crafting
                 }
                 int blocked = ChestLink.ModeForCrafting(candidate);
                 if (!ChestSourceRules.Busy(
-                    blocked == 0,
-                    blocked == 1,
+                    blocked == ChestLink.None,
+                    blocked == ChestLink.Direct,
                     ChestLink.Owned(candidate),
                     ContainerAccess.OpenElsewhere(candidate),
                     waited))
@@ -418,7 +418,7 @@ namespace CyriBex.Crafting
             foreach (Container chest in Sources(player))
             {
                 if (chest != null && chest.GetInventory() != null
-                    && ChestLink.ModeForCrafting(chest) == 1)
+                    && ChestLink.ModeForCrafting(chest) == ChestLink.Direct)
                 {
                     total += chest.GetInventory().CountItems(name, quality);
                 }
@@ -488,7 +488,7 @@ namespace CyriBex.Crafting
             }
             // These checks run in the same order as Eligible, but always against Reach(range,
             // false).
-            return ChestLink.ModeForCrafting(container) == 0
+            return ChestLink.ModeForCrafting(container) == ChestLink.None
                 ? "no usable mode (in use by another player, not handed over, or beyond the request reach)"
                 : null;
         }
@@ -585,7 +585,7 @@ namespace CyriBex.Crafting
                 _labels = labels;
                 // Recomputation is throttled to every 0.5 s of unscaled time unless something
                 // forces it earlier. Invalidate zeroes this deadline.
-                _nextSources = Time.unscaledTime + 0.5f;
+                _nextSources = Time.unscaledTime + ChestSourceRules.RefreshSeconds;
                 _cachedFor = player;
                 _cachedPosition = player.transform.position;
                 _cachedRange = Automation.ChestRange;
