@@ -326,10 +326,10 @@ namespace CyriBex.Crafting
                 {
                     continue;
                 }
-                int blocked = ChestLink.ModeForCrafting(candidate);
+                int mode = ChestLink.ModeForCrafting(candidate);
                 if (!ChestSourceRules.Busy(
-                    blocked == ChestLink.None,
-                    blocked == ChestLink.Direct,
+                    mode == ChestLink.None,
+                    mode == ChestLink.Direct,
                     ChestLink.Owned(candidate),
                     ContainerAccess.OpenElsewhere(candidate),
                     waited))
@@ -605,12 +605,12 @@ namespace CyriBex.Crafting
 
         private static bool Watched(Inventory inventory)
         {
-            Player lp = Player.m_localPlayer;
+            Player local = Player.m_localPlayer;
             // Only the local player's inventory or one of the cached sources triggers Invalidate.
             // Changes to other inventories are ignored.
             return ChestSourceRules.Watched(
                 inventory,
-                lp != null ? lp.GetInventory() : null,
+                local != null ? local.GetInventory() : null,
                 _cached,
                 chest => chest == null ? null : chest.GetInventory());
         }
@@ -884,17 +884,17 @@ namespace CyriBex.Crafting
             [HarmonyPatch(typeof(Container), nameof(Container.Load))]
             private static void Loaded(Container __instance) { Register(__instance); }
 
-            internal static void Register(Container __instance)
+            internal static void Register(Container container)
             {
-                if (__instance.m_nview == null)
+                if (container.m_nview == null)
                 {
                     return;
                 }
                 // Seeing the same instance again returns early, so Awake followed by Load
                 // registers once.
-                if (Containers.TryGetValue(__instance.m_nview, out Container previous))
+                if (Containers.TryGetValue(container.m_nview, out Container previous))
                 {
-                    if (previous == __instance)
+                    if (previous == container)
                     {
                         return;
                     }
@@ -902,13 +902,13 @@ namespace CyriBex.Crafting
                     // the old one must leave the grid too.
                     Grid.Remove(previous);
                 }
-                Containers[__instance.m_nview] = __instance;
+                Containers[container.m_nview] = container;
                 // Only stationary chests enter the grid. Every chest still goes into Containers,
                 // so destroying it is found.
-                if (ContainerAccess.Stationary(__instance))
+                if (ContainerAccess.Stationary(container))
                 {
-                    Vector3 p = __instance.transform.position;
-                    Grid.Add(__instance, p.x, p.y, p.z);
+                    Vector3 p = container.transform.position;
+                    Grid.Add(container, p.x, p.y, p.z);
                 }
                 Invalidate();
                 // Any change to the grid makes every cached feed answer stale.
@@ -969,11 +969,11 @@ namespace CyriBex.Crafting
                 {
                     return;
                 }
-                Transform res = elementRoot.Find("res_amount");
-                TMP_Text tmp = res == null ? null : res.GetComponent<TMP_Text>();
-                if (tmp != null)
+                Transform amount = elementRoot.Find("res_amount");
+                TMP_Text amountText = amount == null ? null : amount.GetComponent<TMP_Text>();
+                if (amountText != null)
                 {
-                    tmp.color = Color.white;
+                    amountText.color = Color.white;
                 }
             }
 
@@ -1012,9 +1012,9 @@ namespace CyriBex.Crafting
                 // Invalidate runs before the counts below are read, so they reflect the current
                 // chests.
                 Invalidate();
-                Recipe r = __instance.m_craftRecipe;
+                Recipe recipe = __instance.m_craftRecipe;
                 // With no recipe, no chest use or no charge, vanilla runs untouched.
-                if (r == null || !Enabled(player) || !Costs(player))
+                if (recipe == null || !Enabled(player) || !Costs(player))
                 {
                     return true;
                 }
@@ -1027,7 +1027,7 @@ namespace CyriBex.Crafting
                 {
                     InventoryGui gui = InventoryGui.instance;
                     if (gui != null && InventoryGui.IsVisible()
-                        && gui.m_craftRecipe == r && gui.m_craftUpgradeItem == upgrade
+                        && gui.m_craftRecipe == recipe && gui.m_craftUpgradeItem == upgrade
                         && gui.m_craftTimer < 0)
                     {
                         // The timer is set only here, when the guard above holds.
@@ -1035,28 +1035,28 @@ namespace CyriBex.Crafting
                     }
                 };
 
-                if (r.m_requireOnlyOneIngredient)
+                if (recipe.m_requireOnlyOneIngredient)
                 {
-                    int q = Level(__instance);
-                    List<ChestCharge.Need> one = OneMissing(player, r, q, Times(__instance));
+                    int level = Level(__instance);
+                    List<ChestCharge.Need> missing = OneMissing(player, recipe, level, Times(__instance));
                     // Null means no ingredient is coverable; an empty list means the held items
                     // already cover it.
-                    if (one == null)
+                    if (missing == null)
                     {
                         // Every ingredient is short, so the craft is refused.
                         return false;
                     }
                     ChestChargeRules.Step bring = ChestCharge.Bring(
-                        player, r, one, repeat, null, false, CraftIdentity);
+                        player, recipe, missing, repeat, null, false, CraftIdentity);
                     if (bring == ChestChargeRules.Step.Refuse)
                     {
-                        ChestCharge.TellBusy(player, one, false);
+                        ChestCharge.TellBusy(player, missing, false);
                     }
                     // Only Proceed lets vanilla craft. Refuse and any other step skip the
                     // original.
                     return bring == ChestChargeRules.Step.Proceed;
                 }
-                return ChestCharge.Begin(player, r, r.m_resources,
+                return ChestCharge.Begin(player, recipe, recipe.m_resources,
                     Level(__instance), -1, Times(__instance), repeat, true, CraftIdentity);
             }
 
@@ -1064,13 +1064,13 @@ namespace CyriBex.Crafting
             private static ChestChargeRules.PendingAction CraftIdentity()
             {
                 InventoryGui gui = InventoryGui.instance;
-                Player p = Player.m_localPlayer;
-                if (gui == null || p == null)
+                Player player = Player.m_localPlayer;
+                if (gui == null || player == null)
                 {
                     return null;
                 }
                 return ChestChargeRules.PendingAction.Craft(
-                    p, !p.IsDead(), p.GetCurrentCraftingStation(), InventoryGui.IsVisible(),
+                    player, !player.IsDead(), player.GetCurrentCraftingStation(), InventoryGui.IsVisible(),
                     gui.m_craftRecipe, gui.m_craftUpgradeItem, gui.m_selectedRecipe.Recipe,
                     gui.m_selectedRecipe.ItemData, Times(gui));
             }
@@ -1102,11 +1102,11 @@ namespace CyriBex.Crafting
                 }
                 if (recipe.m_requireOnlyOneIngredient)
                 {
-                    int one = Level(__instance);
-                    List<ChestCharge.Need> need = OneMissing(player, recipe, one, Times(__instance));
-                    if (need != null)
+                    int level = Level(__instance);
+                    List<ChestCharge.Need> missing = OneMissing(player, recipe, level, Times(__instance));
+                    if (missing != null)
                     {
-                        ChestCharge.Bring(player, recipe, need, null, null, false, null);
+                        ChestCharge.Bring(player, recipe, missing, null, null, false, null);
                     }
                     return;
                 }
@@ -1146,10 +1146,9 @@ namespace CyriBex.Crafting
                 {
                     return false;
                 }
-                Player p = __instance;
                 // Placement charges at quality level 0 and any item quality, one time. When the
                 // charge completes, Again restamps the press.
-                return ChestCharge.Begin(p, piece, piece.m_resources, 0, -1, 1, () => Again(p, piece), false, null);
+                return ChestCharge.Begin(__instance, piece, piece.m_resources, 0, -1, 1, () => Again(__instance, piece), false, null);
             }
 
             // Runs last, after the original and every other postfix decided.
