@@ -277,11 +277,11 @@ namespace CyriBex.Crafting {
       Entry[] rows = Visible(WorldStations(player.GetPosition()), player.GetLong(ZDOVars.s_playerID, 0L));
       // At least one page, so an empty list still completes the client's snapshot; 300 rows give 3
       // pages of 128, 128 and 44.
-      int pages = Math.Max(1, (rows.Length + 127) / 128);
+      int pages = Math.Max(1, (rows.Length + StationCatalogueRules.PageSize - 1) / StationCatalogueRules.PageSize);
       // Above this the client would reject the count, so no reply is sent.
-      if (pages > 4096) { MwLog.WarnOnce("crafting station catalog size", "Station catalog exceeds the snapshot limit"); return; }
+      if (pages > StationCatalogueRules.MaxPages) { MwLog.WarnOnce("crafting station catalog size", "Station catalog exceeds the snapshot limit"); return; }
       for (var page = 0; page < pages; page++) {
-        Entry[] part = rows.Skip(page * 128).Take(128).ToArray();
+        Entry[] part = rows.Skip(page * StationCatalogueRules.PageSize).Take(StationCatalogueRules.PageSize).ToArray();
         // The layout is id, page, page count and row count, then per row id, prefab, position,
         // fuel and two bools; OnResult reads it in the same order.
         var pkg = new ZPackage(); pkg.Write(id); pkg.Write(page); pkg.Write(pages);
@@ -299,11 +299,11 @@ namespace CyriBex.Crafting {
       // results.
       if (znet == null || !StationCatalogueRules.AcceptServer(
         znet.IsServer(), ReferenceEquals(
-        znet.GetServerPeer()?.m_rpc, rpc), Snapshot.Pending) || pkg == null || pkg.Size() > 32768) return;
+        znet.GetServerPeer()?.m_rpc, rpc), Snapshot.Pending) || pkg == null || pkg.Size() > StationCatalogueRules.MaxPacket) return;
       try {
         if (pkg.ReadString() != _request) return;
         int page = pkg.ReadInt(), count = pkg.ReadInt(), n = pkg.ReadInt();
-        if (n < 0 || n > 128) return;
+        if (n < 0 || n > StationCatalogueRules.PageSize) return;
         Entry[] rows = new Entry[n];
         for (var i = 0; i < n; i++) {
           rows[i] = new Entry { Id = pkg.ReadZDOID(), Prefab = pkg.ReadInt(),
