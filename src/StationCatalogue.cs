@@ -38,9 +38,9 @@ namespace CyriBex.Crafting {
     }
 
     static void Clear() {
-      foreach (var r in Registered) {
-        r.Unregister(RequestRpc);
-        r.Unregister(ResultRpc);
+      foreach (var rpc in Registered) {
+        rpc.Unregister(RequestRpc);
+        rpc.Unregister(ResultRpc);
       }
       Registered.Clear();
       LastRequest.Clear();
@@ -116,13 +116,13 @@ namespace CyriBex.Crafting {
     /// </summary>
     internal static Component Station(GameObject go) {
       if (go == null) return null;
-      Component s = go.GetComponent<Smelter>();
-      if (s == null) s = go.GetComponent<Fermenter>();
-      if (s == null) s = go.GetComponent<CookingStation>();
-      if (s == null) s = go.GetComponent<Beehive>();
-      if (s == null) s = go.GetComponent<Fireplace>();
-      if (s == null) s = go.GetComponent<ShieldGenerator>();
-      return s;
+      Component station = go.GetComponent<Smelter>();
+      if (station == null) station = go.GetComponent<Fermenter>();
+      if (station == null) station = go.GetComponent<CookingStation>();
+      if (station == null) station = go.GetComponent<Beehive>();
+      if (station == null) station = go.GetComponent<Fireplace>();
+      if (station == null) station = go.GetComponent<ShieldGenerator>();
+      return station;
     }
 
     static void Prefabs(ZNetScene scene) {
@@ -131,10 +131,10 @@ namespace CyriBex.Crafting {
       LoadedPrefabs.Clear();
       WorldPrefabs.Clear();
       WardPrefabs.Clear();
-      foreach (GameObject p in scene.m_prefabs) {
-        if (p == null) continue;
-        int id = p.name.GetStableHashCode();
-        Component station = Station(p);
+      foreach (GameObject prefab in scene.m_prefabs) {
+        if (prefab == null) continue;
+        int id = prefab.name.GetStableHashCode();
+        Component station = Station(prefab);
         if (station != null) {
           LoadedPrefabs.Add(id);
           // Fireplaces count as loaded stations but are left out of the world list sent to
@@ -142,7 +142,7 @@ namespace CyriBex.Crafting {
           if (StationCatalogueRules.InWorldList(station is Fireplace))
             WorldPrefabs.Add(id);
         }
-        var ward = p.GetComponent<PrivateArea>();
+        var ward = prefab.GetComponent<PrivateArea>();
         if (ward != null) WardPrefabs[id] = ward.m_radius;
       }
     }
@@ -161,22 +161,22 @@ namespace CyriBex.Crafting {
         _loadedScene = null;
         return LoadedStations;
       }
-      Vector3 ref_ = local.transform.position;
+      Vector3 origin = local.transform.position;
       float range = Automation.StationRange;
       // Prefab hashes are rebuilt when the scene changes.
       Prefabs(scene);
       // Rescans when the scene, the player's exact position or the range changes, or every
       // LoadedScanSeconds; otherwise it only prunes destroyed or now-inaccessible stations.
       if (!ReferenceEquals(scene, _loadedScene) || Time.unscaledTime >= _loadedNext ||
-        !_loadedPosition.Equals(ref_) || _loadedRange != range) {
+        !_loadedPosition.Equals(origin) || _loadedRange != range) {
         _loadedScene = scene;
         _loadedNext = Time.unscaledTime + StationCatalogueRules.LoadedScanSeconds;
-        _loadedPosition = ref_;
+        _loadedPosition = origin;
         _loadedRange = range;
         LoadedStations.Clear();
-        foreach (ZDO zdo in NearbyObjects.Sectors(ref_, range)) {
+        foreach (ZDO zdo in NearbyObjects.Sectors(origin, range)) {
           if (zdo == null || !LoadedPrefabs.Contains(zdo.GetPrefab()) ||
-            !NearbyObjects.Within(ref_, zdo.GetPosition(), range)) continue;
+            !NearbyObjects.Within(origin, zdo.GetPosition(), range)) continue;
           if (!scene.m_instances.TryGetValue(zdo, out ZNetView view) ||
             view == null || !view.IsValid() ||
             zdo.GetLong(ZDOVars.s_creator, 0L) == 0L ||
@@ -204,52 +204,52 @@ namespace CyriBex.Crafting {
     static Vector3 _worldPosition;
     static float _worldRange;
 
-    static Entry[] WorldStations(Vector3 ref_) {
+    static Entry[] WorldStations(Vector3 origin) {
       if (ZDOMan.instance == null || ZNetScene.instance == null) return new Entry[0];
       float range = Automation.StationRange;
       // The cached scan is reused for up to LoadedScanSeconds while the position and range stay
       // exactly the same.
-      if (Time.unscaledTime < _worldNext && _worldPosition.Equals(ref_) && _worldRange == range) return _world;
+      if (Time.unscaledTime < _worldNext && _worldPosition.Equals(origin) && _worldRange == range) return _world;
       _worldNext = Time.unscaledTime + StationCatalogueRules.LoadedScanSeconds;
-      _worldPosition = ref_;
+      _worldPosition = origin;
       _worldRange = range;
       Prefabs(ZNetScene.instance);
-      var list = new List<Entry>();
+      var stations = new List<Entry>();
       var wards = new List<StationCatalogueRules.Ward>();
       // The scan is widened by the largest ward radius so a ward centred outside the range can
       // still cover a listed station, e.g. range 20 and radius 32 give a 52 scan.
       var area = WardPrefabs.Count == 0 ? 0f : WardPrefabs.Values.Max();
-      var zdos = new List<ZDO>();
-      foreach (ZDO zDO in NearbyObjects.Sectors(ref_, range + area)) {
-        int p = zDO.GetPrefab();
-        if (WorldPrefabs.Contains(p)) {
-          if (NearbyObjects.Within(ref_, zDO.GetPosition(), range) && zDO.IsValid() &&
-            zDO.GetLong(ZDOVars.s_creator, 0L) != 0L)
-            list.Add(new Entry { Id = zDO.m_uid, Prefab = p,
-              Position = zDO.GetPosition(), Fuel = zDO.GetFloat(ZDOVars.s_fuel, 0f) });
-        } else if (WardPrefabs.TryGetValue(p, out _) && zDO.IsValid() &&
-          zDO.GetBool(ZDOVars.s_enabled))
-          zdos.Add(zDO);
+      var wardZdos = new List<ZDO>();
+      foreach (ZDO zdo in NearbyObjects.Sectors(origin, range + area)) {
+        int prefab = zdo.GetPrefab();
+        if (WorldPrefabs.Contains(prefab)) {
+          if (NearbyObjects.Within(origin, zdo.GetPosition(), range) && zdo.IsValid() &&
+            zdo.GetLong(ZDOVars.s_creator, 0L) != 0L)
+            stations.Add(new Entry { Id = zdo.m_uid, Prefab = prefab,
+              Position = zdo.GetPosition(), Fuel = zdo.GetFloat(ZDOVars.s_fuel, 0f) });
+        } else if (WardPrefabs.TryGetValue(prefab, out _) && zdo.IsValid() &&
+          zdo.GetBool(ZDOVars.s_enabled))
+          wardZdos.Add(zdo);
       }
-      foreach (ZDO zDO in zdos) {
-        Vector3 at = zDO.GetPosition(); float radius = WardPrefabs[zDO.GetPrefab()];
+      foreach (ZDO zdo in wardZdos) {
+        Vector3 at = zdo.GetPosition(); float radius = WardPrefabs[zdo.GetPrefab()];
         // Only wards that cover a listed station are kept.
-        if (!list.Any(r => SearchRangeRules.Within(
+        if (!stations.Any(r => SearchRangeRules.Within(
           r.Position.x - at.x, 0f, r.Position.z - at.z, radius))) continue;
         // Clamped to 0..MaxPermitted so a bad stored count cannot allocate a huge array.
         int rows = Math.Max(0, Math.Min(StationCatalogueRules.MaxPermitted,
-          zDO.GetInt(ZDOVars.s_permitted, 0)));
-        long[] permitted2 = new long[rows];
+          zdo.GetInt(ZDOVars.s_permitted, 0)));
+        long[] permitted = new long[rows];
         for (var j = 0; j < rows; j++)
-          permitted2[j] = zDO.GetLong("pu_id" + j, 0L);
+          permitted[j] = zdo.GetLong("pu_id" + j, 0L);
         wards.Add(new StationCatalogueRules.Ward {
           X = at.x, Z = at.z, Radius = radius,
-          Creator = zDO.GetLong(ZDOVars.s_creator, 0L),
-          Permitted = permitted2
+          Creator = zdo.GetLong(ZDOVars.s_creator, 0L),
+          Permitted = permitted
         });
       }
       // Stations and wards are replaced together so Visible filters with wards from the same scan.
-      _world = list.ToArray(); _wards = wards.ToArray(); return _world;
+      _world = stations.ToArray(); _wards = wards.ToArray(); return _world;
     }
 
     static Entry[] Visible(Entry[] rows, long player) {
@@ -286,8 +286,8 @@ namespace CyriBex.Crafting {
         // fuel and two bools; OnResult reads it in the same order.
         var pkg = new ZPackage(); pkg.Write(id); pkg.Write(page); pkg.Write(pages);
         pkg.Write(part.Length);
-        foreach (Entry r in part) { pkg.Write(r.Id); pkg.Write(r.Prefab);
-          pkg.Write(r.Position); pkg.Write(r.Fuel);
+        foreach (Entry row in part) { pkg.Write(row.Id); pkg.Write(row.Prefab);
+          pkg.Write(row.Position); pkg.Write(row.Fuel);
           pkg.Write(true); pkg.Write(true); }
         rpc.Invoke(ResultRpc, pkg);
       }
@@ -302,10 +302,10 @@ namespace CyriBex.Crafting {
         znet.GetServerPeer()?.m_rpc, rpc), Snapshot.Pending) || pkg == null || pkg.Size() > StationCatalogueRules.MaxPacket) return;
       try {
         if (pkg.ReadString() != _request) return;
-        int page = pkg.ReadInt(), count = pkg.ReadInt(), n = pkg.ReadInt();
-        if (n < 0 || n > StationCatalogueRules.PageSize) return;
-        Entry[] rows = new Entry[n];
-        for (var i = 0; i < n; i++) {
+        int page = pkg.ReadInt(), pageCount = pkg.ReadInt(), rowCount = pkg.ReadInt();
+        if (rowCount < 0 || rowCount > StationCatalogueRules.PageSize) return;
+        Entry[] rows = new Entry[rowCount];
+        for (var i = 0; i < rowCount; i++) {
           rows[i] = new Entry { Id = pkg.ReadZDOID(), Prefab = pkg.ReadInt(),
             Position = pkg.ReadVector3(), Fuel = pkg.ReadSingle() }; pkg.ReadBool(); pkg.ReadBool();
           if (!Finite(rows[i].Position.x) || !Finite(rows[i].Position.y) ||
@@ -313,7 +313,7 @@ namespace CyriBex.Crafting {
         }
         // Trailing bytes mean the layout differs, so the page is rejected.
         if (pkg.GetPos() != pkg.Size()) return;
-        Snapshot.Add(page, count, rows);
+        Snapshot.Add(page, pageCount, rows);
       } catch (Exception e) when (e is IOException ||
           e is ArgumentException || e is FormatException ||
           e is OverflowException) {}
