@@ -43,7 +43,7 @@ namespace CyriBex.Crafting
                 }
                 // Only a linked first chest in mode 2, with no reserve, goes on to the deferred
                 // fetch below.
-                if(reserve>0||first==null||ChestLink.Mode(first)!=2)return true;
+                if(reserve>0||first==null||ChestLink.Mode(first)!=ChestLink.Requests)return true;
                 source=first.GetInventory().GetAllItems().FirstOrDefault(capable);
             }
             else
@@ -101,7 +101,7 @@ namespace CyriBex.Crafting
                 if(wanted<=0)break;
                 int mode=ChestLink.Ready(container);
                 // Mode 0 chests are never used. Mode 2 chests are skipped while a reserve is kept.
-                if(mode==0||mode==2&&AutomationReserve.Leave>0)continue;
+                if(mode==ChestLink.None||mode==ChestLink.Requests&&AutomationReserve.Leave>0)continue;
                 // A snapshot is iterated because moving items changes the chest inventory.
                 foreach(var item in container.GetInventory().GetAllItems().ToArray())
                 {
@@ -109,7 +109,7 @@ namespace CyriBex.Crafting
                     if(!ChestSource.Matches(item,name,sample.m_quality))continue;
                     int take=Math.Min(wanted,item.m_stack);
                     // Mode 1 subtracts what actually moved, which can be less than take.
-                    if(mode==1)wanted-=ChestCharge.MoveToBag(player,container,item,take);
+                    if(mode==ChestLink.Direct)wanted-=ChestCharge.MoveToBag(player,container,item,take);
                     else
                     {
                         long identity=ChestLink.TakeForInput(container,item,take,owner);
