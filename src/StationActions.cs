@@ -19,10 +19,10 @@ namespace CyriBex.Crafting
         internal static void Open(Component station)
         {
             if (!Ready(station)) return;
-            var link = station.GetComponent<ZNetView>().GetZDO();
+            var stationData = station.GetComponent<ZNetView>().GetZDO();
             // This counts a link under either key. LinkedChest reads only the token, so a link
             // kept only under the legacy key shows as missing.
-            bool persisted = link.GetLong(LinkKey, 0) != 0 || !link.GetZDOID(LegacyLinkKey).IsNone();
+            bool persisted = stationData.GetLong(LinkKey, 0) != 0 || !stationData.GetZDOID(LegacyLinkKey).IsNone();
             var dialog = Kit.Dialog(persisted && LinkedChest(station) == null
                 ? Lang.T("crafting.linked_chest_missing", "Linked chest missing")
                 : Lang.T("crafting.station_actions", "Actions"), 420f);
