@@ -378,9 +378,9 @@ namespace CyriBex.Crafting
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             HorizontalOrVerticalLayoutGroup group = vertical
-                ? (HorizontalOrVerticalLayoutGroup)go.AddComponent<VerticalLayoutGroup>()
+                ? go.AddComponent<VerticalLayoutGroup>()
                 : go.AddComponent<HorizontalLayoutGroup>();
-            group.spacing = 6f;
+            group.spacing = CraftingLayoutRules.RowGap;
             group.childControlWidth = group.childControlHeight = true;
             group.childForceExpandWidth = vertical;
             group.childForceExpandHeight = false;
