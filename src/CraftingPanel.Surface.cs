@@ -172,21 +172,21 @@ namespace CyriBex.Crafting
             // A pending confirmation for this item that no longer matches is cleared, so an
             // earlier first press cannot confirm a changed item.
             if (!armed && _confirmItem == picked) ClearEnchantConfirmation();
-            var @do = armed ? Lang.T("crafting.confirm_recycle", "Confirm recycle")
+            var label = armed ? Lang.T("crafting.confirm_recycle", "Confirm recycle")
                 : Lang.T("crafting.recycle", "Recycle");
             var downgrade = RecycleRules.Downgrades(picked.m_quality);
             // Tier and bonus loss are checked only when recycling does not downgrade and the held
             // count covers the whole stack.
             var tierStep = !downgrade && held >= picked.m_stack &&
                            (EquipmentMethod("Rarity", "TryGetTier", null, false)
-                               ?.Invoke(null, new object[] { picked, null }) is bool calc && calc);
+                               ?.Invoke(null, new object[] { picked, null }) is bool hasTier && hasTier);
             var bonusLost = !downgrade && held >= picked.m_stack && HasRecycleBonuses(picked);
             var result = status == RecycleIneligibleReason.NoItem
                 ? ("", "", false)
                 : RecycleCardRules.Result(picked.m_quality, picked.m_stack, held,
                     tierStep, bonusLost);
             _recycleCard.Paint(picked, key, data, tier, result, tradables,
-                fee, held, line, @do, status);
+                fee, held, line, label, status);
         }
 
         private static void DoRecycle()
@@ -287,8 +287,8 @@ namespace CyriBex.Crafting
 
         private static bool RecipeRowsShown()
         {
-            foreach (var e in RecipeControls)
-                if (e.Control == null) return false;
+            foreach (var control in RecipeControls)
+                if (control.Control == null) return false;
             return true;
         }
 
@@ -297,16 +297,16 @@ namespace CyriBex.Crafting
             RectTransform anchor = null;
             _craftViewport?.RefreshSelection();
             var pair = _owner.m_selectedRecipe;
-            foreach (var e in RecipeControls)
+            foreach (var control in RecipeControls)
             {
-                if (e.Star) continue;
-                var chosen = e.Recipe == pair.Recipe && e.Item == pair.ItemData;
+                if (control.Star) continue;
+                var chosen = control.Recipe == pair.Recipe && control.Item == pair.ItemData;
                 // The pattern match checks only the reference, so the extra != null uses Unity's
                 // check for destroyed objects. Selection is written only when it differs, to avoid
                 // redundant setter calls.
-                if (e.Control is KitRow row && row != null && row.Selected != chosen) row.Selected = chosen;
-                if (e.Control is KitSlot tile && tile != null && tile.Chosen != chosen) tile.Chosen = chosen;
-                if (chosen) anchor = (RectTransform)e.Control.transform;
+                if (control.Control is KitRow row && row != null && row.Selected != chosen) row.Selected = chosen;
+                if (control.Control is KitSlot tile && tile != null && tile.Chosen != chosen) tile.Chosen = chosen;
+                if (chosen) anchor = (RectTransform)control.Control.transform;
             }
             return anchor;
         }
@@ -331,8 +331,8 @@ namespace CyriBex.Crafting
             // hierarchy.
             if (_hostPanel == null || !_hostPanel.gameObject.activeInHierarchy)
                 return false;
-            foreach (var e in NativeGroups)
-                if (e.Key != null && target.IsChildOf(e.Key.transform)) return true;
+            foreach (var entry in NativeGroups)
+                if (entry.Key != null && target.IsChildOf(entry.Key.transform)) return true;
             return false;
         }
 
@@ -363,10 +363,10 @@ namespace CyriBex.Crafting
                 {
                     if (pair.InterfaceElement == null ||
                         !target.IsChildOf(pair.InterfaceElement.transform)) continue;
-                    var control = RecipeControls.Find(e => !e.Star &&
-                        e.Recipe == pair.Recipe && e.Item == pair.ItemData &&
-                        e.Control != null && e.Control.isActiveAndEnabled &&
-                        e.Control.IsInteractable());
+                    var control = RecipeControls.Find(candidate => !candidate.Star &&
+                        candidate.Recipe == pair.Recipe && candidate.Item == pair.ItemData &&
+                        candidate.Control != null && candidate.Control.isActiveAndEnabled &&
+                        candidate.Control.IsInteractable());
                     if (control != null) return control.Control.gameObject;
                 }
             }
@@ -482,19 +482,19 @@ namespace CyriBex.Crafting
                 _hostPanel.gameObject.SetActive(false);
                 UnityEngine.Object.Destroy(_hostPanel.gameObject);
             }
-            foreach (var e in NativeGroups)
+            foreach (var entry in NativeGroups)
             {
-                if (e.Key == null) continue;
-                e.Key.alpha = e.Value[0];
-                e.Key.blocksRaycasts = e.Value[1] != 0f;
-                e.Key.interactable = e.Value[2] != 0f;
+                if (entry.Key == null) continue;
+                entry.Key.alpha = entry.Value[0];
+                entry.Key.blocksRaycasts = entry.Value[1] != 0f;
+                entry.Key.interactable = entry.Value[2] != 0f;
                 // Saved values are restored first. Only groups this code added are then destroyed.
-                if (AddedGroups.Contains(e.Key)) UnityEngine.Object.Destroy(e.Key);
+                if (AddedGroups.Contains(entry.Key)) UnityEngine.Object.Destroy(entry.Key);
             }
             NativeGroups.Clear();
             AddedGroups.Clear();
-            foreach (var e in NativeGraphics)
-                if (e.Key != null) e.Key.enabled = e.Value;
+            foreach (var entry in NativeGraphics)
+                if (entry.Key != null) entry.Key.enabled = entry.Value;
             NativeGraphics.Clear();
             if (_nativeList != null && _nativeListShown) _nativeList.SetActive(true);
             _nativeList = null;
