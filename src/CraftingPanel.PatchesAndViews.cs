@@ -486,17 +486,17 @@ namespace CyriBex.Crafting
                     else if (grid)
                     {
                         Place(cell.Grid, line);
-                        for (int i2 = 0; i2 < 4; i2++)
+                        for (int j = 0; j < 4; j++)
                         {
-                            KitSlot slot = cell.Slots[i2];
+                            KitSlot slot = cell.Slots[j];
                             // A grid line holds at most four items; slots past the line's count
                             // are hidden.
-                            slot.gameObject.SetActive(i2 < line.Items.Count);
-                            if (i2 >= line.Items.Count) continue;
+                            slot.gameObject.SetActive(j < line.Items.Count);
+                            if (j >= line.Items.Count) continue;
                             // Declared inside the loop body, so each slot's click, focus and move
                             // handlers capture their own item and control.
-                            int item = line.Items[i2];
-                            var control = cell.Controls[i2];
+                            int item = line.Items[j];
+                            var control = cell.Controls[j];
                             BindControl(control, item);
                             slot.Icon = Icon(item);
                             slot.Dimmed = !keys[item].Ready;
@@ -548,13 +548,13 @@ namespace CyriBex.Crafting
                 dirty = false;
                 list.Touch();
             }
-            private void Register(Cell c, RecipeViewportRules.Line line)
+            private void Register(Cell cell, RecipeViewportRules.Line line)
             {
                 if (line.Header) return;
                 // A grid registers one control per item; a list row registers its row control and
                 // its star control.
-                if (grid) { for (int i = 0; i < line.Items.Count; i++) RecipeControls.Add(c.Controls[i]); }
-                else { RecipeControls.Add(c.Parts.Control); RecipeControls.Add(c.Parts.StarControl); }
+                if (grid) { for (int i = 0; i < line.Items.Count; i++) RecipeControls.Add(cell.Controls[i]); }
+                else { RecipeControls.Add(cell.Parts.Control); RecipeControls.Add(cell.Parts.StarControl); }
             }
             private void Navigate(int index, AxisEventData data, bool star = false)
             {
@@ -603,8 +603,7 @@ namespace CyriBex.Crafting
                 // An existing item uses its own icon; otherwise the default icon of the recipe's
                 // result is used.
                 if (keys[index].Item is ItemDrop.ItemData item) return IconOf(item);
-                Sprite sprite = ItemIcons.Default(((Recipe)keys[index].Recipe).m_item);
-                return sprite;
+                return ItemIcons.Default(((Recipe)keys[index].Recipe).m_item);
             }
             private bool Chosen(int index)
             {
