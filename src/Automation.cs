@@ -131,14 +131,14 @@ namespace CyriBex.Crafting
                 StationState state;
                 return _states.TryGetValue(id,out state)?state.Station:null;
             }
-            RowView Create(StationState s)
+            RowView Create(StationState state)
             {
-                var id=s.Id;
-                var v=new RowView{Row=List.AddRow(s.Name)};
-                v.Row.Hairline=true;
-                if(s.Hive)
+                var id=state.Id;
+                var view=new RowView{Row=List.AddRow(state.Name)};
+                view.Row.Hairline=true;
+                if(state.Hive)
                 {
-                    v.Collect=Kit.Button(v.Row.Slot,Lang.T("crafting.collect","Collect"),delegate{
+                    view.Collect=Kit.Button(view.Row.Slot,Lang.T("crafting.collect","Collect"),delegate{
                         // Looks the station up by id at click time, because the component can be
                         // unloaded or replaced after the row was built.
                         var station=Current(id);
@@ -148,15 +148,15 @@ namespace CyriBex.Crafting
                             if(hive!=null)hive.Interact(Player.m_localPlayer,false,false);
                         }
                     });
-                    v.Collect.Compact=true;
+                    view.Collect.Compact=true;
                 }
-                if(s.HasFeed)
+                if(state.HasFeed)
                 {
-                    v.Actions=Kit.Button(v.Row.Slot,Lang.T("crafting.station_actions","Actions"),delegate{StationActions.Open(Current(id));});
-                    v.Actions.Compact=true;
-                    v.Meter=Kit.Meter(v.Row.Slot);v.Meter.GetComponent<LayoutElement>().preferredWidth=80;
+                    view.Actions=Kit.Button(view.Row.Slot,Lang.T("crafting.station_actions","Actions"),delegate{StationActions.Open(Current(id));});
+                    view.Actions.Compact=true;
+                    view.Meter=Kit.Meter(view.Row.Slot);view.Meter.GetComponent<LayoutElement>().preferredWidth=80;
                 }
-                return v;
+                return view;
             }
             internal void Refresh()
             {
@@ -195,18 +195,18 @@ namespace CyriBex.Crafting
                 for(int i=0;i<_order.Count;i++)if(_order[i].GetSiblingIndex()!=i)_order[i].SetSiblingIndex(i);
                 foreach(var s in states)
                 {
-                    var v=_rows[s.Id];
+                    var view=_rows[s.Id];
                     var sub=AutomationRules.StationContents(s.Contents,Vector3.Distance(origin,s.Position).ToString("0")+" m");
-                    if(sub!=v.Sub){v.Sub=sub;v.Row.SetSub(sub,false);}
+                    if(sub!=view.Sub){view.Sub=sub;view.Row.SetSub(sub,false);}
                     // Rows are faint exactly when the master switch is off; the property is
                     // assigned only when it is out of step.
-                    if(v.Row.Faint==Automation._master.Value)v.Row.Faint=!Automation._master.Value;
+                    if(view.Row.Faint==Automation._master.Value)view.Row.Faint=!Automation._master.Value;
                     var inRange=Automation.CanUseStation(s.Station);
                     // Unloaded stations have no component, so their meter is hidden and receives
                     // no progress.
-                    if(v.Meter!=null){if(v.Meter.gameObject.activeSelf!=(s.Station!=null))v.Meter.gameObject.SetActive(s.Station!=null);if(s.Station!=null)v.Meter.Set(s.Progress,s.Time);}
-                    if(v.Actions!=null)v.Actions.Interactable=StationActions.Ready(s.Station);
-                    if(v.Collect!=null)v.Collect.Interactable=s.Count>0&&inRange;
+                    if(view.Meter!=null){if(view.Meter.gameObject.activeSelf!=(s.Station!=null))view.Meter.gameObject.SetActive(s.Station!=null);if(s.Station!=null)view.Meter.Set(s.Progress,s.Time);}
+                    if(view.Actions!=null)view.Actions.Interactable=StationActions.Ready(s.Station);
+                    if(view.Collect!=null)view.Collect.Interactable=s.Count>0&&inRange;
                 }
             }
         }
@@ -282,55 +282,55 @@ namespace CyriBex.Crafting
         {
             // Count starts at -1 and is set only for smelters, fermenters, cooking stations and
             // hives; other stations keep -1.
-            var s=new StationState{Id=station.GetComponent<ZNetView>().GetZDO().m_uid,Position=station.transform.position,Station=station,Name=StationName(station),Count=-1,Contents="Empty",Time="",Hive=station is Beehive,HasFeed=station is Smelter||station is CookingStation||station is Fermenter};
+            var state=new StationState{Id=station.GetComponent<ZNetView>().GetZDO().m_uid,Position=station.transform.position,Station=station,Name=StationName(station),Count=-1,Contents="Empty",Time="",Hive=station is Beehive,HasFeed=station is Smelter||station is CookingStation||station is Fermenter};
             var smelter=station as Smelter;if(smelter!=null)
             {
-                s.Name=Localize(smelter.m_name);s.Count=smelter.GetQueueSize();
-                s.Contents=AutomationRules.StationContents(ItemName(smelter.GetQueuedOre()),s.Count+"/"+SmelterCapacity.Ore(smelter),smelter.m_maxFuel>0?Localize(smelter.m_fuelItem?.m_itemData?.m_shared?.m_name)+" "+smelter.GetFuel().ToString("0"):"");
+                state.Name=Localize(smelter.m_name);state.Count=smelter.GetQueueSize();
+                state.Contents=AutomationRules.StationContents(ItemName(smelter.GetQueuedOre()),state.Count+"/"+SmelterCapacity.Ore(smelter),smelter.m_maxFuel>0?Localize(smelter.m_fuelItem?.m_itemData?.m_shared?.m_name)+" "+smelter.GetFuel().ToString("0"):"");
                 // The .01 floor avoids division by zero. With a bake timer of 15 and 30 seconds
                 // per product, progress is 0.5.
-                if(s.Count>0){s.Time=AutomationRules.ProgressText(smelter.m_secPerProduct,smelter.GetBakeTimer());s.Progress=smelter.GetBakeTimer()/Math.Max(.01f,smelter.m_secPerProduct);}
+                if(state.Count>0){state.Time=AutomationRules.ProgressText(smelter.m_secPerProduct,smelter.GetBakeTimer());state.Progress=smelter.GetBakeTimer()/Math.Max(.01f,smelter.m_secPerProduct);}
             }
             else
             {
                 var fermenter=station as Fermenter;if(fermenter!=null)
                 {
                     // A fermenter counts as 1 when it holds anything, otherwise 0.
-                    s.Name=Localize(fermenter.m_name);s.Count=fermenter.GetContent()!=0?1:0;
-                    if(s.Count>0){s.Contents=Localize(fermenter.GetContentName());s.Time=AutomationRules.ProgressText(fermenter.m_fermentationDuration,fermenter.GetFermentationTime());s.Progress=(float)(fermenter.GetFermentationTime()/Math.Max(.01f,fermenter.m_fermentationDuration));}
+                    state.Name=Localize(fermenter.m_name);state.Count=fermenter.GetContent()!=0?1:0;
+                    if(state.Count>0){state.Contents=Localize(fermenter.GetContentName());state.Time=AutomationRules.ProgressText(fermenter.m_fermentationDuration,fermenter.GetFermentationTime());state.Progress=(float)(fermenter.GetFermentationTime()/Math.Max(.01f,fermenter.m_fermentationDuration));}
                 }
                 else
                 {
                     var cooking=station as CookingStation;
                     if(cooking!=null)
                     {
-                        s.Name=Localize(cooking.m_name);s.Count=0;var items=new List<string>();double first=double.MaxValue;
+                        state.Name=Localize(cooking.m_name);state.Count=0;var items=new List<string>();double first=double.MaxValue;
                         for(int i=0;i<cooking.m_slots.Length;i++)
                         {
                             string item;float time;CookingStation.Status status;bool done;
                             cooking.GetSlot(i,out item,out time,out status,out done);
-                            if(string.IsNullOrEmpty(item))continue;items.Add(ItemName(item));s.Count++;
+                            if(string.IsNullOrEmpty(item))continue;items.Add(ItemName(item));state.Count++;
                             var rule=cooking.m_conversion.FirstOrDefault(c=>c.m_from!=null&&c.m_from.name==item);
                             // The slot with the least remaining time is shown. Done and burnt
                             // slots count 0 remaining, so they win over unfinished ones. With 12 s
                             // and 5 s left, the 5 s slot is shown. Ties keep the earlier slot.
-                            if(rule!=null){float remaining=status==CookingStation.Status.NotDone?Math.Max(0,rule.m_cookTime-time):0;if(remaining<first){first=remaining;s.Time=status==CookingStation.Status.Burnt?Lang.T("crafting.burned","Burned"):status==CookingStation.Status.NotDone?AutomationRules.ProgressText(rule.m_cookTime,time):Lang.T("crafting.ready","Ready");s.Progress=time/Math.Max(.01f,rule.m_cookTime);}}
+                            if(rule!=null){float remaining=status==CookingStation.Status.NotDone?Math.Max(0,rule.m_cookTime-time):0;if(remaining<first){first=remaining;state.Time=status==CookingStation.Status.Burnt?Lang.T("crafting.burned","Burned"):status==CookingStation.Status.NotDone?AutomationRules.ProgressText(rule.m_cookTime,time):Lang.T("crafting.ready","Ready");state.Progress=time/Math.Max(.01f,rule.m_cookTime);}}
                         }
-                        if(items.Count>0)s.Contents=string.Join(", ",items);
+                        if(items.Count>0)state.Contents=string.Join(", ",items);
                     }
                     else
                     {
                         var hive=station as Beehive;
-                        if(hive!=null){s.Name=Localize(hive.m_name);s.Count=hive.GetHoneyLevel();s.Contents=Localize(hive.m_honeyItem.m_itemData.m_shared.m_name)+" "+s.Count+"/"+hive.m_maxHoney;}
-                        else s.Contents="Fuel "+station.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0).ToString("0.#");
+                        if(hive!=null){state.Name=Localize(hive.m_name);state.Count=hive.GetHoneyLevel();state.Contents=Localize(hive.m_honeyItem.m_itemData.m_shared.m_name)+" "+state.Count+"/"+hive.m_maxHoney;}
+                        else state.Contents="Fuel "+station.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0).ToString("0.#");
                     }
                 }
             }
-            return s;
+            return state;
         }
-        static string StationName(Component s)
+        static string StationName(Component station)
         {
-            var smelter=s as Smelter;if(smelter!=null)return Localize(smelter.m_name);var fermenter=s as Fermenter;if(fermenter!=null)return Localize(fermenter.m_name);var cooking=s as CookingStation;if(cooking!=null)return Localize(cooking.m_name);var hive=s as Beehive;if(hive!=null)return Localize(hive.m_name);var fire=s as Fireplace;if(fire!=null)return Localize(fire.m_name);var shield=s as ShieldGenerator;return Localize(shield==null?s.name:shield.m_name);
+            var smelter=station as Smelter;if(smelter!=null)return Localize(smelter.m_name);var fermenter=station as Fermenter;if(fermenter!=null)return Localize(fermenter.m_name);var cooking=station as CookingStation;if(cooking!=null)return Localize(cooking.m_name);var hive=station as Beehive;if(hive!=null)return Localize(hive.m_name);var fire=station as Fireplace;if(fire!=null)return Localize(fire.m_name);var shield=station as ShieldGenerator;return Localize(shield==null?station.name:shield.m_name);
         }
         sealed class Candidate
         {
@@ -355,15 +355,15 @@ namespace CyriBex.Crafting
         }
         static List<StationState> Stations(Vector3 origin)
         {
-            var entries=new Dictionary<ZDOID,Candidate>();
-            foreach(var entry in StationCatalogue.Read())entries[entry.Id]=new Candidate{Id=entry.Id,Position=entry.Position,Entry=entry};
+            var candidates=new Dictionary<ZDOID,Candidate>();
+            foreach(var entry in StationCatalogue.Read())candidates[entry.Id]=new Candidate{Id=entry.Id,Position=entry.Position,Entry=entry};
             // Loaded stations overwrite catalogue entries with the same id, so the live component
             // takes precedence.
-            foreach(var station in StationCatalogue.Loaded()){var id=station.GetComponent<ZNetView>().GetZDO().m_uid;entries[id]=new Candidate{Id=id,Position=station.transform.position,Station=station};}
-            foreach(var candidate in entries.Values)candidate.Distance=Vector3.Distance(origin,candidate.Position);
+            foreach(var station in StationCatalogue.Loaded()){var id=station.GetComponent<ZNetView>().GetZDO().m_uid;candidates[id]=new Candidate{Id=id,Position=station.transform.position,Station=station};}
+            foreach(var candidate in candidates.Values)candidate.Distance=Vector3.Distance(origin,candidate.Position);
             // Ties in distance are broken by id, so equal distances keep a stable order between
             // refreshes.
-            var ordered=entries.Values.OrderBy(c=>c.Distance).ThenBy(c=>c.Id.UserID).ThenBy(c=>c.Id.ID).ToList();
+            var ordered=candidates.Values.OrderBy(c=>c.Distance).ThenBy(c=>c.Id.UserID).ThenBy(c=>c.Id.ID).ToList();
             // The fireplace flags line up with ordered by index, so show[i] applies to ordered[i].
             var show=AutomationRules.Shown(ordered.Select(c=>c.Station is Fireplace).ToList());
             var states=new List<StationState>();
