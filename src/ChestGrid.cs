@@ -112,9 +112,9 @@ namespace CyriBex.Crafting
         private static int Collect(List<Entry> entries, float x, float y, float z,
             float range, List<T> found)
         {
-            foreach (var e in entries)
-                if (SearchRangeRules.Within(e.X - x, e.Y - y, e.Z - z, range))
-                    found.Add(e.Item);
+            foreach (var entry in entries)
+                if (SearchRangeRules.Within(entry.X - x, entry.Y - y, entry.Z - z, range))
+                    found.Add(entry.Item);
             // The count is every entry in the cell, in range or not.
             return entries.Count;
         }

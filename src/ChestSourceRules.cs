@@ -63,9 +63,9 @@ namespace CyriBex.Crafting
         {
             // An empty plan passes the checks and takes nothing.
             if (plan == null) return false;
-            foreach (var w in plan)
-                if (w.Amount < 0 || !eligible(w.ChestId) || available(w.ChestId) < w.Amount) return false;
-            foreach (var w in plan) take(w.ChestId, w.Amount);
+            foreach (var withdrawal in plan)
+                if (withdrawal.Amount < 0 || !eligible(withdrawal.ChestId) || available(withdrawal.ChestId) < withdrawal.Amount) return false;
+            foreach (var withdrawal in plan) take(withdrawal.ChestId, withdrawal.Amount);
             return true;
         }
 

@@ -13,11 +13,11 @@ namespace CyriBex.Crafting
     internal static class ChestStore
     {
         // ChestLink answers: no chest, a local chest, a linked chest.
-        const int Missing = 0, Ready = 1, Linked = 2;
+        const int Missing = ChestLink.None, Ready = ChestLink.Direct, Linked = ChestLink.Requests;
         /// <summary>
         /// The ChestLink.Mode value of a chest that takes no output.
         /// </summary>
-        const int ModeOff = 0;
+        const int ModeOff = ChestLink.None;
 
         private static readonly List<Due> Owed = new List<Due>();
         private static float _owedNext;
@@ -97,8 +97,8 @@ namespace CyriBex.Crafting
         {
             // Chests holding the item come first and keep their order, then the rest. A null chest
             // never holds, so it falls into the second pass.
-            foreach (var c in chests) if (Holds(c, item)) yield return c;
-            foreach (var c in chests) if (!Holds(c, item)) yield return c;
+            foreach (var chest in chests) if (Holds(chest, item)) yield return chest;
+            foreach (var chest in chests) if (!Holds(chest, item)) yield return chest;
         }
         static bool Holds(Container chest, ItemDrop.ItemData item)
         { return chest != null && chest.GetInventory() != null && chest.GetInventory().HaveItem(item.m_shared.m_name, true); }

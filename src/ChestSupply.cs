@@ -36,8 +36,8 @@ namespace CyriBex.Crafting
             if (piece == null || sets <= 0 || !ChestSource.Enabled(player)) return Ready;
             var need = ChestCharge.Missing(player, piece.m_resources, 0, -1, sets);
             switch (ChestCharge.Secure(player, job, need, resume, null,
-                identify == null ? (Func<ChestChargeRules.PendingAction>)null
-                    : () => { var job0 = identify(); return job0 == null ? null : new ChestChargeRules.PendingAction("plant", job0); }))
+                identify == null ? null
+                    : () => { var parts = identify(); return parts == null ? null : new ChestChargeRules.PendingAction("plant", parts); }))
             {
                 case ChestChargeRules.Step.Wait: return Waiting;
                 case ChestChargeRules.Step.Proceed: return Ready;

@@ -12,7 +12,7 @@ namespace CyriBex.Crafting
     internal static class CookingFeed
     {
         // ChestLink.Mode of a linked chest.
-        const int Linked = 2;
+        const int Linked = ChestLink.Requests;
 
         static readonly List<ItemDrop.ItemData> Items = new List<ItemDrop.ItemData>();
 
@@ -31,67 +31,67 @@ namespace CyriBex.Crafting
         {
             internal static void Postfix(CookingStation __instance)
             {
-                var s = __instance;
+                var station = __instance;
                 // Only the owning client automates a station.
-                if (s == null || !Automation.Cook || !Automation.StationEnabled(s) || !Mine(s.m_nview)) return;
+                if (station == null || !Automation.Cook || !Automation.StationEnabled(station) || !Mine(station.m_nview)) return;
                 var emptyOutput = AutomationRules.EmptiesCooking(Automation.Cook, Automation.StoreOutput);
                 int empty = 0, busy = 0;
-                for (var i = 0; i < s.m_slots.Length; i++)
+                for (var i = 0; i < station.m_slots.Length; i++)
                 {
-                    s.GetSlot(i, out var item, out _, out var status, out _);
+                    station.GetSlot(i, out var item, out _, out var status, out _);
                     if (item == "") empty++;
                     else if (emptyOutput && status != CookingStation.Status.NotDone) busy++;
                 }
-                var burnable = !s.m_requireFire || s.IsFireLit();
+                var burnable = !station.m_requireFire || station.IsFireLit();
                 // A FeedAmount above 0 for one unit means the station has room for fuel.
-                var fuelNeeded = s.m_useFuel && s.m_fuelItem != null && AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, 1) > 0;
+                var fuelNeeded = station.m_useFuel && station.m_fuelItem != null && AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, 1) > 0;
                 if (!AutomationRules.NeedsCookingPass(busy > 0, fuelNeeded, empty > 0, burnable)) return;
-                var chests = Sources(s);
+                var chests = Sources(station);
                 if (chests.Length == 0) return;
                 if (busy > 0)
                 {
                     // Store every finished slot and count the free slots again.
-                    var dropAt = s.m_spawnPoint != null ? s.m_spawnPoint.position : s.transform.position;
+                    var dropAt = station.m_spawnPoint != null ? station.m_spawnPoint.position : station.transform.position;
                     // Storing frees slots, so free slots are counted again.
                     empty = 0;
-                    for (var i = 0; i < s.m_slots.Length; i++)
+                    for (var i = 0; i < station.m_slots.Length; i++)
                     {
-                        s.GetSlot(i, out var item, out _, out var status, out var cheated);
+                        station.GetSlot(i, out var item, out _, out var status, out var cheated);
                         if (item == "") empty++;
                         else if (emptyOutput && status != CookingStation.Status.NotDone)
                         {
                             // An unknown prefab leaves producer null. Item then returns null, the
                             // store fails and the slot keeps its item.
                             var producer = ObjectDB.instance.GetItemPrefab(item)?.GetComponent<ItemDrop>();
-                            if (Store(chests, producer, 1, cheated || CheatUtils.IsCheated(s.m_nview.GetZDO()), dropAt, s.m_nview.GetZDO().m_uid))
+                            if (Store(chests, producer, 1, cheated || CheatUtils.IsCheated(station.m_nview.GetZDO()), dropAt, station.m_nview.GetZDO().m_uid))
                             {
                                 // A slot is cleared only after its output was stored whole, and
                                 // every client is told to clear its visual.
-                                s.SetSlot(i, "", 0f, CookingStation.Status.NotDone, false, 0L);
-                                s.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetSlotVisual", i, "");
+                                station.SetSlot(i, "", 0f, CookingStation.Status.NotDone, false, 0L);
+                                station.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetSlotVisual", i, "");
                                 empty++;
                             }
                         }
                     }
                 }
-                var feedFuel = !Everlit.Keeps(s) && s.m_useFuel && s.m_fuelItem != null;
+                var feedFuel = !Everlit.Keeps(station) && station.m_useFuel && station.m_fuelItem != null;
                 // Stop when fuel is not needed or not fed and there is no free slot with fire to
                 // use.
-                if ((!feedFuel || AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, 1) <= 0) && (empty <= 0 || !burnable)) return;
-                var asks = StationAsks.Of(s);
+                if ((!feedFuel || AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, 1) <= 0) && (empty <= 0 || !burnable)) return;
+                var asks = StationAsks.Of(station);
                 // The ceiling is read once per pass. Linked chests are skipped past it, while
                 // local chests still feed.
                 var mayAsk = asks.MayAsk();
                 var fetched = false;
                 foreach (var chest in chests)
                 {
-                    var asksShop = ChestLink.Mode(chest) == Linked;
-                    if (asksShop && !mayAsk) continue;
+                    var linked = ChestLink.Mode(chest) == Linked;
+                    if (linked && !mayAsk) continue;
                     // At most one linked fuel ask per pass.
-                    var feedsFuel = feedFuel && !(asksShop && fetched) && AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, 1) > 0;
+                    var feedsFuel = feedFuel && !(linked && fetched) && AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, 1) > 0;
                     // Linked grants land later and hold no slot yet, so they count against the
                     // reserved empty count instead of a real free slot.
-                    var feedsItem = burnable && (asksShop ? empty > 0 : s.GetFreeSlot() >= 0);
+                    var feedsItem = burnable && (linked ? empty > 0 : station.GetFreeSlot() >= 0);
                     if (!feedsFuel && !feedsItem) continue;
                     var all = chest.GetInventory().GetAllItems();
                     if (all.Count == 0) continue;
@@ -102,16 +102,16 @@ namespace CyriBex.Crafting
                     {
                         // Checked again for each stack, because each take changes fuel and free
                         // slots.
-                        feedsFuel = feedFuel && !(asksShop && fetched) && AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, 1) > 0;
-                        feedsItem = burnable && (asksShop ? empty > 0 : s.GetFreeSlot() >= 0);
+                        feedsFuel = feedFuel && !(linked && fetched) && AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, 1) > 0;
+                        feedsItem = burnable && (linked ? empty > 0 : station.GetFreeSlot() >= 0);
                         if (!feedsFuel && !feedsItem) break;
                         var stack = Items[k];
                         if (stack.m_dropPrefab == null) continue;
                         // Fuel first.
-                        if (feedFuel && stack.m_dropPrefab.name == s.m_fuelItem.name
-                            && AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, stack.m_stack) > 0)
+                        if (feedFuel && stack.m_dropPrefab.name == station.m_fuelItem.name
+                            && AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, stack.m_stack) > 0)
                         {
-                            if (asksShop)
+                            if (linked)
                             {
                                 if (fetched) continue;
                                 var ticket = ChestLink.Feed(chest, stack, 1, (granted, units) =>
@@ -119,23 +119,23 @@ namespace CyriBex.Crafting
                                     // At grant time, ownership and fuel room are checked again.
                                     // The callback returns 1 when it added the unit and 0 when it
                                     // did not.
-                                    if (s == null || !Mine(s.m_nview) || AutomationRules.FeedAmount(s.GetFuel(), s.m_maxFuel, units) <= 0) return 0;
-                                    s.RPC_AddFuel(0L);
+                                    if (station == null || !Mine(station.m_nview) || AutomationRules.FeedAmount(station.GetFuel(), station.m_maxFuel, units) <= 0) return 0;
+                                    station.RPC_AddFuel(0L);
                                     return 1;
-                                }, s.m_nview.GetZDO().m_uid);
+                                }, station.m_nview.GetZDO().m_uid);
                                 asks.Add(ticket);
                                 // Only a sent ask (nonzero ticket) blocks further linked fuel asks
                                 // this pass.
                                 fetched = ticket != 0L;
                             }
                             else if (ChestStore.Take(chest, stack, 1) > 0)
-                                s.RPC_AddFuel(0L);
+                                station.RPC_AddFuel(0L);
                         }
-                        else if (asksShop ? empty > 0 : s.GetFreeSlot() >= 0)
+                        else if (linked ? empty > 0 : station.GetFreeSlot() >= 0)
                         {
-                            if (burnable && s.IsItemAllowed(stack.m_dropPrefab.name))
+                            if (burnable && station.IsItemAllowed(stack.m_dropPrefab.name))
                             {
-                                if (asksShop)
+                                if (linked)
                                 {
                                     // The name and cheated flag are read now, because the stack
                                     // may change before the grant arrives.
@@ -143,16 +143,16 @@ namespace CyriBex.Crafting
                                     var cheated = stack.m_cheated;
                                     var ticket = ChestLink.Feed(chest, stack, 1, (granted, units) =>
                                     {
-                                        if (s == null || !Mine(s.m_nview) || s.GetFreeSlot() < 0 || (s.m_requireFire && !s.IsFireLit())) return 0;
-                                        s.RPC_AddItem(0L, food, cheated);
+                                        if (station == null || !Mine(station.m_nview) || station.GetFreeSlot() < 0 || (station.m_requireFire && !station.IsFireLit())) return 0;
+                                        station.RPC_AddItem(0L, food, cheated);
                                         return 1;
-                                    }, s.m_nview.GetZDO().m_uid);
+                                    }, station.m_nview.GetZDO().m_uid);
                                     asks.Add(ticket);
                                     // A sent ask reserves one empty slot for its pending grant.
                                     if (ticket != 0L) empty--;
                                 }
                                 else if (ChestStore.Take(chest, stack, 1) > 0)
-                                    s.RPC_AddItem(0L, stack.m_dropPrefab.name, stack.m_cheated);
+                                    station.RPC_AddItem(0L, stack.m_dropPrefab.name, stack.m_cheated);
                             }
                         }
                     }
@@ -166,19 +166,19 @@ namespace CyriBex.Crafting
         {
             internal static void Postfix(Fermenter __instance)
             {
-                var s = __instance;
-                if (s == null || !Automation.Cook || !Automation.StationEnabled(s) || !Mine(s.m_nview)) return;
-                var status = s.GetStatus();
+                var fermenter = __instance;
+                if (fermenter == null || !Automation.Cook || !Automation.StationEnabled(fermenter) || !Mine(fermenter.m_nview)) return;
+                var status = fermenter.GetStatus();
                 var emptyOutput = AutomationRules.EmptiesCooking(Automation.Cook, Automation.StoreOutput);
-                if (!AutomationRules.NeedsFermenterPass(status == Fermenter.Status.Ready, emptyOutput, status == Fermenter.Status.Empty, s.m_hasRoof, s.m_exposed)) return;
-                var chests = Sources(s);
+                if (!AutomationRules.NeedsFermenterPass(status == Fermenter.Status.Ready, emptyOutput, status == Fermenter.Status.Empty, fermenter.m_hasRoof, fermenter.m_exposed)) return;
+                var chests = Sources(fermenter);
                 if (chests.Length == 0) return;
                 // A finished batch goes to the chests whole before anything new is added.
-                if (s.GetStatus() == Fermenter.Status.Ready && AutomationRules.EmptiesCooking(Automation.Cook, Automation.StoreOutput))
+                if (fermenter.GetStatus() == Fermenter.Status.Ready && AutomationRules.EmptiesCooking(Automation.Cook, Automation.StoreOutput))
                 {
-                    var zdo = s.m_nview.GetZDO();
-                    var conversion = FindConversion(s.m_conversion, s.GetContent());
-                    var dropAt = s.m_outputPoint != null ? s.m_outputPoint.position : s.transform.position;
+                    var zdo = fermenter.m_nview.GetZDO();
+                    var conversion = FindConversion(fermenter.m_conversion, fermenter.GetContent());
+                    var dropAt = fermenter.m_outputPoint != null ? fermenter.m_outputPoint.position : fermenter.transform.position;
                     // If the batch cannot be stored whole, the fermenter keeps it and nothing new
                     // is added.
                     if (conversion == null || !Store(chests, conversion.m_to, conversion.m_producedItems,
@@ -190,26 +190,26 @@ namespace CyriBex.Crafting
                     zdo.Set(ZDOVars.s_cheatedQueued, false);
                 }
                 // Only an empty, roofed and unexposed fermenter takes a new item.
-                if (s.GetStatus() != Fermenter.Status.Empty || !s.m_hasRoof || s.m_exposed) return;
-                var asks = StationAsks.Of(s);
+                if (fermenter.GetStatus() != Fermenter.Status.Empty || !fermenter.m_hasRoof || fermenter.m_exposed) return;
+                var asks = StationAsks.Of(fermenter);
                 var mayAsk = asks.MayAsk();
                 foreach (var chest in chests)
                 {
-                    var asksShop = ChestLink.Mode(chest) == Linked;
-                    if (asksShop && !mayAsk) continue;
-                    var stack = s.FindCookableItem(chest.GetInventory());
+                    var linked = ChestLink.Mode(chest) == Linked;
+                    if (linked && !mayAsk) continue;
+                    var stack = fermenter.FindCookableItem(chest.GetInventory());
                     if (stack?.m_shared == null || stack.m_dropPrefab == null) continue;
-                    if (asksShop)
+                    if (linked)
                     {
                         // The fermenter's AddItem takes the stable hash of the prefab name.
-                        var mead = stack.m_dropPrefab.name.GetStableHashCode();
+                        var itemHash = stack.m_dropPrefab.name.GetStableHashCode();
                         var cheated = stack.m_cheated;
                         var ticket = ChestLink.Feed(chest, stack, 1, (granted, units) =>
                         {
-                            if (s == null || !Mine(s.m_nview) || s.GetStatus() != Fermenter.Status.Empty) return 0;
-                            s.RPC_AddItem(0L, mead, cheated);
+                            if (fermenter == null || !Mine(fermenter.m_nview) || fermenter.GetStatus() != Fermenter.Status.Empty) return 0;
+                            fermenter.RPC_AddItem(0L, itemHash, cheated);
                             return 1;
-                        }, s.m_nview.GetZDO().m_uid);
+                        }, fermenter.m_nview.GetZDO().m_uid);
                         asks.Add(ticket);
                         // One sent ask ends the pass. If no ask was sent, the next chest is tried.
                         if (ticket != 0L) return;
@@ -217,7 +217,7 @@ namespace CyriBex.Crafting
                     else
                     {
                         if (ChestStore.Take(chest, stack, 1) > 0)
-                            s.RPC_AddItem(0L, stack.m_dropPrefab.name.GetStableHashCode(), stack.m_cheated);
+                            fermenter.RPC_AddItem(0L, stack.m_dropPrefab.name.GetStableHashCode(), stack.m_cheated);
                         // A local chest gets one try, then the pass ends whether or not the take
                         // succeeded.
                         return;
