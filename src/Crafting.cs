@@ -78,7 +78,7 @@ namespace CyriBex.Crafting
                 native();
                 if (to != "Craft" || from == "Craft" || !_saved) return null;
                 _saved = false;
-                return Equals(_context, context) && restore(_recipe) ? (float?)_offset : null;
+                return Equals(_context, context) && restore(_recipe) ? _offset : null;
             }
 
             private T _recipe;
@@ -527,9 +527,9 @@ namespace CyriBex.Crafting
         public static bool CanEtchTier(string stationName, int stationLevel, int tier)
         {
             if (tier < 1 || tier > 4 || string.IsNullOrEmpty(stationName)) return false;
-            string n = stationName.ToLowerInvariant();
-            if (n.Contains("forge")) return true;
-            if (!n.Contains("workbench") && !n.Contains("craftingstation")) return false;
+            string name = stationName.ToLowerInvariant();
+            if (name.Contains("forge")) return true;
+            if (!name.Contains("workbench") && !name.Contains("craftingstation")) return false;
             return tier == 1 || tier == 2 ? stationLevel >= 1 : tier == 3 && stationLevel >= 3;
         }
 
@@ -540,9 +540,9 @@ namespace CyriBex.Crafting
         public static int GetCarvedTier(string stationName, int stationLevel)
         {
             if (string.IsNullOrEmpty(stationName)) return 0;
-            string n = stationName.ToLowerInvariant();
-            if (n.Contains("forge")) return 4;
-            if (!n.Contains("workbench") && !n.Contains("craftingstation")) return 0;
+            string name = stationName.ToLowerInvariant();
+            if (name.Contains("forge")) return 4;
+            if (!name.Contains("workbench") && !name.Contains("craftingstation")) return 0;
             return stationLevel >= 3 ? 3 : stationLevel == 2 ? 2 : 1;
         }
 
@@ -680,8 +680,8 @@ namespace CyriBex.Crafting
         {
             // Checks the reference first, so repeated names from the same source skip the string
             // comparison.
-            int c = ReferenceEquals(total.Name, name) ? 0 : string.CompareOrdinal(total.Name, name);
-            if (c != 0) return c;
+            int byName = ReferenceEquals(total.Name, name) ? 0 : string.CompareOrdinal(total.Name, name);
+            if (byName != 0) return byName;
             if (total.Quality != quality) return total.Quality < quality ? -1 : 1;
             if (total.WorldLevel != worldLevel) return total.WorldLevel < worldLevel ? -1 : 1;
             return 0;
@@ -882,7 +882,7 @@ namespace CyriBex.Crafting
         /// </summary>
         public void End()
         {
-            foreach (var e in _lines) if (e.Value.Pass != _pass) _gone.Add(e.Key);
+            foreach (var entry in _lines) if (entry.Value.Pass != _pass) _gone.Add(entry.Key);
             for (int i = 0; i < _gone.Count; i++) _lines.Remove(_gone[i]);
             _gone.Clear();
         }
