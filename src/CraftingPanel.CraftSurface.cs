@@ -35,11 +35,11 @@ namespace CyriBex.Crafting
             _operationViewport = null; ForgetDetailParts();
             SurfaceChips.Clear();
 
-            RectTransform station = SurfaceRow(body, "Station", vertical: false);
-            _stationLabel = CraftingLabel(station, "Station", "", TextRole.Heading, Theme.Text);
-            _stationLevelLabel = CraftingLabel(station, "Station level", "", TextRole.Caption, Theme.TextDim);
+            RectTransform stationRow = SurfaceRow(body, "Station", vertical: false);
+            _stationLabel = CraftingLabel(stationRow, "Station", "", TextRole.Heading, Theme.Text);
+            _stationLevelLabel = CraftingLabel(stationRow, "Station level", "", TextRole.Caption, Theme.TextDim);
             _stationLevelLabel.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;  // push Repair all right
-            _repairAll = CraftingButton(station, Lang.T("crafting.repair_all", "Repair all"),
+            _repairAll = CraftingButton(stationRow, Lang.T("crafting.repair_all", "Repair all"),
                 RepairAll, false);
             _repairAll.Compact = true;
             _repairAll.Glyph = "wrench";
@@ -74,7 +74,7 @@ namespace CyriBex.Crafting
             });
             _surfaceSearch.Query = _search;
             LayoutElement searchSize = _surfaceSearch.GetComponent<LayoutElement>();
-            searchSize.minWidth = 120;
+            searchSize.minWidth = CraftingLayoutRules.MinSearch;
             searchSize.flexibleWidth = 1;
             _favouritesButton = CraftingButton(top, Lang.T("crafting.favorites", "Favorites"),
                 () => {
@@ -397,10 +397,10 @@ namespace CyriBex.Crafting
         /// <returns>Recipe names stored as favourites.</returns>
         private static HashSet<string> Favourites()
         {
-            Player p = Player.m_localPlayer;
+            Player player = Player.m_localPlayer;
             string raw = null;
             // With no player the raw value stays null and FavouriteSet.Get receives that.
-            if (p != null) p.m_customData.TryGetValue(FavouritesKey, out raw);
+            if (player != null) player.m_customData.TryGetValue(FavouritesKey, out raw);
             return FavouriteSet.Get(raw);
         }
 
@@ -409,14 +409,14 @@ namespace CyriBex.Crafting
         /// <param name="recipe"><see cref="Recipe"/> whose membership to toggle.</param>
         private static void Favourite(Recipe recipe)
         {
-            Player p = Player.m_localPlayer;
-            if (p == null || recipe == null) return;
+            Player player = Player.m_localPlayer;
+            if (player == null || recipe == null) return;
             // The toggle works on a new set, not the one Favourites returned.
             HashSet<string> all = new HashSet<string>(Favourites(), StringComparer.Ordinal);
             if (!all.Remove(recipe.name)) all.Add(recipe.name);        // a toggle
             // Names are sorted ordinally before joining, so the same set always saves the same
             // text, e.g. {"b", "a"} is stored as "a\nb".
-            p.m_customData[FavouritesKey] = string.Join("\n", all.OrderBy(s => s, StringComparer.Ordinal));
+            player.m_customData[FavouritesKey] = string.Join("\n", all.OrderBy(s => s, StringComparer.Ordinal));
             RefreshRecipeFilters();
         }
 
@@ -426,10 +426,10 @@ namespace CyriBex.Crafting
         /// <returns>True when it can be made here.</returns>
         private static bool RecipeReady(InventoryGui.RecipeDataPair pair)
         {
-            Player p = Player.m_localPlayer;
-            CraftingStation station = p == null ? null : p.GetCurrentCraftingStation();
+            Player player = Player.m_localPlayer;
+            CraftingStation station = player == null ? null : player.GetCurrentCraftingStation();
             return CraftingPanelRules.RecipeReady(
-                pair.CanCraft, p != null && CostsNothing(p),
+                pair.CanCraft, player != null && CostsNothing(player),
                 CraftingPanelRules.ResultQuality(pair.ItemData?.m_quality ?? 0),
                 pair.Recipe.m_item.m_itemData.m_shared.m_maxQuality, station != null && station.m_upgrader);
         }

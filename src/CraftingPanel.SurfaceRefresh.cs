@@ -56,17 +56,17 @@ namespace CyriBex.Crafting
             bool atStation = station != null;
             // Without a station, the craft tab counts as available.
             bool crafts = station == null || station.m_hasCraftTab;
-            bool upgr = station != null && station.m_upgrader;
-            bool destroy = GearStation(station);
+            bool upgrader = station != null && station.m_upgrader;
+            bool gearStation = GearStation(station);
             bool craftTab = CraftingPanelRules.CraftShown(atStation, crafts);
             if (_craftTab.gameObject.activeSelf != craftTab) { _craftTab.gameObject.SetActive(craftTab); }
-            bool upgradeTab = CraftingPanelRules.UpgradeShown(atStation, crafts, upgr, destroy);
+            bool upgradeTab = CraftingPanelRules.UpgradeShown(atStation, crafts, upgrader, gearStation);
             if (_upgradeTab.gameObject.activeSelf != upgradeTab) { _upgradeTab.gameObject.SetActive(upgradeTab); }
-            bool ops = CraftingPanelRules.OperationTabsShown(upgr, destroy);
+            bool ops = CraftingPanelRules.OperationTabsShown(upgrader, gearStation);
             if (_recycleTab.gameObject.activeSelf != ops) { _recycleTab.gameObject.SetActive(ops); }
             if (_runeTab.gameObject.activeSelf != ops) { _runeTab.gameObject.SetActive(ops); }
             // A hidden tab falls back to another one: SurfaceTab opens it.
-            string fallback = CraftingPanelRules.TabWhenHidden(_surfaceTab, atStation, crafts, upgr, destroy);
+            string fallback = CraftingPanelRules.TabWhenHidden(_surfaceTab, atStation, crafts, upgrader, gearStation);
             if (fallback != null)
             {
                 // The rest of this pass is skipped once another tab has been chosen.
@@ -212,12 +212,12 @@ namespace CyriBex.Crafting
                 return "";
             }
             int quality = CraftingPanelRules.ResultQuality(pair.ItemData == null ? 0 : pair.ItemData.m_quality);
-            string station = RecipeStationNeed(pair.Recipe, quality, player);
+            string stationNeed = RecipeStationNeed(pair.Recipe, quality, player);
             // An unmet station requirement takes precedence, and its text is returned without
             // looking at materials.
-            if (station.Length > 0)
+            if (stationNeed.Length > 0)
             {
-                return station;
+                return stationNeed;
             }
             // A recipe that can be crafted, or crafting at no cost, lacks nothing.
             if (pair.CanCraft || CostsNothing(player))
@@ -246,22 +246,22 @@ namespace CyriBex.Crafting
             CraftingStation currentStation = player.GetCurrentCraftingStation();
             for (int r = 0; requirements != null && r < requirements.Length; r++)
             {
-                Piece.Requirement resReq = requirements[r];
+                Piece.Requirement requirement = requirements[r];
                 // Requirements not charged at this quality and station are left out of both the
                 // text and the counts.
-                if (!ChargedRequirement(resReq, quality, currentStation)) { continue; }
-                string item = resReq.m_resItem.m_itemData.m_shared.m_name;
-                if (!HaveCounts.TryGetValue(item, out int have))
+                if (!ChargedRequirement(requirement, quality, currentStation)) { continue; }
+                string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+                if (!HaveCounts.TryGetValue(name, out int have))
                 {
                     // The count is taken once per item for a chest revision and adds the inventory
                     // and all stored chests. Later recipes using the same item reuse it.
-                    HaveCounts[item] = have = ((Humanoid)player).GetInventory().CountItems(item) + CountChests(player, item);
+                    HaveCounts[name] = have = ((Humanoid)player).GetInventory().CountItems(name) + CountChests(player, name);
                 }
-                NeedNames.Add(item);
-                NeedItems.Add(resReq.m_resItem.m_itemData);
+                NeedNames.Add(name);
+                NeedItems.Add(requirement.m_resItem.m_itemData);
                 // Shortfall is clamped at zero. Need 5 with 8 on hand gives 0; need 5 with 2 gives
                 // 3.
-                NeedLacking.Add(Math.Max(0, resReq.GetAmount(quality) - have));
+                NeedLacking.Add(Math.Max(0, requirement.GetAmount(quality) - have));
                 NeedHave.Add(have);
             }
             return NeedsKept.Keep(key, revision, NeedLacking, WriteNeeds, WriteChips, out chips);
@@ -391,7 +391,7 @@ namespace CyriBex.Crafting
                 // The starting item count caps the presses, so the loop ends even if the game
                 // keeps reporting repairable items. With 4 items there are at most 4 presses,
                 // fewer once nothing is left to repair.
-                for (int input = items.Count, i = 0; i < input && _owner.HaveRepairableItems(); i++)
+                for (int count = items.Count, i = 0; i < count && _owner.HaveRepairableItems(); i++)
                 {
                     _owner.OnRepairPressed();
                 }
@@ -424,7 +424,7 @@ namespace CyriBex.Crafting
         {
             float chrome = LayoutUtility.GetPreferredHeight(_hostPanel.Head) + 1f;
             VerticalLayoutGroup vertical = _hostBodyLayout;
-            chrome += ((LayoutGroup)vertical).padding.vertical;
+            chrome += vertical.padding.vertical;
             int active = 0;
             foreach (RectTransform child in _hostPanel.Content)
             {
@@ -479,8 +479,8 @@ namespace CyriBex.Crafting
             // The flag is cleared only once a usable width is known.
             _filterPlacementDirty = false;
             bool onCategoryRow = CraftingLayoutRules.ReadyOnCategoryRow(width, FilterMeasures);
-            _surfaceSearch.GetComponent<LayoutElement>().minWidth = onCategoryRow ? 120f : 90f;
-            Transform row = onCategoryRow ? (Transform)_categoryFilters.transform : _filterSearchRow;
+            _surfaceSearch.GetComponent<LayoutElement>().minWidth = onCategoryRow ? CraftingLayoutRules.MinSearch : CraftingLayoutRules.MinSearchBeside;
+            Transform row = onCategoryRow ? _categoryFilters.transform : _filterSearchRow;
             // Reparenting is skipped when Ready is already on the chosen row.
             if (_readyFilter.transform.parent == row)
             {
@@ -581,10 +581,10 @@ namespace CyriBex.Crafting
             if (rect.sizeDelta != size) { rect.sizeDelta = size; }
             if (rect.anchoredPosition != position) { rect.anchoredPosition = position; }
             // The first placement marks the layout for a rebuild.
-            bool wasPlaced = !_hostPlaced;
+            bool firstPlacement = !_hostPlaced;
             _hostPlacement = measurement;
             _hostPlaced = true;
-            if (changed && wasPlaced)
+            if (changed && firstPlacement)
             {
                 LayoutRebuilder.MarkLayoutForRebuild(rect);
             }
