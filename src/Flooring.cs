@@ -37,8 +37,8 @@ namespace CyriBex.Crafting
 
         private static int _mask;
 
-        internal static bool IsFloor(Piece p)
-            => p != null && FloorRules.IsFloor(p.gameObject.name, p.m_name);
+        internal static bool IsFloor(Piece piece)
+            => piece != null && FloorRules.IsFloor(piece.gameObject.name, piece.m_name);
 
         internal static GameObject FloorAbove(Vector3 pos, Transform self)
         {
@@ -47,24 +47,24 @@ namespace CyriBex.Crafting
             {
                 _mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
             }
-            // The 10 reach matches MaxShelterHeight.
-            int n = Physics.SphereCastNonAlloc(pos, 0.1f, Vector3.up, Hits, 10f, _mask);
+            // The cast reaches MaxShelterHeight.
+            int count = Physics.SphereCastNonAlloc(pos, 0.1f, Vector3.up, Hits, FloorRules.MaxShelterHeight, _mask);
             GameObject best = null;
             float bestDist = float.MaxValue;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < count; i++)
             {
                 Collider col = Hits[i].collider;
                 // Only colliders tagged "leaky" are considered. Any other roof is left to the
                 // game's own check.
                 if (col == null || !col.gameObject.CompareTag("leaky")) { continue; }
-                float d = Hits[i].distance;
+                float distance = Hits[i].distance;
                 // Keeps the nearest floor hit within shelter height.
-                if (!FloorRules.Shelters(d) || d >= bestDist) { continue; }
+                if (!FloorRules.Shelters(distance) || distance >= bestDist) { continue; }
                 // Skips colliders under self, so a piece never shelters itself.
                 if (self != null && Utils.IsAncestor(col.transform, self)) { continue; }
                 if (!IsFloor(col.GetComponentInParent<Piece>())) { continue; }
                 best = col.gameObject;
-                bestDist = d;
+                bestDist = distance;
             }
             return best;
         }
@@ -85,22 +85,22 @@ namespace CyriBex.Crafting
             return hit.collider.GetComponentInParent<Piece>();
         }
 
-        internal static bool IsWood(Piece p)
+        internal static bool IsWood(Piece piece)
         {
-            WearNTear wnt = p == null ? null : p.GetComponent<WearNTear>();
+            WearNTear wnt = piece == null ? null : piece.GetComponent<WearNTear>();
             // Only Wood and HardWood count as wood.
             return wnt != null && (wnt.m_materialType == WearNTear.MaterialType.Wood || wnt.m_materialType == WearNTear.MaterialType.HardWood);
         }
 
-        internal static bool IsFire(Piece p)
+        internal static bool IsFire(Piece piece)
         {
-            return p != null && FloorRules.IsFire(
-                p.GetComponentInChildren<Fireplace>(true) != null,
-                p.m_comfortGroup == Piece.ComfortGroup.Fire);
+            return piece != null && FloorRules.IsFire(
+                piece.GetComponentInChildren<Fireplace>(true) != null,
+                piece.m_comfortGroup == Piece.ComfortGroup.Fire);
         }
 
-        internal static bool IsSmelter(Piece p)
-            => p != null && p.GetComponentInChildren<Smelter>(true) != null;
+        internal static bool IsSmelter(Piece piece)
+            => piece != null && piece.GetComponentInChildren<Smelter>(true) != null;
         // The placement bans (`notOnWood` and the ground-only flags) are lifted for a fire or a
         // smelter, so a floor can hold it.
         internal static int Lift(Piece ghost)
@@ -180,10 +180,10 @@ namespace CyriBex.Crafting
             private static void HaveRoofAfter(WearNTear __instance, ref bool __result)
             {
                 if (__result || !RoofOn) { return; }
-                Transform t = __instance.transform;
+                Transform transform = __instance.transform;
                 // The game's roof-check offset is kept, and the own transform is passed so the
                 // piece cannot count itself.
-                GameObject above = FloorAbove(t.position + new Vector3(0f, __instance.m_roofCheckOffset, 0f), t);
+                GameObject above = FloorAbove(transform.position + new Vector3(0f, __instance.m_roofCheckOffset, 0f), transform);
                 if (above == null) { return; }
                 __instance.m_roof = above;
                 __result = true;
@@ -257,9 +257,9 @@ namespace CyriBex.Crafting
         public static bool IsFloor(string prefabName, string pieceName)
             => Has(prefabName) || Has(pieceName);
 
-        private static bool Has(string s)
-            => !string.IsNullOrEmpty(s)
-            && s.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0;
+        private static bool Has(string name)
+            => !string.IsNullOrEmpty(name)
+            && name.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0;
         /// <summary>
         /// Both 0 and 10 are inclusive.
         /// </summary>

@@ -33,7 +33,7 @@ namespace CyriBex.Crafting
         internal static void Refresh()
         {
             // Covers extensions that existed before the Awake postfix was installed.
-            foreach(var item in StationExtension.m_allExtensions)Apply(item);
+            foreach(var extension in StationExtension.m_allExtensions)Apply(extension);
             InvalidateStations();
         }
         private static void InvalidateStations()
