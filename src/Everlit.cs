@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace CyriBex.Crafting {
     /// <summary>
-    /// The Everlit idea (homestead §24). Fuel is not a stock the player spends:
+    /// The Everlit idea. Fuel is not a stock the player spends:
     /// while the switch is on and the station qualifies, an infinite-fuel patch
     /// is presented around the native update and burn checks. The station's fuel
     /// field is not written at all, so preview and native code always observe the
@@ -21,7 +21,7 @@ namespace CyriBex.Crafting {
     /// value is what it always was.
     /// </summary>
     public static class Everlit {
-        /// <summary>Everlit's single enabling switch (the feature switch - homestead §24.2).</summary>
+        /// <summary>Everlit's single enabling switch (the feature switch).</summary>
         internal static Setting<bool> Switch => _on;
         private static Setting<bool> _on;
         private static readonly Dictionary<EverlitRules.Kind, Setting<bool>> Categories
@@ -94,7 +94,7 @@ namespace CyriBex.Crafting {
             _diagnostics = page.Toggle("everlit_diagnostics", "Everlit diagnostics",
                                        false, SettingPolicy.Local, true);
 
-            // Homestead §29: every boost category is off until the person opens it.
+            // Every boost category is off until the person opens it.
             Categories[EverlitRules.Kind.Smelter] = page.Toggle("everlit_smelters",
                                                                 "Everlit smelters", false, SettingPolicy.Synced, true);
             Categories[EverlitRules.Kind.BlastFurnace] = page.Toggle("everlit_blast_furnaces",
@@ -102,7 +102,7 @@ namespace CyriBex.Crafting {
             Categories[EverlitRules.Kind.Shield] = page.Toggle("everlit_shields",
                                                                "Everlit shield generators", false, SettingPolicy.Synced, true);
 
-            // The native capacities, homestead §29.1: the boosted value is
+            // The native capacities: the boosted value is
             // derived from the native one, and the defaults change nothing.
             Capacities[EverlitRules.Kind.Torch] = page.Slider("everlit_torches_capacity", "Torch fuel capacity", 0f, 0f, 1000f, 1f, SettingPolicy.Synced, true);
             Capacities[EverlitRules.Kind.Fire] = page.Slider("everlit_fires_capacity", "Fire fuel capacity", 0f, 0f, 1000f, 1f, SettingPolicy.Synced, true);
@@ -142,7 +142,7 @@ namespace CyriBex.Crafting {
                 || kind == EverlitRules.Kind.Refinery || kind == EverlitRules.Kind.FrostFoundry;
         }
 
-        /// <summary>Is this station kept fed under the current settings (homestead §24 gates).</summary>
+        /// <summary>Is this station kept fed under the current settings.</summary>
         internal static bool Keeps(Component station) {
             if (_on == null || (UnityEngine.Object)station == (UnityEngine.Object)null) return false;
             var fp = station as Fireplace;
@@ -176,8 +176,7 @@ namespace CyriBex.Crafting {
             return view != null && view.IsValid() && view.GetZDO() != null && view.IsOwner();
         }
 
-        /// <summary>Fuel space: the station's native fuel capacity
-        /// (homestead §24.3, §29.1).</summary>
+        /// <summary>Fuel space: the station's native fuel capacity.</summary>
         private static float FuelCapacity(Component s) {
             // Any other component has no fuel space and reads as 0.
             if (s is Fireplace fp) return fp.m_maxFuel;
@@ -264,7 +263,7 @@ namespace CyriBex.Crafting {
             return EverlitRules.Capacity(setting.Value, native);
         }
 
-        // The two sites the prefix cannot reach (homestead §30.5): the keep decision
+        // The two sites the prefix cannot reach: the keep decision
         // between the prefixed fuel check and the fuel use, and the smelter's fuel
         // preview which recomputes the same count and needs the same number.
         internal static int SmelterFuelCapacity(Smelter station, int native) { return (int)Capacity(station, Keeps(station), native); }
@@ -279,7 +278,7 @@ namespace CyriBex.Crafting {
         private static void ShieldAttackFuel(ShieldGenerator station, float fuel) { if (!Keeps(station)) station.SetFuel(fuel); }
 
         /// <summary>
-        /// The hover text also says whether the station is kept (homestead §29.2):
+        /// The hover text also says whether the station is kept:
         /// written after the station's own text.
         /// </summary>
         private static void Hover(Component station, ref string text) {
@@ -288,7 +287,7 @@ namespace CyriBex.Crafting {
         }
 
         // `Describe` is here so the diagnostics voice can ask for it
-        // (homestead §24 verification; the console commands stay in the shell).
+        // (the console commands stay in the shell).
         internal static string Describe(Fireplace f) {
             var prefab = Utils.GetPrefabName(f.gameObject);
             // The stored ZDO fuel is read directly rather than through a getter.
