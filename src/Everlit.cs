@@ -61,9 +61,9 @@ namespace CyriBex.Crafting {
             foreach (var weak in Changed) {
                 var station = weak.Target as Component;
                 NativeCapacity native;
-                // The first check catches a collected target, the second a Unity object that was
+                // Unity's null check catches both a collected target and a Unity object that was
                 // destroyed but not yet collected.
-                if (station != null && (UnityEngine.Object)station != (UnityEngine.Object)null
+                if (station != null
                     && Native.TryGetValue(station, out native)) {
                     SetCapacity(station, native.Fuel);
                     if (station is ShieldGenerator generator) generator.m_fuelPerDamage = native.FuelPerDamage;
@@ -144,11 +144,11 @@ namespace CyriBex.Crafting {
 
         /// <summary>Is this station kept fed under the current settings.</summary>
         internal static bool Keeps(Component station) {
-            if (_on == null || (UnityEngine.Object)station == (UnityEngine.Object)null) return false;
+            if (_on == null || station == null) return false;
             var fp = station as Fireplace;
             if (fp != null && fp.m_infiniteFuel) return false;  // Mistlands matrons already run on magic
             var piece = station.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null) return false;
+            if (piece == null) return false;
             // The list is parsed again only when the text changes.
             if (_leftAlone == null || _leaveText != _leave.Value) {
                 _leaveText = _leave.Value;
@@ -163,7 +163,7 @@ namespace CyriBex.Crafting {
 
         private static bool InWard(Vector3 position) {
             foreach (var area in PrivateArea.m_allAreas) {
-                if ((UnityEngine.Object)area != (UnityEngine.Object)null && area.IsEnabled()
+                if (area != null && area.IsEnabled()
                         && area.m_ownerFaction == Character.Faction.Players && area.IsInside(position, 0f))
                     return true;
             }
@@ -171,7 +171,7 @@ namespace CyriBex.Crafting {
         }
 
         private static bool Owned(Component station) {
-            var view = (UnityEngine.Object)station == (UnityEngine.Object)null
+            var view = station == null
                 ? null : station.GetComponent<ZNetView>();
             return view != null && view.IsValid() && view.GetZDO() != null && view.IsOwner();
         }
@@ -213,17 +213,17 @@ namespace CyriBex.Crafting {
             // station.
             if (EverlitRules.PruneDue(Changed.Count, _pruneAt)) {
                 Changed.RemoveAll(weak => { var s = weak.Target as Component;
-                                            return s == null || (UnityEngine.Object)s == (UnityEngine.Object)null; });
+                                            return s == null; });
                 _pruneAt = EverlitRules.NextPrune(Changed.Count);
             }
             Changed.Add(new WeakReference(station));
             return recorded;
         }
         private static bool KeepsNow(Component station) {
-            if (_on == null || (UnityEngine.Object)station == (UnityEngine.Object)null) return false;
+            if (_on == null || station == null) return false;
             var view = station.GetComponent<ZNetView>();
             // A station without a valid ZDO is never kept by the update patches.
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || view.GetZDO() == null) return false;
+            if (view == null || !view.IsValid() || view.GetZDO() == null) return false;
             // Record runs before any capacity is written, so the first value it captures is the
             // stock field. Once a boosted value sits in the field, this entry holds the only copy
             // of the native one.
@@ -236,9 +236,9 @@ namespace CyriBex.Crafting {
             return native.Keeps;
         }
         private static void Prepare(Component station) {
-            var view = (UnityEngine.Object)station == (UnityEngine.Object)null
+            var view = station == null
                 ? null : station.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || view.GetZDO() == null) return;
+            if (view == null || !view.IsValid() || view.GetZDO() == null) return;
             var native = Record(station);
             // Prepare always asks Keeps afresh and stamps the time, so later KeepsNow calls in the
             // same frame reuse this answer.
@@ -292,14 +292,14 @@ namespace CyriBex.Crafting {
             var prefab = Utils.GetPrefabName(f.gameObject);
             // The stored ZDO fuel is read directly rather than through a getter.
             float fuel = f.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-            var flames = f.m_enabledObject != (UnityEngine.Object)null
+            var flames = f.m_enabledObject != null
                 ? f.m_enabledObject.activeSelf.ToString() : "n/a";
             return prefab + " kind=" + EverlitRules.KindOf(prefab) + " fuel=" + fuel.ToString("0.0") + "/"
                 + f.m_maxFuel.ToString("0") + " keeps=" + Keeps(f) + " lit=" + f.IsBurning() + " flames=" + flames;
         }
         internal static string Describe(Smelter s) {
             var prefab = Utils.GetPrefabName(s.gameObject);
-            var flames = s.m_enabledObject != (UnityEngine.Object)null
+            var flames = s.m_enabledObject != null
                 ? s.m_enabledObject.activeSelf.ToString() : "n/a";
             return prefab + " kind=" + Kind(s) + " fuel=" + s.GetFuel().ToString("0.0") + "/" + SmelterCapacity.Fuel(s).ToString("0")
                 + " keeps=" + Keeps(s) + " lit=" + s.IsActive() + " flames=" + flames;
