@@ -54,7 +54,7 @@ namespace CyriBex.Crafting {
         /// stations alive.
         /// </summary>
         private static readonly List<WeakReference> Changed = new List<WeakReference>();
-        private static int _pruneAt = 64;
+        private static int _pruneAt = EverlitRules.PruneStart;
 
         // Ledger members.
         private static void LedgerState() {
@@ -77,7 +77,7 @@ namespace CyriBex.Crafting {
             Categories.Clear();
             Capacities.Clear();
             _leaveText = null; _leftAlone = null;
-            _pruneAt = 64;
+            _pruneAt = EverlitRules.PruneStart;
             _unfuelled = null;
             // With the settings null, Keeps and KeepsNow return false until Init runs again, so
             // every patch falls back to stock behaviour.
@@ -177,24 +177,24 @@ namespace CyriBex.Crafting {
         }
 
         /// <summary>Fuel space: the station's native fuel capacity.</summary>
-        private static float FuelCapacity(Component s) {
+        private static float FuelCapacity(Component station) {
             // Any other component has no fuel space and reads as 0.
-            if (s is Fireplace fp) return fp.m_maxFuel;
-            if (s is Smelter sm) return sm.m_maxFuel;
-            if (s is CookingStation cs) return cs.m_maxFuel;
-            var sg = s as ShieldGenerator;
+            if (station is Fireplace fp) return fp.m_maxFuel;
+            if (station is Smelter sm) return sm.m_maxFuel;
+            if (station is CookingStation cs) return cs.m_maxFuel;
+            var sg = station as ShieldGenerator;
             return sg != null ? sg.m_maxFuel : 0f;
         }
 
-        private static void SetCapacity(Component s, float value) {
-            var fp = s as Fireplace;
+        private static void SetCapacity(Component station, float value) {
+            var fp = station as Fireplace;
             if (fp != null) fp.m_maxFuel = value;
             else {
-                var cs = s as CookingStation;
+                var cs = station as CookingStation;
                 // The int field truncates: a derived 12.9 is stored as 12.
                 if (cs != null) cs.m_maxFuel = (int)value;
                 else {
-                    var sg = s as ShieldGenerator;
+                    var sg = station as ShieldGenerator;
                     if (sg != null) sg.m_maxFuel = (int)value;
                 }
             }
@@ -203,10 +203,9 @@ namespace CyriBex.Crafting {
         private static NativeCapacity Record(Component station) {
             NativeCapacity recorded;
             if (Native.TryGetValue(station, out recorded)) return recorded;
-            var native = new NativeCapacity { Fuel = FuelCapacity(station) };
+            recorded = new NativeCapacity { Fuel = FuelCapacity(station) };
             var shield = station as ShieldGenerator;
-            native.FuelPerDamage = shield != null ? shield.m_fuelPerDamage : 0f;
-            recorded = native;
+            recorded.FuelPerDamage = shield != null ? shield.m_fuelPerDamage : 0f;
             Native.Add(station, recorded);
             // Dead references are swept only when the count reaches the threshold. The next
             // threshold is taken from the survivors, so the sweep does not run for every new
@@ -242,17 +241,17 @@ namespace CyriBex.Crafting {
             var native = Record(station);
             // Prepare always asks Keeps afresh and stamps the time, so later KeepsNow calls in the
             // same frame reuse this answer.
-            bool every = Keeps(station);
-            native.Keeps = every;
+            bool keeps = Keeps(station);
+            native.Keeps = keeps;
             native.KeepsFrom = Time.time;
             // SetCapacity has no smelter branch; a smelter's capacity is swapped around
             // UpdateSmelter and IsActive instead. Writing on every update means a station that
             // stops being kept gets its native capacity back, because Capacity then returns it.
-            if (!(station is Smelter)) SetCapacity(station, Capacity(station, every, native.Fuel));
+            if (!(station is Smelter)) SetCapacity(station, Capacity(station, keeps, native.Fuel));
             if (EverlitRules.LogDue(_diagnostics != null && _diagnostics.Value, Time.unscaledTime,
                                     ref native.NextLog)) {
                 MwLog.Info("Everlit " + Utils.GetPrefabName(station.gameObject) + " "
-                    + view.GetZDO().m_uid.ToString() + " owner=" + view.IsOwner() + " keeps=" + every
+                    + view.GetZDO().m_uid.ToString() + " owner=" + view.IsOwner() + " keeps=" + keeps
                     + " capacity=" + ((station as Smelter) != null ? SmelterCapacity.Fuel(station as Smelter) : FuelCapacity(station)));
             }
         }
@@ -288,31 +287,31 @@ namespace CyriBex.Crafting {
 
         // `Describe` is here so the diagnostics voice can ask for it
         // (the console commands stay in the shell).
-        internal static string Describe(Fireplace f) {
-            var prefab = Utils.GetPrefabName(f.gameObject);
+        internal static string Describe(Fireplace fireplace) {
+            var prefab = Utils.GetPrefabName(fireplace.gameObject);
             // The stored ZDO fuel is read directly rather than through a getter.
-            float fuel = f.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-            var flames = f.m_enabledObject != null
-                ? f.m_enabledObject.activeSelf.ToString() : "n/a";
+            float fuel = fireplace.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
+            var flames = fireplace.m_enabledObject != null
+                ? fireplace.m_enabledObject.activeSelf.ToString() : "n/a";
             return prefab + " kind=" + EverlitRules.KindOf(prefab) + " fuel=" + fuel.ToString("0.0") + "/"
-                + f.m_maxFuel.ToString("0") + " keeps=" + Keeps(f) + " lit=" + f.IsBurning() + " flames=" + flames;
+                + fireplace.m_maxFuel.ToString("0") + " keeps=" + Keeps(fireplace) + " lit=" + fireplace.IsBurning() + " flames=" + flames;
         }
-        internal static string Describe(Smelter s) {
-            var prefab = Utils.GetPrefabName(s.gameObject);
-            var flames = s.m_enabledObject != null
-                ? s.m_enabledObject.activeSelf.ToString() : "n/a";
-            return prefab + " kind=" + Kind(s) + " fuel=" + s.GetFuel().ToString("0.0") + "/" + SmelterCapacity.Fuel(s).ToString("0")
-                + " keeps=" + Keeps(s) + " lit=" + s.IsActive() + " flames=" + flames;
+        internal static string Describe(Smelter smelter) {
+            var prefab = Utils.GetPrefabName(smelter.gameObject);
+            var flames = smelter.m_enabledObject != null
+                ? smelter.m_enabledObject.activeSelf.ToString() : "n/a";
+            return prefab + " kind=" + Kind(smelter) + " fuel=" + smelter.GetFuel().ToString("0.0") + "/" + SmelterCapacity.Fuel(smelter).ToString("0")
+                + " keeps=" + Keeps(smelter) + " lit=" + smelter.IsActive() + " flames=" + flames;
         }
-        internal static void Age(Fireplace f, double seconds) {
+        internal static void Age(Fireplace fireplace, double seconds) {
             // Only the owner writes the ZDO; on any other peer the call does nothing.
-            if (!Owned(f)) return;
+            if (!Owned(fireplace)) return;
             var time = ZNet.instance.GetTime();
             // DateTime ticks are 100 ns, so 90 seconds is 900,000,000 ticks. Zero or negative ages
             // change nothing. An age longer than the whole current time sets the last time to tick
             // zero, and Math.Max keeps the result from going negative.
             long delta = seconds <= 0d ? 0L : seconds >= time.Ticks / 1e7 ? time.Ticks : (long)(seconds * 1e7);
-            f.m_nview.GetZDO().Set(ZDOVars.s_lastTime, new DateTime(Math.Max(0L, time.Ticks - delta)).Ticks);
+            fireplace.m_nview.GetZDO().Set(ZDOVars.s_lastTime, new DateTime(Math.Max(0L, time.Ticks - delta)).Ticks);
         }
 
         private static class Patches {
