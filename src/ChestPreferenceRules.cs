@@ -15,12 +15,11 @@ namespace CyriBex.Crafting
         public static Func<T, TResult> Bind<T, TResult>(Type provider, string method)
         {
             if (provider == null) return null;
-            var types = new[] { typeof(T) };
             var found = provider.GetMethod(method,
-                BindingFlags.Public | BindingFlags.Static, null, types, null);
+                BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(T) }, null);
             if (found == null || found.ReturnType != typeof(TResult))
                 throw new MissingMethodException(provider.FullName, method);
-            return (Func<T, TResult>)(object)Delegate.CreateDelegate(
+            return (Func<T, TResult>)Delegate.CreateDelegate(
                 typeof(Func<T, TResult>), found);
         }
 

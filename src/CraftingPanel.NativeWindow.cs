@@ -325,7 +325,7 @@ namespace CyriBex.Crafting
                 // for CanBatchAll.
                 if (per <= 0) continue;
                 costs.Add(per);
-                have.Add(((Humanoid)player).GetInventory().CountItems(name, -1, true)
+                have.Add(player.GetInventory().CountItems(name, -1, true)
                     + CountChests(player, name));
             }
             return true;
@@ -500,7 +500,7 @@ namespace CyriBex.Crafting
             // Multiplier 0 or less still shows a single craft. For example, a cost of 4 at this
             // quality times quantity 3 needs 12.
             int need = req.GetAmount(quality) * Math.Max(1, multiplier);
-            int carried = ((Humanoid)player).GetInventory().CountItems(name, -1, true);
+            int carried = player.GetInventory().CountItems(name, -1, true);
             int chests = CountChests(player, name);
             int have = CraftingPanelRules.TotalAvailable(carried, chests);
             // Text and colour are rewritten only when the need/have pair changed.

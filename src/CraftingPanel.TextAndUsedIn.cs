@@ -789,8 +789,8 @@ namespace CyriBex.Crafting {
         CraftingStation station = CurrentStation();
         return station != null || !key.StartsWith(
             "Recycle:", StringComparison.Ordinal) ?
-            (object)station : (object)(Player.m_localPlayer?.
-            GetInventory());
+            station : Player.m_localPlayer?.
+            GetInventory();
     }
     }
 }
