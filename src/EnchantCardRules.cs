@@ -45,23 +45,23 @@ namespace CyriBex.Crafting
         public static Selection Keep(Selection selection, (string Icon, bool Filled, bool Enabled)[] sockets, (string Text, bool Enabled)[] bonuses,
             bool canCut, bool canUpgrade, bool gemAvailable, bool canInsert = true)
         {
-            var rule = selection.Slot;
+            var slot = selection.Slot;
             switch (selection.Action)
             {
                 case Action.Put:
                 case Action.Take:
                     // Put or Take must still match the socket's fill state and index in range, and a
                     // Take needs its filled socket enabled.
-                    if (rule < 0 || rule >= sockets.Length || selection.Action != SocketAction(sockets[rule].Filled)
-                        || sockets[rule].Filled && !sockets[rule].Enabled) return default;
+                    if (slot < 0 || slot >= sockets.Length || selection.Action != SocketAction(sockets[slot].Filled)
+                        || sockets[slot].Filled && !sockets[slot].Enabled) return default;
                     if (selection.Action == Action.Put && !canInsert) return default;
                     // Without an available gem, Put stays on its slot but loses the gem and steer.
                     if (selection.Action == Action.Put && !gemAvailable)
-                        return new Selection(Action.Put, rule);
+                        return new Selection(Action.Put, slot);
                     break;
                 case Action.Reroll:
                     // For Reroll the slot indexes the bonuses, not the sockets.
-                    if (rule < 0 || rule >= bonuses.Length || !bonuses[rule].Enabled) return default;
+                    if (slot < 0 || slot >= bonuses.Length || !bonuses[slot].Enabled) return default;
                     break;
                 case Action.Cut:
                     if (!canCut) return default;

@@ -190,9 +190,9 @@ namespace CyriBex.Crafting
         }
         private static bool Has(string name, string[] words)
         {
-            foreach (string w in words)
+            foreach (string word in words)
             {
-                if (name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0) { return true; }
+                if (name.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0) { return true; }
             }
             return false;
         }

@@ -103,13 +103,13 @@ internal static class HandRepair
             // Resume action handed to ChestCharge.Begin. When it runs it repairs only if the same
             // action still applies to the same player, item and world custody, then carries on
             // with the rest.
-            Action chosen = () =>
+            Action resume = () =>
             {
                 if (!ChestChargeRules.PendingAction.Same(pressed, Identity(player, item))) return;
                 var repairedCosts = Materials(item);
                 if (repairedCosts != null && RepairItem(player, item, repairedCosts, null)) Repair(player, remaining);
             };
-            if (!RepairItem(player, item, costs, chosen))
+            if (!RepairItem(player, item, costs, resume))
             {
                 // A started fetch blocks further repairs in this pass, since Repair refuses while
                 // Fetching.

@@ -45,11 +45,11 @@ namespace CyriBex.Crafting
         {
             var sb = new StringBuilder();
             if (pins != null)
-                foreach (var p in pins)
+                foreach (var pin in pins)
                 {
-                    if (p == null || string.IsNullOrEmpty(p.Recipe) || p.Quantity < 1) continue;
+                    if (pin == null || string.IsNullOrEmpty(pin.Recipe) || pin.Quantity < 1) continue;
                     if (sb.Length > 0) sb.Append(';');
-                    sb.Append(p.Recipe).Append(':').Append(p.Quantity.ToString(CultureInfo.InvariantCulture));
+                    sb.Append(pin.Recipe).Append(':').Append(pin.Quantity.ToString(CultureInfo.InvariantCulture));
                 }
             return sb.ToString();
         }
@@ -104,15 +104,15 @@ namespace CyriBex.Crafting
             sb.Append(": ");
             int shown = 0, more = 0;
             if (needs != null)
-                foreach (var n in needs)
+                foreach (var need in needs)
                 {
-                    if (n.Have >= n.Required) continue;
+                    if (need.Have >= need.Required) continue;
                     // Only MaxMissing shortages are named and the rest are counted, e.g. "Axe x2:
                     // Wood 3/10, Stone 0/4 +1".
                     if (shown >= MaxMissing) { more++; continue; }
                     if (shown > 0) sb.Append(", ");
-                    sb.Append(n.Name).Append(' ').Append(Math.Max(0, n.Have).ToString(CultureInfo.InvariantCulture))
-                        .Append('/').Append(n.Required.ToString(CultureInfo.InvariantCulture));
+                    sb.Append(need.Name).Append(' ').Append(Math.Max(0, need.Have).ToString(CultureInfo.InvariantCulture))
+                        .Append('/').Append(need.Required.ToString(CultureInfo.InvariantCulture));
                     shown++;
                 }
             // The ready text appears only when nothing is short.

@@ -85,13 +85,13 @@ namespace CyriBex.Crafting
             Piece.Requirement[] resources = idolStep ? new Piece.Requirement[0] : (recipe?.m_resources ?? new Piece.Requirement[0]);
             var amounts = new List<int>();
             var materials = new List<Piece.Requirement>();
-            foreach (var r in resources)
+            foreach (var requirement in resources)
             {
-                if (r == null || !r.m_recover || r.m_resItem == null || r.m_resItem.m_itemData?.m_shared == null) continue;
-                materials.Add(r);
+                if (requirement == null || !requirement.m_recover || requirement.m_resItem == null || requirement.m_resItem.m_itemData?.m_shared == null) continue;
+                materials.Add(requirement);
                 // A downgrade refunds the amount tied to the quality being discarded. A quality-1
                 // item refunds its base amount.
-                amounts.Add(r.GetAmount(downgrade ? item.m_quality : 1));
+                amounts.Add(requirement.GetAmount(downgrade ? item.m_quality : 1));
             }
             var quote = RecycleRules.Quote(idolStep, recipe?.m_amount ?? 1, item.m_stack, item.m_quality, returnShare, amounts.ToArray());
             // Need is set only when a batched recipe has fewer items than one batch.
