@@ -6,7 +6,7 @@ namespace CyriBex.Crafting
     public static class StationReach
     {
         /// <summary>Distance multiplier applied to all crafting stations. Default 2.5x.</summary>
-        public static float Multiplier => _multiplier!=null?StationReachRules.ClampMultiplier(_multiplier.Value):2.5f;
+        public static float Multiplier => _multiplier!=null?StationReachRules.ClampMultiplier(_multiplier.Value):StationReachRules.DefaultMultiplier;
         /// <summary>Player's current interact distance (base when unknown).</summary>
         private static float InteractDistance =>
             Player.m_localPlayer!=null?Player.m_localPlayer.m_maxInteractDistance:StationReachRules.BaseInteractDistance;
