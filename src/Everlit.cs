@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace CyriBex.Crafting {
     /// <summary>
-    /// The Everlit idea (homestead §24). Fuel is not a stock the player spends:
+    /// The Everlit idea. Fuel is not a stock the player spends:
     /// while the switch is on and the station qualifies, an infinite-fuel patch
     /// is presented around the native update and burn checks. The station's fuel
     /// field is not written at all, so preview and native code always observe the
@@ -21,7 +21,7 @@ namespace CyriBex.Crafting {
     /// value is what it always was.
     /// </summary>
     public static class Everlit {
-        /// <summary>Everlit's single enabling switch (the feature switch - homestead §24.2).</summary>
+        /// <summary>Everlit's single enabling switch (the feature switch).</summary>
         internal static Setting<bool> Switch => _on;
         private static Setting<bool> _on;
         private static readonly Dictionary<EverlitRules.Kind, Setting<bool>> Categories
@@ -54,16 +54,16 @@ namespace CyriBex.Crafting {
         /// stations alive.
         /// </summary>
         private static readonly List<WeakReference> Changed = new List<WeakReference>();
-        private static int _pruneAt = 64;
+        private static int _pruneAt = EverlitRules.PruneStart;
 
         // Ledger members.
         private static void LedgerState() {
             foreach (var weak in Changed) {
                 var station = weak.Target as Component;
                 NativeCapacity native;
-                // The first check catches a collected target, the second a Unity object that was
+                // Unity's null check catches both a collected target and a Unity object that was
                 // destroyed but not yet collected.
-                if (station != null && (UnityEngine.Object)station != (UnityEngine.Object)null
+                if (station != null
                     && Native.TryGetValue(station, out native)) {
                     SetCapacity(station, native.Fuel);
                     if (station is ShieldGenerator generator) generator.m_fuelPerDamage = native.FuelPerDamage;
@@ -77,7 +77,7 @@ namespace CyriBex.Crafting {
             Categories.Clear();
             Capacities.Clear();
             _leaveText = null; _leftAlone = null;
-            _pruneAt = 64;
+            _pruneAt = EverlitRules.PruneStart;
             _unfuelled = null;
             // With the settings null, Keeps and KeepsNow return false until Init runs again, so
             // every patch falls back to stock behaviour.
@@ -94,7 +94,7 @@ namespace CyriBex.Crafting {
             _diagnostics = page.Toggle("everlit_diagnostics", "Everlit diagnostics",
                                        false, SettingPolicy.Local, true);
 
-            // Homestead §29: every boost category is off until the person opens it.
+            // Every boost category is off until the person opens it.
             Categories[EverlitRules.Kind.Smelter] = page.Toggle("everlit_smelters",
                                                                 "Everlit smelters", false, SettingPolicy.Synced, true);
             Categories[EverlitRules.Kind.BlastFurnace] = page.Toggle("everlit_blast_furnaces",
@@ -102,7 +102,7 @@ namespace CyriBex.Crafting {
             Categories[EverlitRules.Kind.Shield] = page.Toggle("everlit_shields",
                                                                "Everlit shield generators", false, SettingPolicy.Synced, true);
 
-            // The native capacities, homestead §29.1: the boosted value is
+            // The native capacities: the boosted value is
             // derived from the native one, and the defaults change nothing.
             Capacities[EverlitRules.Kind.Torch] = page.Slider("everlit_torches_capacity", "Torch fuel capacity", 0f, 0f, 1000f, 1f, SettingPolicy.Synced, true);
             Capacities[EverlitRules.Kind.Fire] = page.Slider("everlit_fires_capacity", "Fire fuel capacity", 0f, 0f, 1000f, 1f, SettingPolicy.Synced, true);
@@ -142,13 +142,13 @@ namespace CyriBex.Crafting {
                 || kind == EverlitRules.Kind.Refinery || kind == EverlitRules.Kind.FrostFoundry;
         }
 
-        /// <summary>Is this station kept fed under the current settings (homestead §24 gates).</summary>
+        /// <summary>Is this station kept fed under the current settings.</summary>
         internal static bool Keeps(Component station) {
-            if (_on == null || (UnityEngine.Object)station == (UnityEngine.Object)null) return false;
+            if (_on == null || station == null) return false;
             var fp = station as Fireplace;
             if (fp != null && fp.m_infiniteFuel) return false;  // Mistlands matrons already run on magic
             var piece = station.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null) return false;
+            if (piece == null) return false;
             // The list is parsed again only when the text changes.
             if (_leftAlone == null || _leaveText != _leave.Value) {
                 _leaveText = _leave.Value;
@@ -163,7 +163,7 @@ namespace CyriBex.Crafting {
 
         private static bool InWard(Vector3 position) {
             foreach (var area in PrivateArea.m_allAreas) {
-                if ((UnityEngine.Object)area != (UnityEngine.Object)null && area.IsEnabled()
+                if (area != null && area.IsEnabled()
                         && area.m_ownerFaction == Character.Faction.Players && area.IsInside(position, 0f))
                     return true;
             }
@@ -171,31 +171,30 @@ namespace CyriBex.Crafting {
         }
 
         private static bool Owned(Component station) {
-            var view = (UnityEngine.Object)station == (UnityEngine.Object)null
+            var view = station == null
                 ? null : station.GetComponent<ZNetView>();
             return view != null && view.IsValid() && view.GetZDO() != null && view.IsOwner();
         }
 
-        /// <summary>Fuel space: the station's native fuel capacity
-        /// (homestead §24.3, §29.1).</summary>
-        private static float FuelCapacity(Component s) {
+        /// <summary>Fuel space: the station's native fuel capacity.</summary>
+        private static float FuelCapacity(Component station) {
             // Any other component has no fuel space and reads as 0.
-            if (s is Fireplace fp) return fp.m_maxFuel;
-            if (s is Smelter sm) return sm.m_maxFuel;
-            if (s is CookingStation cs) return cs.m_maxFuel;
-            var sg = s as ShieldGenerator;
+            if (station is Fireplace fp) return fp.m_maxFuel;
+            if (station is Smelter sm) return sm.m_maxFuel;
+            if (station is CookingStation cs) return cs.m_maxFuel;
+            var sg = station as ShieldGenerator;
             return sg != null ? sg.m_maxFuel : 0f;
         }
 
-        private static void SetCapacity(Component s, float value) {
-            var fp = s as Fireplace;
+        private static void SetCapacity(Component station, float value) {
+            var fp = station as Fireplace;
             if (fp != null) fp.m_maxFuel = value;
             else {
-                var cs = s as CookingStation;
+                var cs = station as CookingStation;
                 // The int field truncates: a derived 12.9 is stored as 12.
                 if (cs != null) cs.m_maxFuel = (int)value;
                 else {
-                    var sg = s as ShieldGenerator;
+                    var sg = station as ShieldGenerator;
                     if (sg != null) sg.m_maxFuel = (int)value;
                 }
             }
@@ -204,27 +203,26 @@ namespace CyriBex.Crafting {
         private static NativeCapacity Record(Component station) {
             NativeCapacity recorded;
             if (Native.TryGetValue(station, out recorded)) return recorded;
-            var native = new NativeCapacity { Fuel = FuelCapacity(station) };
+            recorded = new NativeCapacity { Fuel = FuelCapacity(station) };
             var shield = station as ShieldGenerator;
-            native.FuelPerDamage = shield != null ? shield.m_fuelPerDamage : 0f;
-            recorded = native;
+            recorded.FuelPerDamage = shield != null ? shield.m_fuelPerDamage : 0f;
             Native.Add(station, recorded);
             // Dead references are swept only when the count reaches the threshold. The next
             // threshold is taken from the survivors, so the sweep does not run for every new
             // station.
             if (EverlitRules.PruneDue(Changed.Count, _pruneAt)) {
                 Changed.RemoveAll(weak => { var s = weak.Target as Component;
-                                            return s == null || (UnityEngine.Object)s == (UnityEngine.Object)null; });
+                                            return s == null; });
                 _pruneAt = EverlitRules.NextPrune(Changed.Count);
             }
             Changed.Add(new WeakReference(station));
             return recorded;
         }
         private static bool KeepsNow(Component station) {
-            if (_on == null || (UnityEngine.Object)station == (UnityEngine.Object)null) return false;
+            if (_on == null || station == null) return false;
             var view = station.GetComponent<ZNetView>();
             // A station without a valid ZDO is never kept by the update patches.
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || view.GetZDO() == null) return false;
+            if (view == null || !view.IsValid() || view.GetZDO() == null) return false;
             // Record runs before any capacity is written, so the first value it captures is the
             // stock field. Once a boosted value sits in the field, this entry holds the only copy
             // of the native one.
@@ -237,23 +235,23 @@ namespace CyriBex.Crafting {
             return native.Keeps;
         }
         private static void Prepare(Component station) {
-            var view = (UnityEngine.Object)station == (UnityEngine.Object)null
+            var view = station == null
                 ? null : station.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || view.GetZDO() == null) return;
+            if (view == null || !view.IsValid() || view.GetZDO() == null) return;
             var native = Record(station);
             // Prepare always asks Keeps afresh and stamps the time, so later KeepsNow calls in the
             // same frame reuse this answer.
-            bool every = Keeps(station);
-            native.Keeps = every;
+            bool keeps = Keeps(station);
+            native.Keeps = keeps;
             native.KeepsFrom = Time.time;
             // SetCapacity has no smelter branch; a smelter's capacity is swapped around
             // UpdateSmelter and IsActive instead. Writing on every update means a station that
             // stops being kept gets its native capacity back, because Capacity then returns it.
-            if (!(station is Smelter)) SetCapacity(station, Capacity(station, every, native.Fuel));
+            if (!(station is Smelter)) SetCapacity(station, Capacity(station, keeps, native.Fuel));
             if (EverlitRules.LogDue(_diagnostics != null && _diagnostics.Value, Time.unscaledTime,
                                     ref native.NextLog)) {
                 MwLog.Info("Everlit " + Utils.GetPrefabName(station.gameObject) + " "
-                    + view.GetZDO().m_uid.ToString() + " owner=" + view.IsOwner() + " keeps=" + every
+                    + view.GetZDO().m_uid.ToString() + " owner=" + view.IsOwner() + " keeps=" + keeps
                     + " capacity=" + ((station as Smelter) != null ? SmelterCapacity.Fuel(station as Smelter) : FuelCapacity(station)));
             }
         }
@@ -264,7 +262,7 @@ namespace CyriBex.Crafting {
             return EverlitRules.Capacity(setting.Value, native);
         }
 
-        // The two sites the prefix cannot reach (homestead §30.5): the keep decision
+        // The two sites the prefix cannot reach: the keep decision
         // between the prefixed fuel check and the fuel use, and the smelter's fuel
         // preview which recomputes the same count and needs the same number.
         internal static int SmelterFuelCapacity(Smelter station, int native) { return (int)Capacity(station, Keeps(station), native); }
@@ -279,7 +277,7 @@ namespace CyriBex.Crafting {
         private static void ShieldAttackFuel(ShieldGenerator station, float fuel) { if (!Keeps(station)) station.SetFuel(fuel); }
 
         /// <summary>
-        /// The hover text also says whether the station is kept (homestead §29.2):
+        /// The hover text also says whether the station is kept:
         /// written after the station's own text.
         /// </summary>
         private static void Hover(Component station, ref string text) {
@@ -288,32 +286,32 @@ namespace CyriBex.Crafting {
         }
 
         // `Describe` is here so the diagnostics voice can ask for it
-        // (homestead §24 verification; the console commands stay in the shell).
-        internal static string Describe(Fireplace f) {
-            var prefab = Utils.GetPrefabName(f.gameObject);
+        // (the console commands stay in the shell).
+        internal static string Describe(Fireplace fireplace) {
+            var prefab = Utils.GetPrefabName(fireplace.gameObject);
             // The stored ZDO fuel is read directly rather than through a getter.
-            float fuel = f.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-            var flames = f.m_enabledObject != (UnityEngine.Object)null
-                ? f.m_enabledObject.activeSelf.ToString() : "n/a";
+            float fuel = fireplace.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
+            var flames = fireplace.m_enabledObject != null
+                ? fireplace.m_enabledObject.activeSelf.ToString() : "n/a";
             return prefab + " kind=" + EverlitRules.KindOf(prefab) + " fuel=" + fuel.ToString("0.0") + "/"
-                + f.m_maxFuel.ToString("0") + " keeps=" + Keeps(f) + " lit=" + f.IsBurning() + " flames=" + flames;
+                + fireplace.m_maxFuel.ToString("0") + " keeps=" + Keeps(fireplace) + " lit=" + fireplace.IsBurning() + " flames=" + flames;
         }
-        internal static string Describe(Smelter s) {
-            var prefab = Utils.GetPrefabName(s.gameObject);
-            var flames = s.m_enabledObject != (UnityEngine.Object)null
-                ? s.m_enabledObject.activeSelf.ToString() : "n/a";
-            return prefab + " kind=" + Kind(s) + " fuel=" + s.GetFuel().ToString("0.0") + "/" + SmelterCapacity.Fuel(s).ToString("0")
-                + " keeps=" + Keeps(s) + " lit=" + s.IsActive() + " flames=" + flames;
+        internal static string Describe(Smelter smelter) {
+            var prefab = Utils.GetPrefabName(smelter.gameObject);
+            var flames = smelter.m_enabledObject != null
+                ? smelter.m_enabledObject.activeSelf.ToString() : "n/a";
+            return prefab + " kind=" + Kind(smelter) + " fuel=" + smelter.GetFuel().ToString("0.0") + "/" + SmelterCapacity.Fuel(smelter).ToString("0")
+                + " keeps=" + Keeps(smelter) + " lit=" + smelter.IsActive() + " flames=" + flames;
         }
-        internal static void Age(Fireplace f, double seconds) {
+        internal static void Age(Fireplace fireplace, double seconds) {
             // Only the owner writes the ZDO; on any other peer the call does nothing.
-            if (!Owned(f)) return;
+            if (!Owned(fireplace)) return;
             var time = ZNet.instance.GetTime();
             // DateTime ticks are 100 ns, so 90 seconds is 900,000,000 ticks. Zero or negative ages
             // change nothing. An age longer than the whole current time sets the last time to tick
             // zero, and Math.Max keeps the result from going negative.
             long delta = seconds <= 0d ? 0L : seconds >= time.Ticks / 1e7 ? time.Ticks : (long)(seconds * 1e7);
-            f.m_nview.GetZDO().Set(ZDOVars.s_lastTime, new DateTime(Math.Max(0L, time.Ticks - delta)).Ticks);
+            fireplace.m_nview.GetZDO().Set(ZDOVars.s_lastTime, new DateTime(Math.Max(0L, time.Ticks - delta)).Ticks);
         }
 
         private static class Patches {
