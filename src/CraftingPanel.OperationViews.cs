@@ -163,7 +163,7 @@ namespace CyriBex.Crafting
                 int target = OperationViewportRules.Capacity(scroll.viewport.rect.height);
                 // Recycle readiness is only asked for when a Recycle tab switch or a refresh is
                 // pending. Otherwise it counts as ready without calling PrepareRecycleReadiness.
-                bool recycle = (PendingTab != "Recycle" && !PendingRefresh) || PrepareRecycleReadiness(2);
+                bool recycleReady = (PendingTab != "Recycle" && !PendingRefresh) || PrepareRecycleReadiness(2);
                 // At most two cells are created per frame, until there are enough to fill the
                 // viewport. This spreads the cost of building rows over several frames.
                 for (int added = 0; added < 2 && cells.Count < target; added++)
@@ -190,9 +190,9 @@ namespace CyriBex.Crafting
                 // A pending tab switch waits until cells fill the viewport, both cards are
                 // prepared, recycle readiness holds, and the surface and pages report settled.
                 // Until then it is retried every frame.
-                if (PendingTab != null && Prepared && recycle && SurfaceState.Ready && Pages.Settled(Time.frameCount))
+                if (PendingTab != null && Prepared && recycleReady && SurfaceState.Ready && Pages.Settled(Time.frameCount))
                     SurfaceTab(PendingTab);
-                if (PendingRefresh && recycle)
+                if (PendingRefresh && recycleReady)
                 {
                     PendingRefresh = false;
                     RefreshOperationSurface();
@@ -217,7 +217,7 @@ namespace CyriBex.Crafting
                 // give (7 + 2) / 3 = 3 rows. The list always has at least one row, so an empty
                 // list still shows the "No items" row.
                 int logical = tiles ? (picks.Count + 2) / 3 : Math.Max(1, picks.Count);
-                float rowHeight = 50f;
+                float rowHeight = OperationViewportRules.Height;
                 if (list.Content.rect.height != logical * rowHeight) list.Content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, logical * rowHeight);
                 // The scroll offset is clamped to the current content height. A shrunken list
                 // can't leave the view scrolled past its end.
@@ -246,7 +246,7 @@ namespace CyriBex.Crafting
                     // In tile mode the key holds all three picks' keys. Slots past the end give
                     // null, so a partly filled last row still has a key.
                     object row = tiles
-                        ? (object)(BindingKey(logicalIndex * 3), BindingKey(logicalIndex * 3 + 1), BindingKey(logicalIndex * 3 + 2))
+                        ? (BindingKey(logicalIndex * 3), BindingKey(logicalIndex * 3 + 1), BindingKey(logicalIndex * 3 + 2))
                         : BindingKey(logicalIndex);
                     // The key holds the tab, the mode, the row index and the row's content, so a
                     // change in any of them is covered by the key.
@@ -336,8 +336,8 @@ namespace CyriBex.Crafting
                 float top = list.Content.anchoredPosition.y;
                 // The view scrolls only as far as needed to show the target row. With a 200-high
                 // viewport at top 0, row 5 ends at 300, so top becomes 100.
-                if (logicalTarget * 50f < top) top = logicalTarget * 50f;
-                if ((logicalTarget + 1) * 50f > top + scroll.viewport.rect.height) top = (logicalTarget + 1) * 50f - scroll.viewport.rect.height;
+                if (logicalTarget * OperationViewportRules.Height < top) top = logicalTarget * OperationViewportRules.Height;
+                if ((logicalTarget + 1) * OperationViewportRules.Height > top + scroll.viewport.rect.height) top = (logicalTarget + 1) * OperationViewportRules.Height - scroll.viewport.rect.height;
                 if (list.Content.anchoredPosition != new Vector2(0f, top)) list.Content.anchoredPosition = new Vector2(0f, top);
                 dirty = true;
                 // The repaint happens right away, so a cell is bound to the target row before it
@@ -537,10 +537,10 @@ namespace CyriBex.Crafting
                 foreach (GemCell cell in _gems.Values) cell.InBag = false;
                 for (int choice = 0; choice < _gemChoices.Length; choice++)
                 {
-                    var (available, label, quantity, item) = _gemChoices[choice];
-                    if (!_gems.TryGetValue(available, out GemCell cell))
+                    var (gemName, label, quantity, item) = _gemChoices[choice];
+                    if (!_gems.TryGetValue(gemName, out GemCell cell))
                     {
-                        string name = available;
+                        string name = gemName;
                         KitSlot slot = Kit.Slot(_gemGrid.transform, SlotSize.Big);
                         // The gem name is captured here, but the slot is read from
                         // _enchantSelection when the click happens.
@@ -560,7 +560,7 @@ namespace CyriBex.Crafting
                         cell.Count = quantity;
                         cell.CountLabel.text = quantity.ToString(CultureInfo.InvariantCulture);
                     }
-                    if (cell.Slot.Chosen != (selected == available)) cell.Slot.Chosen = selected == available;
+                    if (cell.Slot.Chosen != (selected == gemName)) cell.Slot.Chosen = selected == gemName;
                     PlaceCardPart(cell.Slot.transform, choice);
                     SetCardActive(cell.Slot, true);
                 }
