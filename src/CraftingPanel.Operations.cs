@@ -249,7 +249,7 @@ namespace CyriBex.Crafting
             _gemChoices = ReadGemChoices(player);
             var previousFuse = _fuseKey;
             // Drop the fuse selection once its gem is no longer offered.
-            if (!_gemChoices.Any(gem => gem.Item1 == _fuseKey)) _fuseKey = null;
+            if (!_gemChoices.Any(gem => gem.Name == _fuseKey)) _fuseKey = null;
             Picks.Clear();
             if (bag != null)
                 foreach (var item in bag) if (Gear(item) || ActionEligible(item)) Picks.Add(item);
@@ -297,7 +297,7 @@ namespace CyriBex.Crafting
         }
 
         private static (string Name, string Label, int Bag, ItemData Item) SelectedFuse() =>
-            Array.Find(_gemChoices, gem => gem.Item1 == _fuseKey);
+            Array.Find(_gemChoices, gem => gem.Name == _fuseKey);
 
         /// <summary>
         /// These readers call the equipment add-on by reflection. A missing method or a result of
@@ -573,10 +573,9 @@ namespace CyriBex.Crafting
         }
         private static bool RecycleReady(ItemData item)
         {
-            List<MaterialReturn> unused1; List<KeyValuePair<ItemDrop, int>> unused2; int unused3;
             // Only the ineligibility reason matters here. The outputs are discarded.
             return Recycle.Evaluate(Player.m_localPlayer, item,
-                out unused1, out unused2, out unused3) == RecycleIneligibleReason.None;
+                out _, out _, out _) == RecycleIneligibleReason.None;
         }
         private static List<OperationPick> OperationPicks()
         {
@@ -588,11 +587,11 @@ namespace CyriBex.Crafting
             // Gems follow the gear items. Their Target is the gem key, not an ItemData.
             targets.AddRange(_gemChoices.Select(gem => new OperationPick
             {
-                Name = gem.Item2, ReadIcon = () => IconOf(gem.Item4), Category = "Other",
-                Favourite = gem.Item4.m_dropPrefab?.name ?? gem.Item2, Target = gem.Item1,
-                TooltipItem = gem.Item4, Selected = gem.Item1 == _fuseKey,
-                Ready = Ready(gem.Item1, () => EnchantState(gem.Item4, FuseRequest).Ready),
-                Select = () => SelectFuse(gem.Item1)
+                Name = gem.Label, ReadIcon = () => IconOf(gem.Item), Category = "Other",
+                Favourite = gem.Item.m_dropPrefab?.name ?? gem.Label, Target = gem.Name,
+                TooltipItem = gem.Item, Selected = gem.Name == _fuseKey,
+                Ready = Ready(gem.Name, () => EnchantState(gem.Item, FuseRequest).Ready),
+                Select = () => SelectFuse(gem.Name)
             }));
             return targets;
         }
