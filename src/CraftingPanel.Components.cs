@@ -85,10 +85,10 @@ namespace CyriBex.Crafting
                 FollowBag();
                 if (_surfaceList != null)
                 {
-                    float w = CraftingLayoutRules.ListWidth(_surfaceColumns.rect.width, CraftingLayoutRules.QuantityWidth());
+                    float listWidth = CraftingLayoutRules.ListWidth(_surfaceColumns.rect.width, CraftingLayoutRules.QuantityWidth());
                     // Assigned only on change, since every write marks the layout dirty and would
                     // start another layout pass.
-                    if (_surfaceListSize.preferredWidth != w) _surfaceListSize.preferredWidth = w;
+                    if (_surfaceListSize.preferredWidth != listWidth) _surfaceListSize.preferredWidth = listWidth;
                 }
                 // Recycle and Runes build their own detail views; others rebuild only when the
                 // width changes the requirement column count.
@@ -97,13 +97,13 @@ namespace CyriBex.Crafting
                     BuildSurfaceDetail();
                 // Re-resolve the open station: a change of station, tier or free crafting
                 // invalidates the chest sources and the operations.
-                var lp = Player.m_localPlayer;
-                var open = lp?.GetCurrentCraftingStation();
+                var player = Player.m_localPlayer;
+                var open = player?.GetCurrentCraftingStation();
                 // Tier is 0 when no station is open.
                 int tier = open == null ? 0 : open.GetLevel(true);
                 // Crafting counts as free under the no-cost cheat or when the world has the
                 // NoCraftCost global key.
-                bool free = lp != null && (lp.NoCostCheat() || ZoneSystem.instance != null &&
+                bool free = player != null && (player.NoCostCheat() || ZoneSystem.instance != null &&
                     ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
                 if (_station != open || _stationLevel != tier || _free != free)
                 {
@@ -114,7 +114,7 @@ namespace CyriBex.Crafting
                     OperationsStale();
                 }
                 var look = SurfaceContent;
-                Look(look, lp, open, tier, free);
+                Look(look, player, open, tier, free);
                 // RebuildDue weighs the content difference against the time since the last
                 // rebuild.
                 if (_owner != null && CraftingRefreshRules.RebuildDue(look.Differs, Time.unscaledTime, _surfaceRebuilt))
@@ -285,10 +285,10 @@ namespace CyriBex.Crafting
         internal static IEnumerable<ItemDrop.ItemData> ReadReturnedGems(ItemDrop.ItemData item)
         {
             var output = EquipmentMethod("Sockets", "GemOutputs")?.Invoke(null, new object[] {item, null}) as IEnumerable;
-            var staged = EquipmentMethod("Enchant", "StageOutput");
-            if (output == null || staged == null) yield break;
-            foreach (var day in output)
-                if (staged.Invoke(null, new object[] {day, 0L, ""}) is List<ItemDrop.ItemData> gems)
+            var stageOutput = EquipmentMethod("Enchant", "StageOutput");
+            if (output == null || stageOutput == null) yield break;
+            foreach (var gemKey in output)
+                if (stageOutput.Invoke(null, new object[] {gemKey, 0L, ""}) is List<ItemDrop.ItemData> gems)
                     foreach (var gem in gems) yield return gem;
         }
 
