@@ -76,9 +76,9 @@ namespace CyriBex.Crafting
             CraftingStation at = Player.m_localPlayer == null ? null : Player.m_localPlayer.GetCurrentCraftingStation();
             // The warning is shown or hidden before UpgraderCommit reads its visibility. Swapping
             // these two lines would make the enabled state follow the previous frame's warning.
-            bool commit = CraftingPanelRules.NeedsUpgraderWarning(picked != null, at != null && at.m_upgrader);
-            ShowUpgraderWarning(commit);
-            enabled = CraftingPanelRules.UpgraderCommit(enabled, commit, UpgraderWarningVisible());
+            bool warningNeeded = CraftingPanelRules.NeedsUpgraderWarning(picked != null, at != null && at.m_upgrader);
+            ShowUpgraderWarning(warningNeeded);
+            enabled = CraftingPanelRules.UpgraderCommit(enabled, warningNeeded, UpgraderWarningVisible());
             if (_detailCraft.Interactable != enabled) _detailCraft.Interactable = enabled;
         }
 
@@ -306,13 +306,13 @@ namespace CyriBex.Crafting
             actionSize.flexibleHeight = 0f;
             _quantityControl = Kit.Stepper(actions, 1, 1, 1, StepQuantity, "Max");
             (_minButton = CraftingButton(_quantityControl.transform, Lang.T("crafting.min", "Min"), () => StepQuantity(1))).Fit = true;
-            var quantityWidth = _quantityControl.gameObject.AddComponent<LayoutElement>();
-            quantityWidth.minWidth = quantityWidth.preferredWidth = CraftingLayoutRules.QuantityWidth();
-            quantityWidth.flexibleWidth = 0f;
+            var quantitySize = _quantityControl.gameObject.AddComponent<LayoutElement>();
+            quantitySize.minWidth = quantitySize.preferredWidth = CraftingLayoutRules.QuantityWidth();
+            quantitySize.flexibleWidth = 0f;
             _detailCraft = CraftingButton(actions, Lang.T("crafting.craft", "Craft"), StartSelected, true);
             var craftSize = _detailCraft.GetComponent<LayoutElement>();
             craftSize.minWidth = 0f;
-            craftSize.preferredWidth = 170f;
+            craftSize.preferredWidth = CraftingLayoutRules.CraftWidth;
             craftSize.flexibleWidth = 1f;
             // With no hint set, the next WriteDetailState always builds a fresh one.
             _craftHint = null;
@@ -445,17 +445,17 @@ namespace CyriBex.Crafting
         private static void WriteDetailState()
         {
             Recipe recipe = _detailRecipe;
-            bool variantRecipe = _detailItem != null;
+            bool upgrading = _detailItem != null;
             if (_detailTrack != null && RecipeTracked != null) _detailTrack.On = RecipeTracked(recipe.name);
             _detailFavourite.On = Favourites().Contains(recipe.name);
-            _actionQuantity = !variantRecipe;
-            Show(_quantityControl, !variantRecipe);
+            _actionQuantity = !upgrading;
+            Show(_quantityControl, !upgrading);
             // Same floor of 1 as in the counts refresh, so an empty maximum still gives a usable
             // range.
             _quantityControl.SetRange(1, Math.Max(1, _detailMaximum));
             if (_quantityControl.Value != _quantity) _quantityControl.Value = _quantity;
             string action = CraftBusy ? Lang.T("crafting.queue", "Queue")
-                : variantRecipe ? Lang.T("crafting.upgrade", "Upgrade") : Lang.T("crafting.craft", "Craft");
+                : upgrading ? Lang.T("crafting.upgrade", "Upgrade") : Lang.T("crafting.craft", "Craft");
             if (_detailCraft.Label != action) _detailCraft.Label = action;
             // The key hint is rebuilt only when the action text changes. It is deactivated first
             // because Destroy takes effect only at the end of the frame.
