@@ -95,13 +95,13 @@ namespace CyriBex.Crafting
 			out float vx, out float vy, out float vz)
 		{
 			// Each axis is -1, 0 or 1; opposite keys cancel.
-			float f = (forward ? 1f : 0f) - (back ? 1f : 0f);
-			float s = (right ? 1f : 0f) - (left ? 1f : 0f);
-			float v = (up ? 1f : 0f) - (down ? 1f : 0f);
+			float forwardAxis = (forward ? 1f : 0f) - (back ? 1f : 0f);
+			float rightAxis = (right ? 1f : 0f) - (left ? 1f : 0f);
+			float upAxis = (up ? 1f : 0f) - (down ? 1f : 0f);
 
-			vx = fwdX * f + rightX * s;
-			vy = fwdY * f + rightY * s + v;
-			vz = fwdZ * f + rightZ * s;
+			vx = fwdX * forwardAxis + rightX * rightAxis;
+			vy = fwdY * forwardAxis + rightY * rightAxis + upAxis;
+			vz = fwdZ * forwardAxis + rightZ * rightAxis;
 
 			// Above 1 the direction is normalised. Forward plus right on a level look is about
 			// 1.414 long, so each part moves about 7.07 m/s and the total is 10. At 1 or below,
@@ -132,10 +132,10 @@ namespace CyriBex.Crafting
 
 			// Yaw is not wrapped; it can grow past 360 and the rotation stays the same.
 			newYaw = yaw + deltaX;
-			float p = (float.IsNaN(pitch) || float.IsInfinity(pitch)) ? 0f : pitch;
+			float finitePitch = (float.IsNaN(pitch) || float.IsInfinity(pitch)) ? 0f : pitch;
 			// The vertical delta is subtracted from pitch, then clamped to ±89. For example, pitch
 			// 85 with delta -10 gives 89.
-			newPitch = ClampPitch(p - deltaY);
+			newPitch = ClampPitch(finitePitch - deltaY);
 		}
 
 		public static float ClampPitch(float pitch)

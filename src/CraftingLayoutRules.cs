@@ -333,8 +333,8 @@ namespace CyriBex.Crafting
             if (screenW <= 0 || screenH <= 0) return 1f;
             // Scales against 1920×1080 by the tighter axis: 1280×720 gives about 0.667, and
             // 2560×1080 gives 1.
-            float s = Math.Min(screenW / 1920f, screenH / 1080f);
-            return s > 0 ? s : 1f;
+            float scale = Math.Min(screenW / 1920f, screenH / 1080f);
+            return scale > 0 ? scale : 1f;
         }
 
         // Whether every chip got a slot within the inner width.

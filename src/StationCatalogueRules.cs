@@ -39,15 +39,15 @@ namespace CyriBex.Crafting {
         IList<Ward> wards, long player) {
       bool hidden = false;
       if (wards == null) return false;
-      foreach (Ward w in wards) {
-        if (w == null) continue;
-        float dx = w.X - x, dz = w.Z - z;
+      foreach (Ward ward in wards) {
+        if (ward == null) continue;
+        float dx = ward.X - x, dz = ward.Z - z;
         // Uses horizontal distance, and a station exactly on the radius is outside.
-        if (Math.Sqrt(dx * dx + dz * dz) >= w.Radius) continue;
+        if (Math.Sqrt(dx * dx + dz * dz) >= ward.Radius) continue;
         // Player id 0 is never exempt, and access to any covering ward shows the station even if
         // other covering wards would hide it.
-        if (player != 0L && (w.Creator == player ||
-          (w.Permitted != null && Array.IndexOf(w.Permitted, player) >= 0)))
+        if (player != 0L && (ward.Creator == player ||
+          (ward.Permitted != null && Array.IndexOf(ward.Permitted, player) >= 0)))
           return false;
         hidden = true;
       }
