@@ -75,8 +75,8 @@ internal static class NearbyRepair
 
             // A gamepad in non-classic mode uses JoyAltKeys as the modifier instead of the
             // alt-place buttons.
-            bool classicFallback = ZInput.IsNonClassicFunctionality() && ZInput.IsGamepadActive();
-            if (NearbyRepairRules.AltUse(classicFallback, ZInput.GetButton("JoyAltKeys"), ZInput.GetButton("AltPlace"), ZInput.GetButton("JoyAltPlace"), ZInput.GetButtonDown("Use"), ZInput.GetButtonDown("JoyUse"), Hud.InRadial())) NearbyRepair.Repair();
+            bool nonClassicGamepad = ZInput.IsNonClassicFunctionality() && ZInput.IsGamepadActive();
+            if (NearbyRepairRules.AltUse(nonClassicGamepad, ZInput.GetButton("JoyAltKeys"), ZInput.GetButton("AltPlace"), ZInput.GetButton("JoyAltPlace"), ZInput.GetButtonDown("Use"), ZInput.GetButtonDown("JoyUse"), Hud.InRadial())) NearbyRepair.Repair();
         }
     }
 }

@@ -87,30 +87,30 @@ internal static class SmelterFeed
         int capacityOre = SmelterCapacity.Ore(smelter);
         // An automatic pass moves at most 5 fuel and 5 ore. A fill uses the larger capacity as the
         // budget for both: with fuel 20 and ore 10, that is 20 each.
-        int budgetFuel = fill ? Math.Max(capacityFuel, capacityOre) : 5;
+        int budget = fill ? Math.Max(capacityFuel, capacityOre) : 5;
         int gotFuel = 0; int gotOre = 0;
         int chargedFuel = 0; int chargedOre = 0;
         bool fuelCycle = !Everlit.Keeps(smelter) && smelter.m_fuelItem != null;
         bool oreCycle = HasConversion(smelter.m_conversion);
         // Exits before any chest is scanned when neither slot needs more.
         if (!AutomationRules.NeedsSmelterFeed(fuelCycle,
-            view.GetZDO().GetFloat(ZDOVars.s_fuel, 0), capacityFuel, budgetFuel,
-            oreCycle, smelter.GetQueueSize(), capacityOre, budgetFuel)) return "fuel=0 ore=0";
+            view.GetZDO().GetFloat(ZDOVars.s_fuel, 0), capacityFuel, budget,
+            oreCycle, smelter.GetQueueSize(), capacityOre, budget)) return "fuel=0 ore=0";
         bool mayAsk = StationAsks.Of(smelter).MayAsk();
-        foreach (var c in ChestSource.FeedSources(smelter))
+        foreach (var chest in ChestSource.FeedSources(smelter))
         {
             // Mode 2 chests are not emptied directly. Items are charged through ChestLink.Feed,
             // and the station is credited later. These chests are skipped while the station may
             // not ask.
-            bool require = ChestLink.Mode(c, false) == 2;
+            bool require = ChestLink.Mode(chest, false) == ChestLink.Requests;
             if (require && !mayAsk) continue;
             // Pending charges count as already present only when testing linked chests.
             if (!AutomationRules.NeedsSmelterFeed(fuelCycle,
                 view.GetZDO().GetFloat(ZDOVars.s_fuel, 0) + (require ? chargedFuel : 0),
-                capacityFuel, budgetFuel - gotFuel,
+                capacityFuel, budget - gotFuel,
                 oreCycle, smelter.GetQueueSize() + (require ? chargedOre : 0),
-                capacityOre, budgetFuel - gotOre)) continue;
-            Inventory inv = c.GetInventory();
+                capacityOre, budget - gotOre)) continue;
+            Inventory inv = chest.GetInventory();
             System.Collections.Generic.List<ItemDrop.ItemData> all = inv.GetAllItems();
             if (all.Count == 0) continue;
             Items.Clear();
@@ -120,19 +120,19 @@ internal static class SmelterFeed
             {
                 if (!AutomationRules.NeedsSmelterFeed(fuelCycle,
                     view.GetZDO().GetFloat(ZDOVars.s_fuel, 0) + (require ? chargedFuel : 0),
-                    capacityFuel, budgetFuel - gotFuel,
+                    capacityFuel, budget - gotFuel,
                     oreCycle, smelter.GetQueueSize() + (require ? chargedOre : 0),
-                    capacityOre, budgetFuel - gotOre)) break;
+                    capacityOre, budget - gotOre)) break;
                 ItemDrop.ItemData item = Items[i];
                 if (item?.m_shared == null || item.m_dropPrefab == null) continue;
                 string name = item.m_dropPrefab.name;
                 int amountFuel = fuelCycle && name == smelter.m_fuelItem.name
                     ? AutomationRules.FeedAmount(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0)
                         + chargedFuel, capacityFuel,
-                        item.m_stack, budgetFuel - gotFuel) : 0;
+                        item.m_stack, budget - gotFuel) : 0;
                 if (amountFuel > 0 && require)
                 {
-                    long credit = ChestLink.Feed(c, item, amountFuel, FuelFor(smelter),
+                    long credit = ChestLink.Feed(chest, item, amountFuel, FuelFor(smelter),
                         view.GetZDO().m_uid);
                     if (credit != 0)
                     {
@@ -145,7 +145,7 @@ internal static class SmelterFeed
                 }
                 if (amountFuel > 0)
                 {
-                    amountFuel = ChestStore.Take(c, item, amountFuel);
+                    amountFuel = ChestStore.Take(chest, item, amountFuel);
                     if (amountFuel > 0)
                         view.GetZDO().Set(ZDOVars.s_fuel,
                             view.GetZDO().GetFloat(ZDOVars.s_fuel, 0) + amountFuel);
@@ -154,14 +154,14 @@ internal static class SmelterFeed
                 if (!Converts(smelter.m_conversion, name)) continue;
                 int amountOre = AutomationRules.FeedAmount(smelter.GetQueueSize()
                     + chargedOre, capacityOre,
-                    item.m_stack, budgetFuel - gotOre);
+                    item.m_stack, budget - gotOre);
                 // The stack may already have been removed by the fuel Take above.
                 if (amountOre == 0 || !inv.GetAllItems().Contains(item)) continue;
                 // Read before Take, because the item may leave the inventory.
                 bool cheated = item.m_cheated;
                 if (require)
                 {
-                    long credit = ChestLink.Feed(c, item, amountOre,
+                    long credit = ChestLink.Feed(chest, item, amountOre,
                         OreFor(smelter, name, cheated), view.GetZDO().m_uid);
                     if (credit != 0)
                     {
@@ -171,9 +171,9 @@ internal static class SmelterFeed
                     }
                     continue;
                 }
-                amountOre = ChestStore.Take(c, item, amountOre);
+                amountOre = ChestStore.Take(chest, item, amountOre);
                 // The station queues ore one unit at a time.
-                for (int amount = 0; amount < amountOre; amount++) smelter.QueueOre(name, cheated);
+                for (int unit = 0; unit < amountOre; unit++) smelter.QueueOre(name, cheated);
                 gotOre += amountOre;
             }
         }
