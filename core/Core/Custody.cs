@@ -31,29 +31,29 @@ namespace CyriBex.Core
             public float Durability;
         }
 
-        public static bool Keep(Player p, string source, ItemDrop.ItemData item, int units)
+        public static bool Keep(Player player, string source, ItemDrop.ItemData item, int units)
         {
-            if (units <= 0 || !Keepable(p, source, item)) return false;
-            var entries = Read(p, source, out long next);
+            if (units <= 0 || !Keepable(player, source, item)) return false;
+            var entries = Read(player, source, out long next);
             entries.Add(new Entry
             {
                 Id = next, Prefab = item.m_dropPrefab.name, Stack = units, Quality = item.m_quality,
                 Variant = item.m_variant, WorldLevel = item.m_worldLevel, Durability = item.m_durability,
             });
-            Write(p, source, entries, next + 1);
+            Write(player, source, entries, next + 1);
             return true;
         }
 
         // Checks only; stores nothing.
-        public static bool CanKeep(Player p, string source, List<ItemDrop.ItemData> items)
-            => items != null && items.All(item => Keepable(p, source, item));
+        public static bool CanKeep(Player player, string source, List<ItemDrop.ItemData> items)
+            => items != null && items.All(item => Keepable(player, source, item));
 
         // A snapshot: Keep and Retire may run while it is enumerated.
-        public static List<KeptItem> Kept(Player p, string source)
+        public static List<KeptItem> Kept(Player player, string source)
         {
             var kept = new List<KeptItem>();
-            if (p == null || string.IsNullOrEmpty(source)) return kept;
-            foreach (var entry in Read(p, source, out _))
+            if (player == null || string.IsNullOrEmpty(source)) return kept;
+            foreach (var entry in Read(player, source, out _))
             {
                 var prefab = Prefab(entry.Prefab);
                 if (prefab == null) continue;
@@ -69,20 +69,20 @@ namespace CyriBex.Core
             return kept;
         }
 
-        public static bool Retire(Player p, string source, long id, int units)
+        public static bool Retire(Player player, string source, long id, int units)
         {
-            if (p == null || units <= 0) return false;
-            var entries = Read(p, source, out long next);
+            if (player == null || units <= 0) return false;
+            var entries = Read(player, source, out long next);
             var entry = entries.FirstOrDefault(e => e.Id == id);
             if (entry == null || units > entry.Stack) return false;
             entry.Stack -= units;
             if (entry.Stack == 0) entries.Remove(entry);
-            Write(p, source, entries, next);
+            Write(player, source, entries, next);
             return true;
         }
 
-        private static bool Keepable(Player p, string source, ItemDrop.ItemData item)
-            => p != null && !string.IsNullOrEmpty(source) && item != null && item.m_dropPrefab != null
+        private static bool Keepable(Player player, string source, ItemDrop.ItemData item)
+            => player != null && !string.IsNullOrEmpty(source) && item != null && item.m_dropPrefab != null
                 && Prefab(item.m_dropPrefab.name) != null;
 
         private static GameObject Prefab(string name)
@@ -92,34 +92,34 @@ namespace CyriBex.Core
         }
 
         // Stored as a first line "next id", then one tab-separated line per entry.
-        private static List<Entry> Read(Player p, string source, out long next)
+        private static List<Entry> Read(Player player, string source, out long next)
         {
             next = 1;
             var entries = new List<Entry>();
-            if (!p.m_customData.TryGetValue(Prefix + source, out var text) || string.IsNullOrEmpty(text)) return entries;
+            if (!player.m_customData.TryGetValue(Prefix + source, out var text) || string.IsNullOrEmpty(text)) return entries;
             var lines = text.Split('\n');
             long.TryParse(lines[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out next);
             foreach (var line in lines.Skip(1))
             {
-                var f = line.Split('\t');
-                if (f.Length < 7) continue;
+                var fields = line.Split('\t');
+                if (fields.Length < 7) continue;
                 entries.Add(new Entry
                 {
-                    Id = long.Parse(f[0], CultureInfo.InvariantCulture), Prefab = f[1],
-                    Stack = int.Parse(f[2], CultureInfo.InvariantCulture), Quality = int.Parse(f[3], CultureInfo.InvariantCulture),
-                    Variant = int.Parse(f[4], CultureInfo.InvariantCulture), WorldLevel = int.Parse(f[5], CultureInfo.InvariantCulture),
-                    Durability = float.Parse(f[6], CultureInfo.InvariantCulture),
+                    Id = long.Parse(fields[0], CultureInfo.InvariantCulture), Prefab = fields[1],
+                    Stack = int.Parse(fields[2], CultureInfo.InvariantCulture), Quality = int.Parse(fields[3], CultureInfo.InvariantCulture),
+                    Variant = int.Parse(fields[4], CultureInfo.InvariantCulture), WorldLevel = int.Parse(fields[5], CultureInfo.InvariantCulture),
+                    Durability = float.Parse(fields[6], CultureInfo.InvariantCulture),
                 });
             }
             next = Math.Max(next, entries.Count == 0 ? 1 : entries.Max(e => e.Id) + 1);
             return entries;
         }
 
-        private static void Write(Player p, string source, List<Entry> entries, long next)
+        private static void Write(Player player, string source, List<Entry> entries, long next)
         {
             if (entries.Count == 0)
             {
-                p.m_customData.Remove(Prefix + source);
+                player.m_customData.Remove(Prefix + source);
                 return;
             }
             var lines = new List<string> { next.ToString(CultureInfo.InvariantCulture) };
@@ -127,7 +127,7 @@ namespace CyriBex.Core
                 e.Stack.ToString(CultureInfo.InvariantCulture), e.Quality.ToString(CultureInfo.InvariantCulture),
                 e.Variant.ToString(CultureInfo.InvariantCulture), e.WorldLevel.ToString(CultureInfo.InvariantCulture),
                 e.Durability.ToString("R", CultureInfo.InvariantCulture))));
-            p.m_customData[Prefix + source] = string.Join("\n", lines);
+            player.m_customData[Prefix + source] = string.Join("\n", lines);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace CyriBex.Core
             Ledger.Add("hotkey " + id, () => Registered.Remove(id));
         }
 
-        internal static string DefaultChord(string id) => Registered.TryGetValue(id, out var key) ? key.Key : "";
+        internal static string DefaultChord(string id) => Registered.TryGetValue(id, out var entry) ? entry.Key : "";
 
         internal static void Bind(string id, Setting<string> binding) => Bindings[id] = binding;
 

@@ -34,7 +34,7 @@ namespace CyriBex.Core
     // Common teardown entries: Harmony patches, runner objects and event subscriptions.
     public static class LedgerTrack
     {
-        public static void Patch(Harmony h, string label) => Ledger.Add(label, () => h.UnpatchAll(h.Id));
+        public static void Patch(Harmony harmony, string label) => Ledger.Add(label, () => harmony.UnpatchAll(harmony.Id));
 
         public static void Object(GameObject go, string label) => Ledger.Add(label, () =>
         {

@@ -82,33 +82,33 @@ namespace CyriBex.Core
         private static readonly Dictionary<ZDOID, AskState> Asks = new Dictionary<ZDOID, AskState>();
 
         // A chest on a ship or cart moves with it.
-        public static bool Stationary(Container c)
+        public static bool Stationary(Container chest)
         {
-            for (var t = c.transform.parent; t != null; t = t.parent)
+            for (var t = chest.transform.parent; t != null; t = t.parent)
                 if (Vehicles.Any(v => t.name.IndexOf(v, StringComparison.OrdinalIgnoreCase) >= 0)) return false;
             return true;
         }
 
-        public static bool OpenElsewhere(Container c) => Valid(c) && !c.m_nview.IsOwner() && c.m_nview.GetZDO().GetBool(ZDOVars.s_inUse);
+        public static bool OpenElsewhere(Container chest) => Valid(chest) && !chest.m_nview.IsOwner() && chest.m_nview.GetZDO().GetBool(ZDOVars.s_inUse);
 
-        public static bool Inspect(Container c, bool ownerOrLocalAccess) => ownerOrLocalAccess && Valid(c);
+        public static bool Inspect(Container chest, bool ownerOrLocalAccess) => ownerOrLocalAccess && Valid(chest);
 
-        public static bool InUse(Container c) => c != null && (c.IsInUse() || Valid(c) && c.m_nview.GetZDO().GetBool(ZDOVars.s_inUse));
+        public static bool InUse(Container chest) => chest != null && (chest.IsInUse() || Valid(chest) && chest.m_nview.GetZDO().GetBool(ZDOVars.s_inUse));
 
         // Owned: ready. Held by a connected peer: ask it (at most once a second). Held by nobody here: claim it unless in use.
-        public static bool Prepare(Container c, bool local)
+        public static bool Prepare(Container chest, bool local)
         {
-            if (!Valid(c)) return false;
-            var zdo = c.m_nview.GetZDO();
+            if (!Valid(chest)) return false;
+            var zdo = chest.m_nview.GetZDO();
             if (zdo.IsOwner()) return true;
             if (!local) return false;
             if (Holder(zdo) == null)
             {
-                if (InUse(c)) return false;
+                if (InUse(chest)) return false;
                 zdo.SetOwner(ZDOMan.GetSessionID());
                 return true;
             }
-            if (Time.unscaledTime - State(zdo.m_uid).Time >= AskEvery) Ask(c);
+            if (Time.unscaledTime - State(zdo.m_uid).Time >= AskEvery) Ask(chest);
             return zdo.IsOwner();
         }
 
@@ -116,19 +116,19 @@ namespace CyriBex.Core
             => UnityEngine.Object.FindObjectsOfType<Container>()
                 .Where(c => CanAsk(c) && Vector3.Distance(c.transform.position, pos) <= range).ToList();
 
-        public static bool CanAsk(Container c) => Valid(c) && !c.m_nview.IsOwner() && Holder(c.m_nview.GetZDO()) != null;
+        public static bool CanAsk(Container chest) => Valid(chest) && !chest.m_nview.IsOwner() && Holder(chest.m_nview.GetZDO()) != null;
 
-        public static int AskedFrame(Container c) => Valid(c) && Asks.TryGetValue(c.m_nview.GetZDO().m_uid, out var s) ? s.Frame : -1;
+        public static int AskedFrame(Container chest) => Valid(chest) && Asks.TryGetValue(chest.m_nview.GetZDO().m_uid, out var state) ? state.Frame : -1;
 
-        public static HandOverRefusal RefusalFor(Container c, int sinceFrame)
-            => Valid(c) && Asks.TryGetValue(c.m_nview.GetZDO().m_uid, out var s) && s.RefusalFrame >= sinceFrame
-                ? s.Refusal : HandOverRefusal.None;
+        public static HandOverRefusal RefusalFor(Container chest, int sinceFrame)
+            => Valid(chest) && Asks.TryGetValue(chest.m_nview.GetZDO().m_uid, out var state) && state.RefusalFrame >= sinceFrame
+                ? state.Refusal : HandOverRefusal.None;
 
-        public static void RetryStale(Container c)
+        public static void RetryStale(Container chest)
         {
-            if (!Valid(c)) return;
-            State(c.m_nview.GetZDO().m_uid).Refusal = HandOverRefusal.None;
-            if (CanAsk(c)) Ask(c);
+            if (!Valid(chest)) return;
+            State(chest.m_nview.GetZDO().m_uid).Refusal = HandOverRefusal.None;
+            if (CanAsk(chest)) Ask(chest);
         }
 
         public static string RefusalText(string chestName, HandOverRefusal why)
@@ -141,7 +141,7 @@ namespace CyriBex.Core
             }
         }
 
-        private static bool Valid(Container c) => c != null && c.m_nview != null && c.m_nview.IsValid();
+        private static bool Valid(Container chest) => chest != null && chest.m_nview != null && chest.m_nview.IsValid();
 
         // The connected peer that owns the ZDO, if any.
         private static ZNetPeer Holder(ZDO zdo)
@@ -158,9 +158,9 @@ namespace CyriBex.Core
             return state;
         }
 
-        private static void Ask(Container c)
+        private static void Ask(Container chest)
         {
-            var view = c.m_nview;
+            var view = chest.m_nview;
             view.Register<long>(AskRpc, (sender, holder) => OnAsk(view, sender, holder));
             view.Register<int>(AnswerRpc, (sender, why) => OnAnswer(view, why));
             var zdo = view.GetZDO();

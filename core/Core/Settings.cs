@@ -148,7 +148,7 @@ namespace CyriBex.Core
 
         public void Depends(Setting<float> child, Setting<bool> parent) => child.Parent = parent;
 
-        public void LabelZero(Setting<float> s, string text) => s.ZeroLabel = text;
+        public void LabelZero(Setting<float> setting, string text) => setting.ZeroLabel = text;
 
         internal Setting Get(string key) => _settings.TryGetValue(key, out var setting) ? setting : null;
 

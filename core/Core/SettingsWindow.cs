@@ -15,7 +15,7 @@ namespace CyriBex.Core
 
         public static bool IsOpen => _window != null;
 
-        public static void Write(Setting s, string text) => s?.WriteText(text);
+        public static void Write(Setting setting, string text) => setting?.WriteText(text);
 
         public static void Open(string pageId)
         {
@@ -87,8 +87,8 @@ namespace CyriBex.Core
             }
         }
 
-        static string Shown(Setting<float> s)
-            => s.Value == 0f && s.ZeroLabel != null ? s.ZeroLabel : s.Value.ToString(CultureInfo.InvariantCulture);
+        static string Shown(Setting<float> setting)
+            => setting.Value == 0f && setting.ZeroLabel != null ? setting.ZeroLabel : setting.Value.ToString(CultureInfo.InvariantCulture);
 
         // A row takes input while its setting is editable and its Depends parent is on.
         static void Sync()
