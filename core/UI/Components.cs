@@ -569,16 +569,16 @@ namespace CyriBex.UI
 
     public sealed class KitStepper : MonoBehaviour
     {
-        KitButton _less, _more, _max;
+        KitButton _less, _more, _toMax;
         TextMeshProUGUI _shown;
         Action<int> _changed;
-        int _value, _min, _max2;
+        int _value, _min, _max;
         bool _interactable = true;
 
-        internal void Setup(KitButton less, KitButton more, KitButton max, TextMeshProUGUI shown, int value, int min, int maximum, Action<int> changed)
+        internal void Setup(KitButton less, KitButton more, KitButton toMax, TextMeshProUGUI shown, int value, int min, int maximum, Action<int> changed)
         {
-            _less = less; _more = more; _max = max; _shown = shown; _changed = changed;
-            _min = min; _max2 = Math.Max(min, maximum);
+            _less = less; _more = more; _toMax = toMax; _shown = shown; _changed = changed;
+            _min = min; _max = Math.Max(min, maximum);
             Show(value);
         }
 
@@ -588,12 +588,12 @@ namespace CyriBex.UI
 
         public void SetRange(int min, int max)
         {
-            _min = min; _max2 = Math.Max(min, max);
+            _min = min; _max = Math.Max(min, max);
             Show(_value);
         }
 
         internal void Step(int by) => Change(_value + by);
-        internal void ToMax() => Change(_max2);
+        internal void ToMax() => Change(_max);
 
         void Change(int value)
         {
@@ -604,11 +604,11 @@ namespace CyriBex.UI
 
         void Show(int value)
         {
-            _value = Math.Min(_max2, Math.Max(_min, value));
+            _value = Math.Min(_max, Math.Max(_min, value));
             _shown.text = _value.ToString(CultureInfo.InvariantCulture);
             _less.Interactable = _interactable && _value > _min;
-            _more.Interactable = _interactable && _value < _max2;
-            _max.Interactable = _interactable && _value < _max2;
+            _more.Interactable = _interactable && _value < _max;
+            _toMax.Interactable = _interactable && _value < _max;
         }
     }
 

@@ -303,9 +303,9 @@ namespace CyriBex.UI
             shown.alignment = TextAlignmentOptions.Center;
             var more = Button(go.transform, "+", () => stepper.Step(1));
             more.Compact = more.Square = true;
-            var top = Button(go.transform, maxLabel ?? "", () => stepper.ToMax());
-            top.Compact = top.Fit = true;
-            stepper.Setup(less, more, top, shown, value, min, max, onChanged);
+            var toMax = Button(go.transform, maxLabel ?? "", () => stepper.ToMax());
+            toMax.Compact = toMax.Fit = true;
+            stepper.Setup(less, more, toMax, shown, value, min, max, onChanged);
             return stepper;
         }
 

@@ -164,7 +164,7 @@ namespace CyriBex.UI
     {
         InventoryGui _gui;
         int _group;
-        bool _was;
+        bool _wasActive;
 
         public static void Attach(InventoryGui gui, int groupIndex, KitPanel panel, bool select)
         {
@@ -173,7 +173,7 @@ namespace CyriBex.UI
             if (link == null) link = panel.gameObject.AddComponent<KitInventoryGroup>();
             link._gui = gui;
             link._group = groupIndex;
-            link._was = !select && gui != null && gui.ActiveGroup == groupIndex;
+            link._wasActive = !select && gui != null && gui.ActiveGroup == groupIndex;
         }
 
         public static void Detach(KitPanel panel)
@@ -186,8 +186,8 @@ namespace CyriBex.UI
         void Update()
         {
             bool now = _gui != null && _gui.ActiveGroup == _group && ZInput.IsGamepadActive();
-            if (now && !_was) SelectFirst();
-            _was = now;
+            if (now && !_wasActive) SelectFirst();
+            _wasActive = now;
         }
 
         void SelectFirst()
