@@ -249,7 +249,7 @@ namespace CyriBex.Core
             var values = Settings.Orphans(cfg, d => d.Key == key);
             if (values.Count == 0) return null;
             cfg.Save();
-            return float.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? (object)value : null;
+            return float.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;
         }
 
         // The value is written into the add-on's range setting, now or when it registers.

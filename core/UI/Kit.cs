@@ -91,8 +91,7 @@ namespace CyriBex.UI
             if (title != null)
             {
                 heading = Text(head.transform, "CyriBex.Text", title, TextRole.Heading);
-                var fixedSize = Size(heading.gameObject, -1f, -1f, 26f, 26f);
-                fixedSize.flexibleWidth = 1f;
+                Size(heading.gameObject, -1f, -1f, 26f, 26f).flexibleWidth = 1f;
             }
             else head.SetActive(false);
 
@@ -338,7 +337,7 @@ namespace CyriBex.UI
         {
             var go = Node("CyriBex.Segmented", parent);
             RoundedBox.Attach(go, false).Fill.color = Theme.Slot;
-            Line(go, 0f, 0f, TextAnchor.MiddleCenter).padding = new RectOffset(2, 2, 2, 2);
+            Line(go, 0f, 0f, TextAnchor.MiddleCenter).padding = new RectOffset((int)SegmentedMath.Inset, (int)SegmentedMath.Inset, (int)SegmentedMath.Inset, (int)SegmentedMath.Inset);
             var widths = new float[labels == null ? 0 : labels.Length];
             var segmented = go.AddComponent<KitSegmented>();
             var chips = new KitChip[widths.Length];
