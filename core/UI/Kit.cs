@@ -91,8 +91,7 @@ namespace CyriBex.UI
             if (title != null)
             {
                 heading = Text(head.transform, "CyriBex.Text", title, TextRole.Heading);
-                var fixedSize = Size(heading.gameObject, -1f, -1f, 26f, 26f);
-                fixedSize.flexibleWidth = 1f;
+                Size(heading.gameObject, -1f, -1f, 26f, 26f).flexibleWidth = 1f;
             }
             else head.SetActive(false);
 
@@ -303,9 +302,9 @@ namespace CyriBex.UI
             shown.alignment = TextAlignmentOptions.Center;
             var more = Button(go.transform, "+", () => stepper.Step(1));
             more.Compact = more.Square = true;
-            var top = Button(go.transform, maxLabel ?? "", () => stepper.ToMax());
-            top.Compact = top.Fit = true;
-            stepper.Setup(less, more, top, shown, value, min, max, onChanged);
+            var toMax = Button(go.transform, maxLabel ?? "", () => stepper.ToMax());
+            toMax.Compact = toMax.Fit = true;
+            stepper.Setup(less, more, toMax, shown, value, min, max, onChanged);
             return stepper;
         }
 
@@ -338,7 +337,7 @@ namespace CyriBex.UI
         {
             var go = Node("CyriBex.Segmented", parent);
             RoundedBox.Attach(go, false).Fill.color = Theme.Slot;
-            Line(go, 0f, 0f, TextAnchor.MiddleCenter).padding = new RectOffset(2, 2, 2, 2);
+            Line(go, 0f, 0f, TextAnchor.MiddleCenter).padding = new RectOffset((int)SegmentedMath.Inset, (int)SegmentedMath.Inset, (int)SegmentedMath.Inset, (int)SegmentedMath.Inset);
             var widths = new float[labels == null ? 0 : labels.Length];
             var segmented = go.AddComponent<KitSegmented>();
             var chips = new KitChip[widths.Length];
