@@ -14,7 +14,7 @@ namespace BepInEx.Bootstrap
         private static readonly ManualLogSource Log = Logging.Logger.CreateLogSource("BepInEx");
         private static readonly List<GameObject> Objects = new List<GameObject>();
         private static bool _started;
-        private static bool _resolving;
+        private static bool _resolverHooked;
 
         // Loaded plug-ins by GUID, in load order.
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
@@ -30,10 +30,10 @@ namespace BepInEx.Bootstrap
             _started = true;
             if (pluginsFolder != null) Paths.PluginPath = Path.GetFullPath(pluginsFolder);
             string folder = Paths.PluginPath;
-            if (!_resolving)
+            if (!_resolverHooked)
             {
                 AppDomain.CurrentDomain.AssemblyResolve += Resolve;
-                _resolving = true;
+                _resolverHooked = true;
             }
             Log.LogMessage("Chainloader started");
 
@@ -120,7 +120,7 @@ namespace BepInEx.Bootstrap
                     if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     BepInPlugin meta = MetadataHelper.GetMetadata(type);
                     if (meta == null) continue;
-                    var info = new PluginInfo
+                    yield return new PluginInfo
                     {
                         Metadata = meta,
                         Dependencies = MetadataHelper.GetDependencies(type),
@@ -128,7 +128,6 @@ namespace BepInEx.Bootstrap
                         TypeName = type.FullName,
                         PluginType = type
                     };
-                    yield return info;
                 }
             }
         }
