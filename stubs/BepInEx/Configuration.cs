@@ -355,8 +355,8 @@ namespace BepInEx.Configuration
             {
                 char c = s[i];
                 if (c != '\\' || i + 1 >= s.Length) { sb.Append(c); continue; }
-                char n = s[++i];
-                sb.Append(n switch { 'n' => '\n', 'r' => '\r', 't' => '\t', _ => n });
+                char escaped = s[++i];
+                sb.Append(escaped switch { 'n' => '\n', 'r' => '\r', 't' => '\t', _ => escaped });
             }
             return sb.ToString();
         }
