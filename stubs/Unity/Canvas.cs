@@ -20,12 +20,12 @@ namespace UnityEngine
             Raise(preWillRenderCanvases);
             Raise(willRenderCanvases);
         }
-        static void Raise(WillRenderCanvases e)
+        static void Raise(WillRenderCanvases callbacks)
         {
-            if (e == null) return;
-            foreach (WillRenderCanvases d in e.GetInvocationList())
+            if (callbacks == null) return;
+            foreach (WillRenderCanvases callback in callbacks.GetInvocationList())
             {
-                try { d(); }
+                try { callback(); }
                 catch (Exception ex) { Host.Report(ex); }
             }
         }

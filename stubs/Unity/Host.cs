@@ -43,22 +43,22 @@ namespace UnityEngine
                     if (b.m_EnabledState && !b.m_Started && !b.m_Destroyed)
                     {
                         b.m_Started = true;
-                        if (b.Call(Behaviour.Messages.Get(b.GetType()).Start) is System.Collections.IEnumerator e && b is MonoBehaviour mb)
-                            mb.StartCoroutine(e);
+                        if (b.Call(Behaviour.Messages.Get(b.GetType()).Start) is System.Collections.IEnumerator routine && b is MonoBehaviour mb)
+                            mb.StartCoroutine(routine);
                     }
                 foreach (var b in list)
                 {
                     var m = Behaviour.Messages.Get(b.GetType()).Update;
                     if (m != null && b.m_EnabledState && b.m_Started && !b.m_Destroyed) b.Call(m);
                 }
-                foreach (var i in s_Invokes.ToArray())
+                foreach (var invoke in s_Invokes.ToArray())
                 {
-                    if (i.Due > Time.timeAsDouble || !s_Invokes.Contains(i)) continue;
-                    if (i.Owner == null || i.Repeat <= 0f) s_Invokes.Remove(i); else i.Due += i.Repeat;
-                    if (i.Owner != null) i.Owner.CallByName(i.Method, null);
+                    if (invoke.Due > Time.timeAsDouble || !s_Invokes.Contains(invoke)) continue;
+                    if (invoke.Owner == null || invoke.Repeat <= 0f) s_Invokes.Remove(invoke); else invoke.Due += invoke.Repeat;
+                    if (invoke.Owner != null) invoke.Owner.CallByName(invoke.Method, null);
                 }
-                foreach (var s in s_Scheduled.ToArray())
-                    if (s.Key <= Time.time) { s_Scheduled.Remove(s); s.Value(); }
+                foreach (var scheduled in s_Scheduled.ToArray())
+                    if (scheduled.Key <= Time.time) { s_Scheduled.Remove(scheduled); scheduled.Value(); }
                 StepCoroutines(false);
                 foreach (var b in list)
                 {
