@@ -123,9 +123,9 @@ namespace UnityEngine
             var d = direction.normalized;
             if (c.IsSphere(out var center, out var r))
             {
-                float R = r + radius;
+                float combinedRadius = r + radius;
                 var oc = origin - center;
-                float b = Vector3.Dot(oc, d), cc = Vector3.Dot(oc, oc) - R * R;
+                float b = Vector3.Dot(oc, d), cc = Vector3.Dot(oc, oc) - combinedRadius * combinedRadius;
                 dist = 0f; normal = Vector3.zero;
                 if (cc > 0f && b > 0f) return false;
                 float disc = b * b - cc;
@@ -143,7 +143,7 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             var d = direction.normalized;
-            foreach (var c in s_Colliders())
+            foreach (var c in Colliders())
             {
                 if (!Accept(c, layerMask, q) || !Cast(c, origin, d, radius, out var dist, out var n) || dist > maxDistance) continue;
                 hits.Add(new RaycastHit { m_Collider = c, distance = dist, normal = n, point = origin + d * dist - n * radius });
@@ -151,7 +151,7 @@ namespace UnityEngine
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }
-        static Collider[] s_Colliders() => Collider.s_All.ToArray();
+        static Collider[] Colliders() => Collider.s_All.ToArray();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
@@ -206,14 +206,14 @@ namespace UnityEngine
         float Focal => pixelHeight * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            var l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             if (orthographic)
             {
-                var k = pixelHeight * 0.5f / orthographicSize;
-                return new Vector3(pixelWidth * 0.5f + l.x * k, pixelHeight * 0.5f + l.y * k, l.z);
+                var pixelsPerUnit = pixelHeight * 0.5f / orthographicSize;
+                return new Vector3(pixelWidth * 0.5f + local.x * pixelsPerUnit, pixelHeight * 0.5f + local.y * pixelsPerUnit, local.z);
             }
-            var z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
-            return new Vector3(pixelWidth * 0.5f + l.x * Focal / z, pixelHeight * 0.5f + l.y * Focal / z, l.z);
+            var z = Math.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
+            return new Vector3(pixelWidth * 0.5f + local.x * Focal / z, pixelHeight * 0.5f + local.y * Focal / z, local.z);
         }
     }
 }
