@@ -107,8 +107,8 @@ namespace UnityEngine
                             return null;
                         }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (rt != null && GetComponent(rt) == null && !rt.IsAbstract) AddComponent(rt);
+                foreach (var required in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                    if (required != null && GetComponent(required) == null && !required.IsAbstract) AddComponent(required);
             var comp = (Component)Activator.CreateInstance(componentType, true);
             comp.m_GameObject = this;
             m_Components.Add(comp);
@@ -139,8 +139,8 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            var l = Collect(type, true, includeInactive, false);
-            return l.Count > 0 ? l[0] : null;
+            var found = Collect(type, true, includeInactive, false);
+            return found.Count > 0 ? found[0] : null;
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ToArray<T>(Collect(typeof(T), true, includeInactive, true));
@@ -162,11 +162,11 @@ namespace UnityEngine
         }
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
-            var l = new List<Component>();
+            var found = new List<Component>();
             for (var t = transform; t != null; t = t.m_Parent)
                 if (includeInactive || t.gameObject.activeInHierarchy)
-                    l.AddRange(t.gameObject.Collect(typeof(T), false, true, true));
-            return ToArray<T>(l);
+                    found.AddRange(t.gameObject.Collect(typeof(T), false, true, true));
+            return ToArray<T>(found);
         }
 
         internal List<Component> Collect(Type type, bool children, bool includeInactive, bool all)

@@ -159,8 +159,8 @@ namespace UnityEngine.UI
             {
                 if (!(t is RectTransform rect) || !rect.gameObject.activeInHierarchy) continue;
                 bool ignore = false;
-                foreach (var i in rect.GetComponents<ILayoutIgnorer>())
-                    if ((!(i is Behaviour b) || b.isActiveAndEnabled) && i.ignoreLayout) { ignore = true; break; }
+                foreach (var ignorer in rect.GetComponents<ILayoutIgnorer>())
+                    if ((!(ignorer is Behaviour b) || b.isActiveAndEnabled) && ignorer.ignoreLayout) { ignore = true; break; }
                 if (!ignore) rectChildren.Add(rect);
             }
         }
@@ -220,7 +220,7 @@ namespace UnityEngine.UI
                 if (!control) { min = child.sizeDelta[axis]; preferred = min; flexible = 0f; }
                 else { min = LayoutUtility.GetMinSize(child, axis); preferred = LayoutUtility.GetPreferredSize(child, axis); flexible = LayoutUtility.GetFlexibleSize(child, axis); }
                 if (expand) flexible = Math.Max(flexible, 1f);
-                if (useScale) { var s = child.localScale[axis]; min *= s; preferred *= s; flexible *= s; }
+                if (useScale) { var scale = child.localScale[axis]; min *= scale; preferred *= scale; flexible *= scale; }
                 if (across)
                 {
                     totalMin = Math.Max(min + pad, totalMin);

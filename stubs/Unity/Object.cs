@@ -62,15 +62,15 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var r = (T)Clone(original, null, false);
-            ObjTransform(r)?.SetPositionAndRotation(position, rotation);
-            return r;
+            var clone = (T)Clone(original, null, false);
+            ObjTransform(clone)?.SetPositionAndRotation(position, rotation);
+            return clone;
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            var r = (T)Clone(original, parent, false);
-            ObjTransform(r)?.SetPositionAndRotation(position, rotation);
-            return r;
+            var clone = (T)Clone(original, parent, false);
+            ObjTransform(clone)?.SetPositionAndRotation(position, rotation);
+            return clone;
         }
         public static Object Instantiate(Object original) => Clone(original, null, false);
         public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false);
@@ -119,16 +119,16 @@ namespace UnityEngine
             foreach (var c in src.m_Components)
             {
                 if (c is Transform || c == null) continue;
-                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
-                nc.m_GameObject = go;
-                go.m_Components.Add(nc);
-                map[c] = nc;
+                var newComponent = (Component)Activator.CreateInstance(c.GetType(), true);
+                newComponent.m_GameObject = go;
+                go.m_Components.Add(newComponent);
+                map[c] = newComponent;
             }
             foreach (var child in src.transform.m_Children)
             {
-                var cg = CloneTree(child.gameObject, map, all);
-                cg.transform.m_Parent = go.transform;
-                go.transform.m_Children.Add(cg.transform);
+                var newChild = CloneTree(child.gameObject, map, all);
+                newChild.transform.m_Parent = go.transform;
+                go.transform.m_Children.Add(newChild.transform);
             }
             return go;
         }
@@ -177,7 +177,7 @@ namespace UnityEngine
             {
                 case null: return null;
                 case string _: return value;
-                case Object o: return map.TryGetValue(o, out var n) ? n : o;
+                case Object o: return map.TryGetValue(o, out var mapped) ? mapped : o;
                 case Events.UnityEventBase e: return Activator.CreateInstance(e.GetType(), true);
                 case Array a:
                     var na = (Array)a.Clone();

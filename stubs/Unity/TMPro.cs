@@ -75,9 +75,9 @@ namespace TMPro
             int lines = 0;
             foreach (var line in plain.Split('\n'))
             {
-                float w = line.Length * charWidth;
-                if (wrap && limit > 0f && w > limit) { lines += Mathf.CeilToInt(w / limit); width = Math.Max(width, limit); }
-                else { lines++; width = Math.Max(width, w); }
+                float lineWidth = line.Length * charWidth;
+                if (wrap && limit > 0f && lineWidth > limit) { lines += Mathf.CeilToInt(lineWidth / limit); width = Math.Max(width, limit); }
+                else { lines++; width = Math.Max(width, lineWidth); }
             }
             float height = lines * size * 1.2f + (lines - 1) * lineSpacing * size * 0.01f;
             return new Vector2(width + margin.x + margin.z, height + margin.y + margin.w);

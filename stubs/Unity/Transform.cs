@@ -84,18 +84,18 @@ namespace UnityEngine
             if (parent == m_Parent || m_Destroyed) return;
             for (var t = parent; t != null; t = t.m_Parent)
                 if (t == this) { Debug.LogError("Cannot parent a transform to its own child"); return; }
-            Vector3 wp = position, ws = lossyScale;
-            Quaternion wr = rotation;
+            Vector3 worldPosition = position, worldScale = lossyScale;
+            Quaternion worldRotation = rotation;
             bool wasActive = gameObject.activeInHierarchy;
             m_Parent?.m_Children.Remove(this);
             m_Parent = parent;
             parent?.m_Children.Add(this);
             if (worldPositionStays)
             {
-                var ps = parent != null ? parent.lossyScale : Vector3.one;
-                m_LocalScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
-                rotation = wr;
-                position = wp;
+                var parentScale = parent != null ? parent.lossyScale : Vector3.one;
+                m_LocalScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
+                rotation = worldRotation;
+                position = worldPosition;
             }
             hasChanged = true;
             bool nowActive = gameObject.activeInHierarchy;
@@ -106,9 +106,9 @@ namespace UnityEngine
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
-            var l = m_Parent.m_Children;
-            l.Remove(this);
-            l.Insert(Mathf.Clamp(index, 0, l.Count), this);
+            var siblings = m_Parent.m_Children;
+            siblings.Remove(this);
+            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
