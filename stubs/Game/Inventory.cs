@@ -211,8 +211,8 @@ public partial class Inventory
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
-        int n = pkg.ReadInt();
-        for (int i = 0; i < n; i++)
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
         {
             string prefabName = pkg.ReadString();
             int stack = pkg.ReadInt();

@@ -89,16 +89,16 @@ public partial class PrivateArea : MonoBehaviour
 
     public bool IsInside(Vector3 point, float radius)
     {
-        Vector3 d = point - transform.position;
-        return new Vector2(d.x, d.z).magnitude < m_radius + radius;
+        Vector3 offset = point - transform.position;
+        return new Vector2(offset.x, offset.z).magnitude < m_radius + radius;
     }
 
     public bool IsPermitted(long playerID)
     {
         if (m_nview == null || !m_nview.IsValid()) return false;
         ZDO zdo = m_nview.GetZDO();
-        int n = zdo.GetInt(ZDOVars.s_permitted);
-        for (int i = 0; i < n; i++)
+        int permitted = zdo.GetInt(ZDOVars.s_permitted);
+        for (int i = 0; i < permitted; i++)
             if (zdo.GetLong("pu_id" + i) == playerID) return true;
         return false;
     }
@@ -129,8 +129,8 @@ public partial class Cover : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsUnderRoof(Vector3 startPos)
     {
-        int n = Physics.SphereCastNonAlloc(startPos + Vector3.up * 0.1f, 0.01f, Vector3.up, s_hits, 30f, -1, QueryTriggerInteraction.Ignore);
-        for (int i = 0; i < n; i++)
+        int hitCount = Physics.SphereCastNonAlloc(startPos + Vector3.up * 0.1f, 0.01f, Vector3.up, s_hits, 30f, -1, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < hitCount; i++)
             if (s_hits[i].collider != null && !s_hits[i].collider.gameObject.CompareTag("leaky")) return true;
         return false;
     }

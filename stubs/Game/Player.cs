@@ -46,8 +46,8 @@ public partial class Character : MonoBehaviour
 
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
-        foreach (Character c in s_characters)
-            if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
+        foreach (Character character in s_characters)
+            if (character != null && Vector3.Distance(character.transform.position, point) < radius) characters.Add(character);
     }
 
     public bool IsDead() => m_dead || m_health <= 0f;
@@ -367,8 +367,8 @@ public partial class Player : Humanoid
         bool found = false;
         point = Vector3.zero;
         under = null;
-        int n = Physics.SphereCastNonAlloc(from, 0.01f, dir, s_hits, m_maxPlaceDistance, -1);
-        for (int i = 0; i < n; i++)
+        int hitCount = Physics.SphereCastNonAlloc(from, 0.01f, dir, s_hits, m_maxPlaceDistance, -1);
+        for (int i = 0; i < hitCount; i++)
         {
             RaycastHit hit = s_hits[i];
             if (hit.collider == null || hit.distance > best || hit.collider.transform.IsChildOf(transform)) continue;
@@ -380,9 +380,9 @@ public partial class Player : Humanoid
         }
         if (found || dir.y >= -0.0001f) return found;
         Heightmap.GetHeight(from, out float ground);
-        float t = (ground - from.y) / dir.y;
-        if (t < 0f || t > m_maxPlaceDistance) return false;
-        point = from + dir * t;
+        float distance = (ground - from.y) / dir.y;
+        if (distance < 0f || distance > m_maxPlaceDistance) return false;
+        point = from + dir * distance;
         return true;
     }
 

@@ -82,17 +82,17 @@ public partial class CraftingStation : MonoBehaviour, Hoverable
 
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
-        foreach (var s in m_allStations)
-            if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.GetStationBuildRange())
-                return s;
+        foreach (var station in m_allStations)
+            if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) < station.GetStationBuildRange())
+                return station;
         return null;
     }
 
     public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
     {
-        foreach (var s in m_allStations)
-            if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < range)
-                stations.Add(s);
+        foreach (var station in m_allStations)
+            if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) < range)
+                stations.Add(station);
     }
 }
 
@@ -125,10 +125,10 @@ public partial class StationExtension : MonoBehaviour, Hoverable
     {
         CraftingStation best = null;
         float bestDistance = float.MaxValue;
-        foreach (var s in FindStationsInRange(center))
+        foreach (var station in FindStationsInRange(center))
         {
-            float d = Vector3.Distance(s.transform.position, center);
-            if (d < bestDistance) { best = s; bestDistance = d; }
+            float distance = Vector3.Distance(station.transform.position, center);
+            if (distance < bestDistance) { best = station; bestDistance = distance; }
         }
         return best;
     }

@@ -62,8 +62,8 @@ public partial class Fireplace : MonoBehaviour, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckUnderTerrain()
     {
-        Vector3 p = transform.position;
-        bool buried = Heightmap.GetHeight(p, out float height) && height > p.y + m_checkTerrainOffset;
+        Vector3 position = transform.position;
+        bool buried = Heightmap.GetHeight(position, out float height) && height > position.y + m_checkTerrainOffset;
         m_blocked = buried || (m_smoke != null && m_smoke.IsBlocked());
     }
 

@@ -82,7 +82,7 @@ public partial class ByUsagePieceList
     public void GetAvailablePiecesWithTag(string tag, Player player, List<Piece> result)
     {
         var pieces = new List<Piece>(BuildUi.Tagged(tag, player));
-        int Uses(Piece p) => s_usage.TryGetValue(p.m_name, out int n) ? n : 0;
+        int Uses(Piece p) => s_usage.TryGetValue(p.m_name, out int uses) ? uses : 0;
         pieces.Sort((a, b) => Uses(b).CompareTo(Uses(a)));
         result.AddRange(pieces);
     }
@@ -234,7 +234,7 @@ public static partial class ZInput
     }
 
     public static bool GetButton(string name) => s_held.Contains(name);
-    public static bool GetButtonDown(string name) => s_downFrame.TryGetValue(name, out int f) && f == Time.frameCount;
+    public static bool GetButtonDown(string name) => s_downFrame.TryGetValue(name, out int frame) && frame == Time.frameCount;
     public static bool IsGamepadActive() => s_gamepadActive;
     public static bool IsMouseActive() => !s_gamepadActive;
     public static bool IsGamepadMouseActive() => s_gamepadMouseActive;

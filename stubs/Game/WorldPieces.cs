@@ -107,12 +107,12 @@ public partial class WearNTear : MonoBehaviour
     {
         if (m_roof != null && m_roof.activeInHierarchy) return true;
         m_roof = null;
-        int n = Physics.SphereCastNonAlloc(transform.position + new Vector3(0f, m_roofCheckOffset, 0f), 0.1f, Vector3.up, s_hits, 100f, -1);
-        for (int i = 0; i < n; i++)
+        int hitCount = Physics.SphereCastNonAlloc(transform.position + new Vector3(0f, m_roofCheckOffset, 0f), 0.1f, Vector3.up, s_hits, 100f, -1);
+        for (int i = 0; i < hitCount; i++)
         {
-            Collider c = s_hits[i].collider;
-            if (c == null || c.isTrigger || c.gameObject.CompareTag("leaky") || Utils.IsAncestor(c.transform, transform)) continue;
-            m_roof = c.gameObject;
+            Collider roof = s_hits[i].collider;
+            if (roof == null || roof.isTrigger || roof.gameObject.CompareTag("leaky") || Utils.IsAncestor(roof.transform, transform)) continue;
+            m_roof = roof.gameObject;
             return true;
         }
         return false;

@@ -93,7 +93,7 @@ public partial class ZDO
     public void SetOwner(long owner) { if (m_owner != owner) { m_owner = owner; OwnerRevision++; } }
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
-    T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object stored) && stored is T typed ? typed : defaultValue;
     void Put(int hash, object value) { m_values[hash] = value; DataRevision++; }
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -104,7 +104,7 @@ public partial class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out object v) && v is int i ? i != 0 : defaultValue;
+    public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out object stored) && stored is int number ? number != 0 : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
@@ -167,11 +167,11 @@ public partial class ZDOMan
     // Every ZDO in the zones within the distance's radius of the given zone.
     public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects)
     {
-        int r = distance == null ? 0 : distance.Radius;
+        int radius = distance == null ? 0 : distance.Radius;
         foreach (ZDO zdo in m_objectsByID.Values)
         {
-            Vector2i z = zdo.GetSector();
-            if (Math.Abs(z.x - sector.x) <= r && Math.Abs(z.y - sector.y) <= r) sectorObjects.Add(zdo);
+            Vector2i zone = zdo.GetSector();
+            if (Math.Abs(zone.x - sector.x) <= radius && Math.Abs(zone.y - sector.y) <= radius) sectorObjects.Add(zdo);
         }
     }
 
