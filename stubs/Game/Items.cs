@@ -56,8 +56,7 @@ public partial class ItemDrop : MonoBehaviour
         m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null)
         {
-            GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
-            m_itemData.m_dropPrefab = prefab;
+            m_itemData.m_dropPrefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         }
     }
 

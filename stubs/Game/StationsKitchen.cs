@@ -92,15 +92,15 @@ public partial class CookingStation : MonoBehaviour, Hoverable
 
     public ItemConversion GetItemConversion(string itemName)
     {
-        foreach (var c in m_conversion)
-            if (c != null && c.m_from != null && c.m_from.gameObject.name == itemName) return c;
+        foreach (var conversion in m_conversion)
+            if (conversion != null && conversion.m_from != null && conversion.m_from.gameObject.name == itemName) return conversion;
         return null;
     }
 
     ItemConversion GetConversionTo(string itemName)
     {
-        foreach (var c in m_conversion)
-            if (c != null && c.m_to != null && c.m_to.gameObject.name == itemName) return c;
+        foreach (var conversion in m_conversion)
+            if (conversion != null && conversion.m_to != null && conversion.m_to.gameObject.name == itemName) return conversion;
         return null;
     }
 
@@ -298,15 +298,15 @@ public partial class Fermenter : MonoBehaviour, Hoverable
 
     ItemConversion GetConversion(int hash)
     {
-        foreach (var c in m_conversion)
-            if (c != null && c.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == hash) return c;
+        foreach (var conversion in m_conversion)
+            if (conversion != null && conversion.m_from != null && conversion.m_from.gameObject.name.GetStableHashCode() == hash) return conversion;
         return null;
     }
 
     public string GetContentName()
     {
-        var c = GetConversion(GetContent());
-        return c == null ? "" : c.m_from.m_itemData.m_shared.m_name;
+        var conversion = GetConversion(GetContent());
+        return conversion == null ? "" : conversion.m_from.m_itemData.m_shared.m_name;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -372,12 +372,12 @@ public partial class Fermenter : MonoBehaviour, Hoverable
     public void DelayedTap()
     {
         if (GetStatus() != Status.Ready) return;
-        var c = GetConversion(GetContent());
+        var conversion = GetConversion(GetContent());
         bool cheated = Data.GetBool(ZDOVars.s_cheatedQueued) || CheatUtils.IsCheated(Data);
         Data.Set(ZDOVars.s_content, 0);
         Data.Set(ZDOVars.s_startTime, 0L);
         Data.Set(ZDOVars.s_cheatedQueued, false);
-        if (c != null) Stations.Drop(c.m_to, c.m_producedItems, m_outputPoint != null ? m_outputPoint : transform, cheated);
+        if (conversion != null) Stations.Drop(conversion.m_to, conversion.m_producedItems, m_outputPoint != null ? m_outputPoint : transform, cheated);
     }
 }
 

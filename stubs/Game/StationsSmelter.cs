@@ -77,7 +77,7 @@ public partial class Smelter : MonoBehaviour
     public float GetFuel() => Data.GetFloat(ZDOVars.s_fuel, 0f);
     public void SetFuel(float fuel) => Data.Set(ZDOVars.s_fuel, fuel);
     public float GetBakeTimer() => Data.GetFloat(ZDOVars.s_bakeTimer, 0f);
-    void SetBakeTimer(float t) => Data.Set(ZDOVars.s_bakeTimer, t);
+    void SetBakeTimer(float timer) => Data.Set(ZDOVars.s_bakeTimer, timer);
     public int GetQueueSize() => Data.GetInt(ZDOVars.s_queued, 0);
     public string GetQueuedOre() => GetQueueSize() > 0 ? Data.GetString("item0", "") : "";
 
@@ -101,8 +101,8 @@ public partial class Smelter : MonoBehaviour
 
     public ItemConversion GetItemConversion(string itemName)
     {
-        foreach (var c in m_conversion)
-            if (c != null && c.m_from != null && c.m_from.gameObject.name == itemName) return c;
+        foreach (var conversion in m_conversion)
+            if (conversion != null && conversion.m_from != null && conversion.m_from.gameObject.name == itemName) return conversion;
         return null;
     }
 

@@ -16,19 +16,19 @@ public static partial class StationHost
             go.AddComponent<ZNetView>();
             var piece = go.AddComponent<Piece>();
             piece.m_name = "$" + prefab;
-            T c = go.AddComponent<T>();
-            setup?.Invoke(c);
-            if (!live) return c;
+            T component = go.AddComponent<T>();
+            setup?.Invoke(component);
+            if (!live) return component;
             go.SetActive(true);
             piece.SetCreator(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 1L);
-            return c;
+            return component;
         }
         if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab(prefab) == null)
             ZNetScene.instance.m_prefabs.Add(Build(false).gameObject);
         return Build(true);
     }
 
-    static Transform Point(Component c, string name) => Stations.Child<Transform>(c.transform, name);
+    static Transform Point(Component component, string name) => Stations.Child<Transform>(component.transform, name);
 
     public static CraftingStation Station(string prefab, Vector3 pos, string name, bool upgrader = false, float buildRange = 20f)
         => Place<CraftingStation>(prefab, pos, s => { s.m_name = name; s.m_upgrader = upgrader; s.m_buildRange = buildRange; });
