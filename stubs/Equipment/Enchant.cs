@@ -118,8 +118,8 @@ namespace CyriBex.Equipment
             if (block.Length > 0) return block;
             var item = Gear.BagItem(player, bagIndex);
             if (item == null) return "Item not in bag";
-            int.TryParse(slot, out var s);
-            var reason = Readiness(player, item, action, s);
+            int.TryParse(slot, out var index);
+            var reason = Readiness(player, item, action, index);
             if (reason == "Materials") return "Not enough materials";
             if (reason.Length > 0) return reason;
             var bag = player.GetInventory();
@@ -151,7 +151,7 @@ namespace CyriBex.Equipment
             {
                 Steer(action, out var steer);
                 if (steer != null) Gear.Remove(bag, Gear.IsTrophy, SteerTrophies);
-                bonuses[s] = Gear.Roll(steer, tier);
+                bonuses[index] = Gear.Roll(steer, tier);
             }
             Gear.SetBonuses(item, bonuses);
             bag.Changed();

@@ -77,9 +77,9 @@ namespace CyriBex.Equipment
 
         internal static string Roll(string category, Tier tier)
         {
-            int c = category == null ? Dice.Next(Categories.Length) : Array.IndexOf(Categories, category);
-            var stats = Stats[c];
-            return Categories[c] + ":" + stats[Dice.Next(stats.Length)] + ":" + Dice.Next(1, 6) * ((int)tier + 1);
+            int categoryIndex = category == null ? Dice.Next(Categories.Length) : Array.IndexOf(Categories, category);
+            var stats = Stats[categoryIndex];
+            return Categories[categoryIndex] + ":" + stats[Dice.Next(stats.Length)] + ":" + Dice.Next(1, 6) * ((int)tier + 1);
         }
 
         internal static string BonusText(string entry)

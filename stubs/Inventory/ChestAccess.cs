@@ -113,16 +113,16 @@ namespace CyriBex.Inventory
             return rule.Reach == null || Vector3.Distance(from, chest.transform.position) <= rule.Reach();
         }
 
-        private static void Grant(Ticket t)
+        private static void Grant(Ticket ticket)
         {
-            if (ChestPreferences.Zdo(t.Chest) == null || !Allowed(t.Purpose, t.Station, t.Chest)) return;
-            if (!t.Chest.m_nview.IsOwner() && t.Chest.m_nview.GetZDO().DataRevision != t.Chest.m_lastRevision) t.Chest.Load();
-            var chestBag = t.Chest.GetInventory();
+            if (ChestPreferences.Zdo(ticket.Chest) == null || !Allowed(ticket.Purpose, ticket.Station, ticket.Chest)) return;
+            if (!ticket.Chest.m_nview.IsOwner() && ticket.Chest.m_nview.GetZDO().DataRevision != ticket.Chest.m_lastRevision) ticket.Chest.Load();
+            var chestBag = ticket.Chest.GetInventory();
             // A reload replaces the stacks, so the asked stack is found again by its slot and kind.
-            var stack = chestBag.ContainsItem(t.Item) ? t.Item : chestBag.GetAllItems().Find(i =>
-                i.m_gridPos.x == t.Item.m_gridPos.x && i.m_gridPos.y == t.Item.m_gridPos.y
-                && i.m_shared.m_name == t.Item.m_shared.m_name && i.m_quality == t.Item.m_quality);
-            int units = stack == null ? 0 : Math.Min(t.Amount, stack.m_stack);
+            var stack = chestBag.ContainsItem(ticket.Item) ? ticket.Item : chestBag.GetAllItems().Find(i =>
+                i.m_gridPos.x == ticket.Item.m_gridPos.x && i.m_gridPos.y == ticket.Item.m_gridPos.y
+                && i.m_shared.m_name == ticket.Item.m_shared.m_name && i.m_quality == ticket.Item.m_quality);
+            int units = stack == null ? 0 : Math.Min(ticket.Amount, stack.m_stack);
             if (units <= 0) return;
             var template = stack.Clone();
             var granted = stack.Clone();
@@ -133,17 +133,17 @@ namespace CyriBex.Inventory
             // What the receiver or the bag did not take goes back, even when the receiver throws.
             try
             {
-                used = t.Receiver != null ? Mathf.Clamp(t.Receiver(granted, units), 0, units)
+                used = ticket.Receiver != null ? Mathf.Clamp(ticket.Receiver(granted, units), 0, units)
                     : player != null && player.GetInventory().AddItem(granted) ? units : 0;
             }
-            finally { Put(t.Chest, template, units - used, t.Chest.transform.position + Vector3.up); }
+            finally { Put(ticket.Chest, template, units - used, ticket.Chest.transform.position + Vector3.up); }
         }
 
-        private static void Store(Ticket t)
+        private static void Store(Ticket ticket)
         {
-            if (ChestPreferences.Zdo(t.Chest) == null || !t.Chest.GetInventory().CanAddItem(t.Item, t.Amount))
-                ItemDrop.DropItem(t.Item, t.Amount, t.DropAt, Quaternion.identity);
-            else Put(t.Chest, t.Item, t.Amount, t.DropAt);
+            if (ChestPreferences.Zdo(ticket.Chest) == null || !ticket.Chest.GetInventory().CanAddItem(ticket.Item, ticket.Amount))
+                ItemDrop.DropItem(ticket.Item, ticket.Amount, ticket.DropAt, Quaternion.identity);
+            else Put(ticket.Chest, ticket.Item, ticket.Amount, ticket.DropAt);
         }
 
         // Adds units of the template's item to the chest stack by stack; what does not fit is dropped.
