@@ -40,7 +40,7 @@ public class OperationsTests : OperationsWorld
         try
         {
             Transform picker = Page(Picker);
-            Assert.Equal(150f, ((RectTransform)picker.GetComponentInChildren<KitList>().Content).rect.height);
+            Assert.Equal(150f, picker.GetComponentInChildren<KitList>().Content.rect.height);
             KitSlot[] tiles = Tiles();
             Assert.Equal(7, tiles.Length);
             var down = new AxisEventData(EventSystem.current) { moveDir = MoveDirection.Down };

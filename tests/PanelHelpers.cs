@@ -88,7 +88,7 @@ public abstract class PanelWorld : World
     protected static KitButton Craft => Named("Craft action").GetComponentsInChildren<KitButton>().Last();
     protected static KitStepper Stepper => Named("Craft action").GetComponentInChildren<KitStepper>();
     protected static string Title => Named("Recipe").GetComponent<TextMeshProUGUI>().text;
-    protected static string Text(Component c) => c.GetComponentInChildren<TextMeshProUGUI>(true).text;
+    protected static string Text(Component component) => component.GetComponentInChildren<TextMeshProUGUI>(true).text;
     protected static string[] Texts(string name) => Shown<TextMeshProUGUI>().Where(t => t.name == name).Select(t => t.text).ToArray();
 
     protected static void Type(string query)

@@ -6,7 +6,7 @@ using UnityEngine;
 // Station tests' world: the items, a smelter at hand, and settings written as the settings window does, put back after each test.
 public abstract class StationWorld : World
 {
-    private readonly List<(Setting, string)> _restore = new List<(Setting, string)>();
+    private readonly List<(Setting Setting, string Text)> _restore = new List<(Setting, string)>();
     protected readonly ItemDrop Coal, Ore, Copper, Meat, Cooked;
 
     protected StationWorld()
@@ -51,7 +51,7 @@ public abstract class StationWorld : World
 
     public override void Dispose()
     {
-        for (int i = _restore.Count - 1; i >= 0; i--) SettingsWindow.Write(_restore[i].Item1, _restore[i].Item2);
+        for (int i = _restore.Count - 1; i >= 0; i--) SettingsWindow.Write(_restore[i].Setting, _restore[i].Text);
         EnvMan.s_night = false;
         ZInput.s_gamepadActive = false;
         base.Dispose();
