@@ -255,7 +255,7 @@ namespace CyriBex.Crafting
                 {
                     // The count is taken once per item for a chest revision and adds the inventory
                     // and all stored chests. Later recipes using the same item reuse it.
-                    HaveCounts[name] = have = ((Humanoid)player).GetInventory().CountItems(name) + CountChests(player, name);
+                    HaveCounts[name] = have = player.GetInventory().CountItems(name) + CountChests(player, name);
                 }
                 NeedNames.Add(name);
                 NeedItems.Add(requirement.m_resItem.m_itemData);

@@ -322,7 +322,7 @@ namespace CyriBex.Crafting
     private static void Clear()
     {
       // Passing a null object releases this window's cover of the right HUD region.
-      MapHide.CoverInventoryWindow("crafting.window", null, HudRegion.None);
+      MapHide.CoverInventoryWindow(CraftingLayoutRules.HudKey, null, HudRegion.None);
       ClearSurface();
       RestoreAmounts();
       RestoreRepair();
@@ -394,7 +394,7 @@ namespace CyriBex.Crafting
 
     private static void SyncRightHud()
     {
-      MapHide.CoverInventoryWindow("crafting.window",
+      MapHide.CoverInventoryWindow(CraftingLayoutRules.HudKey,
         _enabled != null && _enabled.Value && _hostPanel != null ? _hostPanel.gameObject : null,
         HudRegion.Right);
     }
