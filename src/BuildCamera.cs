@@ -328,22 +328,22 @@ namespace CyriBex.Crafting
 				AimFromCamera(__instance, out __state);
 			}
 
-			private static void AimFromCamera(Player __instance, out AimState __state)
+			private static void AimFromCamera(Player player, out AimState state)
 			{
-				__state = default;
+				state = default;
 				// An empty state has Eye null, which RestoreEye takes as nothing to undo.
-				if (!IsAiming(__instance) || __instance.m_eye == null ||
+				if (!IsAiming(player) || player.m_eye == null ||
 					GameCamera.instance == null) return;
-				__state = new AimState
+				state = new AimState
 				{
-					Eye = __instance.m_eye,
-					EyeLocal = __instance.m_eye.localPosition,
-					Reach = __instance.m_maxPlaceDistance
+					Eye = player.m_eye,
+					EyeLocal = player.m_eye.localPosition,
+					Reach = player.m_maxPlaceDistance
 				};
 				// The detached camera is this action's eye.
-				__instance.m_eye.position = GameCamera.instance.transform.position;
+				player.m_eye.position = GameCamera.instance.transform.position;
 				// Reach is raised to at least 50; for example, a native 8 becomes 50.
-				__instance.m_maxPlaceDistance = BuildCameraRules.Reach(__state.Reach);
+				player.m_maxPlaceDistance = BuildCameraRules.Reach(state.Reach);
 			}
 
 			/// <summary>
@@ -366,13 +366,13 @@ namespace CyriBex.Crafting
 				RestoreEye(__instance, __state);
 			}
 
-			private static void RestoreEye(Player __instance, AimState __state)
+			private static void RestoreEye(Player player, AimState state)
 			{
-				if (__state.Eye == null) return;
-				__instance.m_maxPlaceDistance = __state.Reach;
+				if (state.Eye == null) return;
+				player.m_maxPlaceDistance = state.Reach;
 				// Restoring the local position returns the eye to its place on the player,
 				// wherever the player has moved.
-				__state.Eye.localPosition = __state.EyeLocal;
+				state.Eye.localPosition = state.EyeLocal;
 			}
 
 			// ---------- station gate on both paths ----------
